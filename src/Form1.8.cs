@@ -1,0 +1,5 @@
+namespace EndpointPilot;
+
+public partial class Form1 : Form
+{
+}

@@ -1,0 +1,12 @@
+/*
+ * Result of one screen grab, separating no change from unavailable or failure.
+ */
+namespace EndpointPilot;
+
+internal enum GrabResult
+{
+    Updated,
+    NoChange,
+    Unavailable,
+    Failed
+}

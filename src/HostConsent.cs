@@ -1,0 +1,11 @@
+/*
+ * Consent levels, from declined through view-only to full control.
+ */
+namespace EndpointPilot;
+
+internal enum HostConsent
+{
+    Declined,
+    ViewOnly,
+    Control
+}
