@@ -28,7 +28,7 @@ internal static class Loc
     public static string Language { get; private set; } = Portuguese;
 
     /// <summary>The languages the user can pick, as code and display name.</summary>
-    public static IReadOnlyList<(string, string)> Languages { get; } =
+    public static (string Code, string Label)[] Languages { get; } =
         [("pt", "Português (Portugal)"), ("en", "English")];
 
     /// <summary>Returns `Loc.Portuguese` or `Loc.English`. Anything unrecognised falls back to
