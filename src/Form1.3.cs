@@ -349,17 +349,14 @@ public partial class Form1 : Form
                 return;
             }
 
-            // SetAppPassword may change AppPasswordEnabled. On a false result or one of the caught
-            // exceptions, the flag is restored so a failed save leaves it as it was. Other
-            // exception types are not caught here.
-            bool wasEnabled = _settings.AppPasswordEnabled;
+            // SetAppPassword rolls the hash back itself when the save fails. Other exception types
+            // are not caught here.
             bool changed;
             try
             {
                 changed = _settings.SetAppPassword(newPassword);
                 if (!changed)
                 {
-                    _settings.AppPasswordEnabled = wasEnabled;
                     MessageBox.Show(dialog, Loc.T("Não foi possível guardar a nova senha."),
                         Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
@@ -370,7 +367,6 @@ public partial class Form1 : Form
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
             {
-                _settings.AppPasswordEnabled = wasEnabled;
                 MessageBox.Show(dialog, Loc.T("Não foi possível guardar a nova senha."),
                     Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -391,18 +387,15 @@ public partial class Form1 : Form
                     return;
                 }
 
-                // Removal turns AppPasswordEnabled off and saves. If the save fails, the flag is
-                // restored and the dialog stays open.
-                bool wasEnabled = _settings.AppPasswordEnabled;
-                _settings.AppPasswordEnabled = false;
-                if (_settings.SaveChanges())
+                // Removal drops the hash and saves. If the save fails, the hash is restored and the
+                // dialog stays open.
+                if (_settings.ClearAppPassword())
                 {
                     passwordChanged = true;
                     dialog.Close();
                 }
                 else
                 {
-                    _settings.AppPasswordEnabled = wasEnabled;
                     MessageBox.Show(dialog, Loc.T("Não foi possível remover a senha."),
                         Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }

@@ -46,7 +46,7 @@ public partial class Form1 : Form
         };
         layout.Controls.Add(codeTextBox);
 
-        var saveButton = CreateButton(Loc.T("Guardar contacto"), accent: true);
+        var saveButton = CreateButton(Loc.T("Guardar contacto"), primary: true);
         saveButton.Click += async (_, _) =>
         {
             // The name is trimmed before it is validated and stored.
@@ -129,7 +129,7 @@ public partial class Form1 : Form
         };
         layout.Controls.Add(saveButton);
 
-        var cancelButton = CreateButton(Loc.T("Cancelar"), accent: false);
+        var cancelButton = CreateButton(Loc.T("Cancelar"), primary: false);
         cancelButton.Click += (_, _) => dialog.Close();
         layout.Controls.Add(cancelButton);
         // Enter triggers save and Escape triggers cancel.
@@ -167,12 +167,16 @@ public partial class Form1 : Form
         });
         layout.Controls.Add(CreateLabel(
             Loc.F("Versão {0}", UpdateClient.CurrentVersion),
-            12f, Color.FromArgb(29, 78, 216), emphasis: true));
+            12f, Color.FromArgb(29, 78, 216), bold: true));
         var descriptionLabel = CreateLabel(
             Loc.T("Aplicação de suporte técnico para partilhar o ecrã, controlar outro computador e enviar ficheiros pela Internet. Cada ligação só começa depois de ser autorizada."),
             9.5f, Color.FromArgb(100, 116, 139), false);
         descriptionLabel.Margin = new Padding(0, 8, 0, 16);
         layout.Controls.Add(descriptionLabel);
+        layout.Controls.Add(CreateCaption(Loc.T("AMBIENTE")));
+        var environmentLabel = CreateLabel($"{System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription}\r\n{System.Runtime.InteropServices.RuntimeInformation.OSDescription}", 9.5f, Color.FromArgb(30, 41, 59));
+        environmentLabel.Margin = new Padding(0, 0, 0, 18);
+        layout.Controls.Add(environmentLabel);
         layout.Controls.Add(CreateCaption(Loc.T("Desenvolvido por:")));
         var authorLabel = CreateLabel(Loc.T("Marta Lopes © 2026"), 10f, Color.FromArgb(15, 23, 42), true);
         authorLabel.Margin = new Padding(0, 0, 0, 2);
@@ -195,7 +199,7 @@ public partial class Form1 : Form
             }
         };
         layout.Controls.Add(websiteLink);
-        var closeButton = CreateButton(Loc.T("Fechar"), accent: true);
+        var closeButton = CreateButton(Loc.T("Fechar"), primary: true);
         closeButton.Margin = new Padding(0, 12, 0, 0);
         closeButton.Click += (_, _) => dialog.Close();
         layout.Controls.Add(closeButton);

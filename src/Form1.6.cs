@@ -199,7 +199,7 @@ public partial class Form1 : Form
     /// Splits on '/' and drops empty segments, so "a//b/" gives ["a", "b"] and an empty path gives
     /// an empty array. Each segment is sanitized on its own.
     /// </summary>
-    internal static string[] SanitizeRelativePath(string relativePath) =>
+    internal static string[] SplitRelativePath(string relativePath) =>
         relativePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
             .Select(RemoteTransfer.FileReceiver.SanitizeFileName)
             .ToArray();

@@ -26,9 +26,9 @@ public partial class Form1
         // preset.
         var presets = new (StreamingQualityPreset Preset, string Label, string Description)[]
         {
-            (StreamingQualityPreset.High, Loc.T("Nítida (melhor imagem)"), Loc.T("Resolução e taxa máximas: mais bonita, mas exige mais do PC e da rede.")),
-            (StreamingQualityPreset.Rapida, Loc.T("Rápida (menos recursos)"), Loc.T("Mantém 1080p, mas comprime mais e processa menos vezes por segundo: poupa GPU e banda e continua usável.")),
-            (StreamingQualityPreset.Equilibrada, Loc.T("Equilibrada"), Loc.T("Até 1080p a 24 quadros por segundo: qualidade e recursos a meio termo."))
+            (StreamingQualityPreset.Quality, Loc.T("Nítida (melhor imagem)"), Loc.T("Resolução e taxa máximas: mais bonita, mas exige mais do PC e da rede.")),
+            (StreamingQualityPreset.Speed, Loc.T("Rápida (menos recursos)"), Loc.T("Mantém 1080p, mas comprime mais e processa menos vezes por segundo: poupa GPU e banda e continua usável.")),
+            (StreamingQualityPreset.Balanced, Loc.T("Equilibrada"), Loc.T("Até 1080p a 24 quadros por segundo: qualidade e recursos a meio termo."))
         };
         foreach (var preset in presets)
         {

@@ -117,7 +117,7 @@ partial class Form1
                 {
                     MessageBox.Show(
                         this,
-                        Loc.T("Não foi possível instalar a atualização. Feche o EndpointPilot e tente novamente."),
+                        Loc.F("Não foi possível instalar a atualização automaticamente.\r\n\r\n{0}\r\n\r\nO ficheiro novo ficou em:\r\n{1}\r\n\r\nFeche o EndpointPilot e substitua {2} por esse ficheiro.", failure, downloadPath, executable!),
                         Loc.T("Atualização"),
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);
@@ -153,7 +153,7 @@ partial class Form1
                 {
                     MessageBox.Show(
                         this,
-                        Loc.T("A atualização foi instalada. Abra o EndpointPilot novamente."),
+                        Loc.F("A atualização foi instalada, mas não foi possível reiniciar a aplicação automaticamente.\r\n\r\n{0}\r\n\r\nAbra o EndpointPilot novamente.", exception.Message),
                         Loc.T("Atualização"),
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);

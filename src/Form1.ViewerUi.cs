@@ -87,7 +87,7 @@ partial class Form1
     /// Recebe os ficheiros copiados na área de transferência do computador remoto para uma pasta temporária local
     /// e coloca-os, todos de uma vez, na área de transferência do visualizador.
     /// </summary>
-    private async Task ReceiveClipboardFilesAsync(ViewerSession session, RemoteTransfer.HostClipboardManifest manifest)
+    private async Task ReceiveHostClipboardFilesAsync(ViewerSession session, RemoteTransfer.HostClipboardManifest manifest)
     {
         var entries = manifest.Entries;
         var omissionSummary = DescribeClipboardOmissions(manifest);

@@ -51,6 +51,9 @@ internal static class Loc
         _table = Language == English ? CreateEnglishTable() : null;
     }
 
+    /// <summary>Rebuilds the translation table for the active language; the tables are compiled in.</summary>
+    public static void ReloadResources() => Initialize(Language);
+
     // Returns the translation of `text`, or `text` itself in Portuguese / when there is none.
     // A string with no translation stays visibly Portuguese instead of disappearing.
     /// <summary>Translates text from the authored language to the active one.</summary>
@@ -113,8 +116,8 @@ internal static class Loc
         ["A descarregar a atualização… {0:P0}"] = "Downloading update… {0:P0}",
         ["A descarregar a atualização…"] = "Downloading update…",
         ["A instalar a atualização…"] = "Installing update…",
-        ["Não foi possível instalar a atualização. Feche o EndpointPilot e tente novamente."] = "Could not install the update. Close EndpointPilot and try again.",
-        ["A atualização foi instalada. Abra o EndpointPilot novamente."] = "The update was installed. Open EndpointPilot again.",
+        ["Não foi possível instalar a atualização automaticamente.\r\n\r\n{0}\r\n\r\nO ficheiro novo ficou em:\r\n{1}\r\n\r\nFeche o EndpointPilot e substitua {2} por esse ficheiro."] = "Could not install the update automatically.\r\n\r\n{0}\r\n\r\nThe new file was left at:\r\n{1}\r\n\r\nClose EndpointPilot and replace {2} with that file.",
+        ["A atualização foi instalada, mas não foi possível reiniciar a aplicação automaticamente.\r\n\r\n{0}\r\n\r\nAbra o EndpointPilot novamente."] = "The update was installed, but the application could not restart automatically.\r\n\r\n{0}\r\n\r\nOpen EndpointPilot again.",
         ["A atualização foi bloqueada por segurança: a identidade do servidor mudou.\r\n\r\n"] = "The update was blocked for security reasons: the server identity changed.\r\n\r\n",
         ["Inicie sessão novamente para confirmar."] = "Sign in again to confirm.",
         ["\r\nNão foi possível repor a versão anterior; o ficheiro original está em {0}."] = "\r\nCould not restore the previous version; the original file is at {0}.",
@@ -133,6 +136,7 @@ internal static class Loc
         ["EndpointPilot v{0} - Suporte Técnico - {1} ms"] = "EndpointPilot v{0} - Remote Support - {1} ms",
         ["Não foi possível ativar o controlo de janelas de administrador. Tente novamente e aceite o pedido do Windows."] = "Could not enable administrator window control. Try again and accept the Windows prompt.",
         ["Janelas de administrador"] = "Administrator windows",
+        ["O certificado do servidor mudou e foi aceite automaticamente."] = "The server certificate changed and was accepted automatically.",
 
         // View/UI.cs
         ["Partilha de ecrã pela Internet"] = "Screen sharing over the Internet",
@@ -369,6 +373,7 @@ internal static class Loc
         ["Sobre a aplicação | EndpointPilot"] = "About | EndpointPilot",
         ["Versão {0}"] = "Version {0}",
         ["Aplicação de suporte técnico para partilhar o ecrã, controlar outro computador e enviar ficheiros pela Internet. Cada ligação só começa depois de ser autorizada."] = "Technical support app to share your screen, control another computer and send files over the Internet. Each connection only starts after it is authorised.",
+        ["AMBIENTE"] = "ENVIRONMENT",
         ["Desenvolvido por:"] = "Developed by:",
         ["Jorge Almeida © 2026"] = "Jorge Almeida © 2026",
         ["Site de Jorge Almeida"] = "Jorge Almeida's website",

@@ -20,7 +20,7 @@ public partial class Form1 : Form
     private static void ActivateViewerSession(ViewerSession session)
     {
         // The viewer window is preferred over file transfer when both exist.
-        Form? window = session.Viewer ?? session.FileTransfer;
+        Form? window = (Form?)session.Viewer ?? session.FileTransfer;
         if (window == null || window.IsDisposed)
         {
             return;
@@ -512,7 +512,7 @@ public partial class Form1 : Form
 
     private async Task TrustRelayCertificateAndLoadAsync()
     {
-        await _accountClient.AcceptCertificateChangeAsync();
+        if (await _accountClient.AcceptCertificateChangeAsync()) SetStatus(Loc.T("O certificado do servidor mudou e foi aceite automaticamente."));
         // Checked after the await because the form may close while the certificate change is
         // accepted.
         if (_isClosing || IsDisposed)
