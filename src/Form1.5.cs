@@ -547,7 +547,7 @@ public partial class Form1 : Form
     // Escala em pixels físicos para os controlos criados em embutido: os tamanhos e
     // espaçamentos são definidos numa baseline de 105 DPI e precisam de acompanhar o DPI real.
     private static int ScaleForDpi(Control control, float pixels)
-        => (int)Math.Round(pixels * control.DeviceDpi / LayoutBaselineDpi);
+        => (int)Math.Round(pixels * control.Dpi() / LayoutBaselineDpi);
 
     private static Label CreateLabel(string text, float fontSize, Color color, bool bold = false)
         => new()

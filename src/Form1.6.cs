@@ -472,7 +472,7 @@ public partial class Form1 : Form
             base.OnPaint(paintEventArgs);
             var graphics = paintEventArgs.Graphics;
             graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            var radius = 8f * DeviceDpi / LayoutBaselineDpi;
+            var radius = 8f * this.Dpi() / LayoutBaselineDpi;
             using var path = CreateRoundedRectangle(
                 new RectangleF(0.5f, 0.5f, Width - 2, Height - 2), radius);
             using var fill = new SolidBrush(_textBox.Enabled ? _fill : DisabledFill);
@@ -492,13 +492,13 @@ public partial class Form1 : Form
         {
             if (_iconHovered)
             {
-                using var hover = CreateRoundedRectangle(bounds, 6f * DeviceDpi / LayoutBaselineDpi);
+                using var hover = CreateRoundedRectangle(bounds, 6f * this.Dpi() / LayoutBaselineDpi);
                 using var hoverFill = new SolidBrush(Color.FromArgb(226, 232, 240));
                 graphics.FillPath(hoverFill, hover);
             }
             var color = _iconHovered ? FocusColor : Color.FromArgb(100, 116, 139);
             var center = new PointF(bounds.Left + bounds.Width / 2f, bounds.Top + bounds.Height / 2f);
-            var radius = 7f * DeviceDpi / LayoutBaselineDpi;
+            var radius = 7f * this.Dpi() / LayoutBaselineDpi;
             using var pen = new Pen(color, 2) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
             // The arc starts at 40° and sweeps 280°, ending at 320°, where the arrowhead is drawn.
             graphics.DrawArc(pen, center.X - radius, center.Y - radius, radius * 2, radius * 2, 40f, 280f);
@@ -605,11 +605,11 @@ public partial class Form1 : Form
         {
             // Rebuilt only when DPI changes, and the old font is disposed. At 96 DPI, 9.5 × 96 /
             // 72 ≈ 12.67 px.
-            if (_secondaryFont is null || _secondaryFontDpi != DeviceDpi)
+            if (_secondaryFont is null || _secondaryFontDpi != this.Dpi())
             {
                 _secondaryFont?.Dispose();
-                _secondaryFont = new Font("Segoe UI", 9.5f * DeviceDpi / 72f, FontStyle.Regular, GraphicsUnit.Pixel);
-                _secondaryFontDpi = DeviceDpi;
+                _secondaryFont = new Font("Segoe UI", 9.5f * this.Dpi() / 72f, FontStyle.Regular, GraphicsUnit.Pixel);
+                _secondaryFontDpi = this.Dpi();
             }
             return _secondaryFont;
         }

@@ -54,5 +54,11 @@ namespace EndpointPilot
                 path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/')
                 || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("/", StringComparison.Ordinal);
         }
+
+        // Control.DeviceDpi (.NET Framework 4.7) is missing from Mono's Windows Forms: 96 there.
+        private static readonly bool HasDeviceDpi = typeof(Control).GetProperty("DeviceDpi") is not null;
+        public static int Dpi(this Control control) => HasDeviceDpi ? ReadDeviceDpi(control) : 96;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control) => control.DeviceDpi;
     }
 }
