@@ -47,7 +47,7 @@ public partial class Form1 : Form
     /// </summary>
     const long ClipboardSpaceReserve = 100 * 1024 * 1024;
 
-    const string RestartAfterArgument = "--restart-after";
+    internal const string RestartAfterArgument = "--restart-after";
     const string DeferElevationArgument = "--defer-elevation";
 
     Button _updateButton;

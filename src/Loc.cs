@@ -54,6 +54,10 @@ internal static class Loc
     /// <summary>Rebuilds the translation table for the active language; the tables are compiled in.</summary>
     public static void ReloadResources() => Initialize(Language);
 
+    /// <summary>The Portuguese text that `T` turned into `text` in the active language (`text` itself
+    /// when none did), so a control's text can be translated again after a language change.</summary>
+    public static string Source(string text) => _table?.FirstOrDefault(pair => pair.Value == text).Key ?? text;
+
     // Returns the translation of `text`, or `text` itself in Portuguese / when there is none.
     // A string with no translation stays visibly Portuguese instead of disappearing.
     /// <summary>Translates text from the authored language to the active one.</summary>

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Drawing;
+using System.IO.Pipes;
 using System.Text.Json;
 using System.Windows.Forms;
 
@@ -569,6 +571,53 @@ public partial class Form1 : Form
             // Only AccountException is absorbed; the user still signs in with the server's list,
             // and any other exception propagates.
             return session.Contacts;
+        }
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        Loc.Initialize(AppSettings.Load().Language);
+        // After an update or a language restart the old process must be gone first, or this start
+        // would find it running, hand over to it and quit, leaving none.
+        var restart = Array.IndexOf(args, Form1.RestartAfterArgument);
+        if (restart >= 0 && restart + 1 < args.Length && int.TryParse(args[restart + 1], out var processId))
+        {
+            try
+            {
+                using var previous = Process.GetProcessById(processId);
+                previous.WaitForExit(30000);
+            }
+            catch (ArgumentException) { }
+        }
+
+        // One instance per user: a named pipe (a local socket under Mono, where named events are
+        // not shared between processes). A second start only connects to it and quits.
+        var pipeName = "EndpointPilot-" + Environment.UserName;
+        try
+        {
+            using var other = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
+            other.Connect(200);
+            return;
+        }
+        catch (Exception exception) when (exception is TimeoutException or IOException) { }
+
+        var window = new Form1();
+        BackgroundTask.Forget(ListenForOtherStartsAsync(pipeName, window), nameof(ListenForOtherStartsAsync));
+        Application.Run(window);
+    }
+
+    static async Task ListenForOtherStartsAsync(string pipeName, Form1 window)
+    {
+        while (!window.IsDisposed)
+        {
+            using var server = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            await server.WaitForConnectionAsync().ConfigureAwait(false);
+            window.BeginInvoke(new Action(window.ShowFromAnotherInstance));
         }
     }
 }
