@@ -1,44 +1,49 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 
 namespace EndpointPilot.Tests;
 
+/// <summary>Tests that start the server stand-in share ENDPOINTPILOT_RELAY, so they run one at a time.</summary>
+[CollectionDefinition("RelayServer", DisableParallelization = true)]
+public class RelayServerCollection;
+
 /// <summary>
-/// Builds and starts the server stand-in (stubs/RelayServer) once for the whole test run on a free port,
-/// and points ENDPOINTPILOT_RELAY at it (RelayEndpoint reads it). Tests of other areas that need accounts
-/// or an update file add the server's arguments (--user name:password, --update file version) to Arguments.
+/// Runs the server stand-in (stubs/RelayServer, built with the tests) on a free port with the given
+/// arguments and points ENDPOINTPILOT_RELAY at it. Restart starts it anew: new certificate, no tokens.
 /// </summary>
-internal static class RelayServerFixture
+internal sealed class RelayServerFixture : IDisposable
 {
-    private static readonly string[] Arguments = [];
-    private static readonly Lazy<int> LazyPort = new(() => Start());
+    private readonly string[] _arguments;
+    private Process _process = null!;
 
-    public static int Port => LazyPort.Value;
-
-    private static int Start([CallerFilePath] string sourcePath = "")
+    public RelayServerFixture(params string[] arguments)
     {
-        string project = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourcePath)!, "../../stubs/RelayServer"));
-        using (Process build = Run("build -nologo -v q \"" + project + "\""))
-        {
-            string output = build.StandardOutput.ReadToEnd();
-            build.WaitForExit();
-            if (build.ExitCode != 0) throw new InvalidOperationException(output);
-        }
-        Process server = Run($"\"{project}/bin/Debug/net10.0/RelayServer.dll\" --port 0 " +
-            string.Join(" ", Arguments.Select(argument => "\"" + argument + "\"")));
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-        AppDomain.CurrentDomain.DomainUnload += (_, _) => server.Kill();
-        string? line;
-        while ((line = server.StandardOutput.ReadLine()) is not null && !line.StartsWith("listening on")) { }
-        _ = server.StandardOutput.ReadToEndAsync();
-        int port = int.Parse(line!.Substring(line.LastIndexOf(':') + 1));
-        Environment.SetEnvironmentVariable("ENDPOINTPILOT_RELAY", "127.0.0.1:" + port);
-        return port;
+        _arguments = arguments;
+        Restart();
     }
 
-    private static Process Run(string arguments) => Process.Start(new ProcessStartInfo("dotnet", arguments)
+    public int Port { get; private set; }
+
+    public void Restart()
     {
-        UseShellExecute = false,
-        RedirectStandardOutput = true,
-    })!;
+        if (_process is not null)
+        {
+            Dispose();
+        }
+        // bin/<configuration>/net48/ of the tests -> the server's bin/<configuration>/net10.0/.
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        string server = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
+            "stubs", "RelayServer", "bin", output.Parent.Name, "net10.0", "RelayServer.dll");
+        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+        start.Arguments = string.Join(" ", new[] { server, "--port", "0" }.Concat(_arguments).Select(argument => $"\"{argument}\""));
+        _process = Process.Start(start)!;
+        Port = int.Parse(_process.StandardOutput.ReadLine()!.Split(':').Last());
+        Environment.SetEnvironmentVariable("ENDPOINTPILOT_RELAY", $"127.0.0.1:{Port}");
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
+    }
 }

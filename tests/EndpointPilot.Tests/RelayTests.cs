@@ -3,11 +3,13 @@ using System.Net.Sockets;
 
 namespace EndpointPilot.Tests;
 
+[Collection("RelayServer")]
 public class RelayTests
 {
     [Fact]
     public async Task ViewerReachesHostByCodeThroughTheRelay()
     {
+        using var server = new RelayServerFixture();
         RelayEndpoint relay = NewRelay();
         var host = DirectConnection.AcceptViewerAsync(relay, 0, Timeout());
         await WaitForPresenceAsync(relay, true);
@@ -20,6 +22,7 @@ public class RelayTests
     [Fact]
     public async Task ProbeSaysOnlineWhileTheHostIsRegisteredAndOfflineAfterIt()
     {
+        using var server = new RelayServerFixture();
         RelayEndpoint relay = NewRelay();
         using var hosting = new CancellationTokenSource();
         var host = DirectConnection.AcceptViewerAsync(relay, 0, hosting.Token);
@@ -32,12 +35,16 @@ public class RelayTests
     }
 
     [Fact]
-    public Task UnknownCodeIsUnavailable()
-        => Assert.ThrowsAsync<HostUnavailableException>(() => DirectConnection.ConnectToHostAsync(NewRelay(), Timeout()));
+    public async Task UnknownCodeIsUnavailable()
+    {
+        using var server = new RelayServerFixture();
+        await Assert.ThrowsAsync<HostUnavailableException>(() => DirectConnection.ConnectToHostAsync(NewRelay(), Timeout()));
+    }
 
     [Fact]
     public async Task ViewerConnectsDirectlyWhenTheHostListensAndEnabledIt()
     {
+        using var server = new RelayServerFixture();
         RelayEndpoint relay = NewRelay();
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
@@ -75,7 +82,6 @@ public class RelayTests
 
     private static RelayEndpoint NewRelay()
     {
-        _ = RelayServerFixture.Port;
         RelayEndpoint.TryCreate(Guid.NewGuid().ToString("N").Substring(0, 16), out RelayEndpoint? relay);
         return relay!;
     }
