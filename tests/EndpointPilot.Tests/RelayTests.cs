@@ -27,7 +27,7 @@ public class RelayTests
         using var hosting = new CancellationTokenSource();
         var host = DirectConnection.AcceptViewerAsync(relay, 0, hosting.Token);
         HostPresence presence = await WaitForPresenceAsync(relay, true);
-        Assert.Equal(typeof(RelayEndpoint).Assembly.GetName().Version!.ToString(), presence.Version);
+        Assert.Equal(UpdateClient.CurrentVersion.ToString(), presence.Version);
         hosting.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => host);
         await WaitForPresenceAsync(relay, false);
