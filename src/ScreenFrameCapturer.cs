@@ -273,6 +273,8 @@ internal sealed class ScreenFrameCapturer : IDisposable
         if (_heavyStreak < VideoEntryStreak) return false;
         _videoMode = true;
         _lightStreak = 0;
+        // The first frame after entering video mode must be decodable on its own.
+        _videoEncoder?.RequestKeyFrame();
         return true;
     }
 
