@@ -59,14 +59,12 @@ namespace Vortice.MediaFoundation
     {
         public int Flags;
         public int Size;
-        public int Alignment;
     }
 
     public struct OutputDataBuffer
     {
         public int StreamID;
         public IMFSample? Sample;
-        public int Status;
         public IMFCollection? Events;
     }
 
@@ -137,8 +135,8 @@ namespace Vortice.MediaFoundation
 
 namespace Vortice.Direct3D
 {
-    public enum DriverType { Unknown = 0, Hardware = 1 }
-    public enum FeatureLevel { Level_11_0 = 0xB000 }
+    public enum DriverType { Unknown = 0 }
+    public enum FeatureLevel { }
 }
 
 namespace Vortice.DXGI
@@ -159,14 +157,11 @@ namespace Vortice.DXGI
     {
         public uint Width, Height;
         public Rational RefreshRate;
-        public Format Format;
     }
 
     public struct OutputDescription
     {
-        public string DeviceName;
         public RawRect DesktopCoordinates;
-        public bool AttachedToDesktop;
     }
 
     public struct OutduplDescription
@@ -177,8 +172,6 @@ namespace Vortice.DXGI
     public struct OutduplFrameInfo
     {
         public long LastPresentTime;
-        public long LastMouseUpdateTime;
-        public uint AccumulatedFrames;
         public uint TotalMetadataBufferSize;
     }
 
@@ -251,10 +244,10 @@ namespace Vortice.Direct3D11
         }
     }
 
-    [Flags] public enum DeviceCreationFlags { None = 0, BgraSupport = 0x20, VideoSupport = 0x800 }
+    [Flags] public enum DeviceCreationFlags { None = 0, VideoSupport = 0x800 }
     public enum ResourceUsage { Default = 0, Staging = 3 }
     [Flags] public enum BindFlags { None = 0, RenderTarget = 32 }
-    [Flags] public enum CpuAccessFlags { None = 0, Read = 0x20000 }
+    [Flags] public enum CpuAccessFlags { Read = 0x20000 }
     public enum MapMode { Read = 1 }
     [Flags] public enum MapFlags { None = 0 }
     public enum VideoFrameFormat { Progressive = 0 }
@@ -276,7 +269,7 @@ namespace Vortice.Direct3D11
     public struct MappedSubresource
     {
         public IntPtr DataPointer;
-        public uint RowPitch, DepthPitch;
+        public uint RowPitch;
     }
 
     public struct VideoProcessorContentDescription
