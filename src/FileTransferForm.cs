@@ -637,6 +637,8 @@ internal sealed class FileTransferForm : Form
         _statusLabel.Text = text;
     }
 
+    public void SetMessage(string text) => SetStatus(text);
+
     /// <summary>
     /// This touches controls directly without marshalling, so it must be called on the UI thread.
     /// </summary>

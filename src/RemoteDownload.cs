@@ -19,20 +19,23 @@ internal sealed class RemoteDownload : IDisposable
     private const long MaximumFileBytes = 2L * 1024 * 1024 * 1024;
     private readonly object _sync = new();
     private readonly string _folder;
-    private readonly ISet<string> _replaceNames;
+    private readonly ISet<string>? _replaceNames;
     private bool _replacing;
     private readonly Action<string> _statusChanged;
+    private readonly Action<long>? _bytesReceived;
     private readonly TaskCompletionSource _completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private FileStream? _stream;
     private string _name = string.Empty, _partPath = string.Empty, _finalPath = string.Empty;
     private long _expected, _received;
     private int _lastPercent = -1;
 
-    public RemoteDownload(string folder, ISet<string> replaceNames, Action<string> statusChanged)
+    /// <param name="bytesReceived">Gets the byte count of each chunk written.</param>
+    public RemoteDownload(string folder, ISet<string>? replaceNames, Action<string> statusChanged, Action<long>? bytesReceived)
     {
         _folder = folder;
         _replaceNames = replaceNames;
         _statusChanged = statusChanged;
+        _bytesReceived = bytesReceived;
     }
 
     public Task Completion => _completion.Task;
@@ -66,7 +69,7 @@ internal sealed class RemoteDownload : IDisposable
             }
             // Sharing ReadWrite and Delete lets the file stay open while other programs write to
             // it; the length check after the loop catches a file that changed mid-send.
-            await using FileStream file = new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 80 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
+            using FileStream file = new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 80 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
             // Header layout: one type byte, an 8-byte big-endian length, then the UTF-8 name, so
             // the name starts at offset 9.
             byte[] name = Encoding.UTF8.GetBytes(info.Name), header = new byte[9 + name.Length];
@@ -183,7 +186,7 @@ internal sealed class RemoteDownload : IDisposable
         _name = RemoteTransfer.FileReceiver.SanitizeFileName(Encoding.UTF8.GetString(message, 9, Math.Min(message.Length - 9, 400)));
         // A file is only overwritten when its name was listed for replacement and it already
         // exists; otherwise a unique path is chosen.
-        _replacing = _replaceNames.Contains(_name) && File.Exists(Path.Combine(_folder, _name));
+        _replacing = _replaceNames?.Contains(_name) == true && File.Exists(Path.Combine(_folder, _name));
         _finalPath = _replacing ? Path.Combine(_folder, _name) : RemoteTransfer.FileReceiver.GetUniquePath(_folder, _name);
         _partPath = _finalPath + ".part";
         _stream = new FileStream(_partPath, FileMode.Create, FileAccess.Write, FileShare.None, 80 * 1024);
@@ -208,6 +211,7 @@ internal sealed class RemoteDownload : IDisposable
             throw new InvalidDataException("O ficheiro recebido excede o tamanho anunciado.");
         }
         _stream.Write(message, 1, message.Length - 1);
+        _bytesReceived?.Invoke(message.Length - 1);
         // An empty file reports 100% rather than dividing by zero. Example: 65,536 of 262,144
         // bytes gives 25.
         int percent = _expected == 0 ? 100 : (int)(_received * 100 / _expected);

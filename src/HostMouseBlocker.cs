@@ -1,0 +1,64 @@
+using System.Runtime.InteropServices;
+
+namespace EndpointPilot;
+
+// While the viewer locks it (0x4A), the host's own mouse does nothing: a low-level mouse hook drops
+// physical input and lets the session's injected input through.
+internal static class HostMouseBlocker
+{
+    private const int LowLevelMouseHook = 14, InjectedFlag = 1;
+    private static readonly HookProcedure Procedure = Filter;
+    private static readonly object Sync = new();
+    /// <summary>A control on the hook's own thread, whose message loop the hook needs.</summary>
+    private static Control? _pump;
+
+    public static byte[] EncodeLock(bool locked) => [RemoteProtocol.ViewerToHost.LockHostMouse, locked ? (byte)1 : (byte)0];
+
+    public static void SetLocked(bool locked)
+    {
+        lock (Sync)
+        {
+            if (locked == (_pump is not null))
+            {
+                return;
+            }
+            if (!locked)
+            {
+                _pump!.BeginInvoke(Application.ExitThread);
+                _pump = null;
+                return;
+            }
+            using ManualResetEventSlim ready = new();
+            new Thread(() =>
+            {
+                Control pump = new();
+                _ = pump.Handle;
+                _pump = pump;
+                nint hook = SetWindowsHookEx(LowLevelMouseHook, Procedure, GetModuleHandle(null), 0);
+                ready.Set();
+                Application.Run();
+                UnhookWindowsHookEx(hook);
+                pump.Dispose();
+            }) { IsBackground = true }.Start();
+            ready.Wait();
+        }
+    }
+
+    // MSLLHOOKSTRUCT.flags sits at offset 12.
+    private static nint Filter(int code, nint message, nint data) =>
+        code >= 0 && (Marshal.ReadInt32(data, 12) & InjectedFlag) == 0 ? 1 : CallNextHookEx(0, code, message, data);
+
+    private delegate nint HookProcedure(int code, nint message, nint data);
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW")]
+    private static extern nint SetWindowsHookEx(int hookType, HookProcedure procedure, nint module, int threadId);
+
+    [DllImport("user32.dll")]
+    private static extern bool UnhookWindowsHookEx(nint hook);
+
+    [DllImport("user32.dll")]
+    private static extern nint CallNextHookEx(nint hook, int code, nint message, nint data);
+
+    [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandle(string? moduleName);
+}
