@@ -31,7 +31,8 @@ public partial class Form1
         _header.BackColor = Color.White;
         _header.Padding = new Padding(20, 12, 16, 12);
         var tagline = CreateLabel(Loc.T("Partilha de ecrã pela Internet"), 9.5f, Muted);
-        tagline.Dock = DockStyle.Left;
+        tagline.Dock = DockStyle.Fill;
+        tagline.AutoSize = false;
         tagline.TextAlign = ContentAlignment.MiddleLeft;
         tagline.Padding = new Padding(12, 0, 0, 0);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false };

@@ -144,6 +144,9 @@ public partial class Form1 : Form
         };
         Shown += async (_, _) =>
         {
+            // Mono raises Shown before Application.Run's message loop starts, and a modal dialog
+            // opened there keeps that loop from ending when the window closes; so yield to it first.
+            await Task.Yield();
             // && binds tighter than ||, so a Windows-startup launch always goes to the tray, while
             // a password sends it there only when the unlock dialog is not passed.
             if (startedByWindows || _settings.HasAppPassword && !ShowAppUnlockDialog(this, false)) MinimizeToTray();
