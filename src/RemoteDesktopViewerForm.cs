@@ -41,12 +41,21 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
     {
         Text = "EndpointPilot | Área de trabalho remota"
                + (string.IsNullOrWhiteSpace(_sessionName) ? string.Empty : " - " + _sessionName)
-               + _permissionText;
+               + _permissionText + (_direct ? Loc.T(" [Ligação direta]") : string.Empty);
     }
+
+    [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+    public bool Direct
+    {
+        get { return _direct; }
+        set { _direct = value; UpdateTitle(); }
+    }
+
+    public static uint LocalClipboardSequence => GetClipboardSequenceNumber();
 
     private readonly Action<RemoteMouseInput> _onMouseInput;
     private readonly Action<string> _onClipboardText;
-    private readonly Action<string[], bool> _onClipboardFiles;
+    private readonly Action<string[]?, bool> _onClipboardFiles;
     private readonly Action<string[], ushort, ushort> _onFilesDropped;
     private readonly Action<int> _onScreenSelected;
     private readonly Action<bool> _onHostMouseLockChanged;
@@ -85,6 +94,8 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
     private Point _pendingMoveLocation;
     private bool _hasPendingMove;
     private string _permissionText = string.Empty;
+    private bool _direct;
+    private readonly Label _transferLabel = new() { Dock = DockStyle.Right, AutoSize = true, ForeColor = Color.Gainsboro, TextAlign = ContentAlignment.MiddleRight, Cursor = Cursors.Hand };
 
     [DllImport("user32.dll")]
     private static extern uint GetClipboardSequenceNumber();
@@ -103,14 +114,16 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
         bool mouseControlAllowed,
         Action<RemoteMouseInput> onMouseInput,
         Action<string> onClipboardText,
-        Action<string[], bool> onClipboardFiles,
+        Action<string[]?, bool> onClipboardFiles,
         Action<string[], ushort, ushort> onFilesDropped,
         Action<int> onScreenSelected,
         Action<bool> onHostMouseLockChanged,
         bool audioEnabled,
         Action<bool> onAudioChanged,
         Action onHostClipboardRequested,
-        Action onSecureAttention)
+        Action onSecureAttention,
+        Action cancelTransfer,
+        Action openFileTransfer)
     {
         _onSecureAttention = onSecureAttention;
         _onHostClipboardRequested = onHostClipboardRequested;
@@ -146,6 +159,12 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
         _screenBar.Controls.Add(_fullScreenButton);
         UpdateFullScreenButton();
         UpdateAudioButton();
+        // Clicking the transfer progress cancels the transfer; the files button opens the transfer window.
+        _transferLabel.Click += (_, _) => cancelTransfer();
+        _screenBar.Controls.Add(_transferLabel);
+        var filesButton = new Button { Dock = DockStyle.Right, AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, TabStop = false, Text = Loc.T("Transferência de ficheiros") };
+        filesButton.Click += (_, _) => openFileTransfer();
+        _screenBar.Controls.Add(filesButton);
 
         _screen.MouseEnter += (_, _) => _screen.Focus();
         _screen.MouseMove += (_, eventArgs) =>
@@ -753,6 +772,41 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
 
     public Image? CurrentFrame => _screen.Image;
 
+    /// <summary>Takes ownership of full; the regions are drawn and disposed.</summary>
+    public void ApplyFrame(Bitmap? full, List<(Rectangle Rect, Bitmap Image)> regions, Action requestFullFrame)
+    {
+        if (full is not null)
+            DisplayFrame(full);
+        else if (regions.Count > 0 && _screen.Image is null)
+            requestFullFrame();
+        ApplyRegions(regions);
+        foreach (var region in regions)
+            region.Image.Dispose();
+    }
+
+    /// <summary>Shows the outgoing transfer's progress; a negative percent shows the text alone.</summary>
+    public void SetTransferProgress(string text, int percent)
+        => _transferLabel.Text = percent < 0 || text.Length == 0 ? text : $"{text} ({percent}%)";
+
+    /// <summary>Puts files received from the host on the clipboard, unless it changed since startSequence.</summary>
+    public bool ApplyHostClipboardFiles(string[] paths, uint startSequence)
+    {
+        if (GetClipboardSequenceNumber() != startSequence)
+            return false;
+        try
+        {
+            var files = new System.Collections.Specialized.StringCollection();
+            files.AddRange(paths);
+            Clipboard.SetFileDropList(files);
+            _hostCopySequence = GetClipboardSequenceNumber();
+            return true;
+        }
+        catch (ExternalException)
+        {
+            return false;
+        }
+    }
+
     public void DisplayFrame(Bitmap frame)
     {
         // The form owns each frame it shows: the previous one is disposed once replaced.
@@ -893,8 +947,8 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
         }
         RemoteMouseAction? action = eventArgs.Button switch
         {
-            MouseButtons.Left => RemoteMouseAction.LeftDown,
-            MouseButtons.Right => RemoteMouseAction.RightDown,
+            MouseButtons.Left => RemoteMouseAction.LeftButtonDown,
+            MouseButtons.Right => RemoteMouseAction.RightButtonDown,
             _ => null
         };
         // A button is marked pressed only if its down event was sent, so up events are sent only
@@ -910,8 +964,8 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
     {
         RemoteMouseAction? action = eventArgs.Button switch
         {
-            MouseButtons.Left when _leftButtonPressed => RemoteMouseAction.LeftUp,
-            MouseButtons.Right when _rightButtonPressed => RemoteMouseAction.RightUp,
+            MouseButtons.Left when _leftButtonPressed => RemoteMouseAction.LeftButtonUp,
+            MouseButtons.Right when _rightButtonPressed => RemoteMouseAction.RightButtonUp,
             _ => null
         };
         if (action is not null)
