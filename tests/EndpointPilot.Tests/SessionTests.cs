@@ -1,10 +1,14 @@
 namespace EndpointPilot.Tests;
 
 // A host and a viewer of the program's own session service, paired by code through the relay.
-public class SessionTests
+[Collection("RelayServer")]
+public class SessionTests : IDisposable
 {
     private static int _codes;
+    private readonly RelayServerFixture _server = new();
     private readonly List<string> _statuses = [];
+
+    public void Dispose() => _server.Dispose();
 
     static SessionTests()
     {
