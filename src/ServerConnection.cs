@@ -32,8 +32,8 @@ internal sealed class ServerConnection : IDisposable
         var connection = new ServerConnection(cancellationToken);
         try
         {
-            (string host, int port) = RelayAddress();
-            await connection._client.ConnectAsync(host, port);
+            RelayEndpoint server = RelayEndpoint.Server;
+            await connection._client.ConnectAsync(server.Host, server.Port);
             string? seen = null;
             bool changed = false;
             connection._stream = new SslStream(connection._client.GetStream(), false, (_, certificate, _, _) =>
@@ -45,7 +45,7 @@ internal sealed class ServerConnection : IDisposable
             });
             try
             {
-                await connection._stream.AuthenticateAsClientAsync(host, null, SslProtocols.Tls12, false);
+                await connection._stream.AuthenticateAsClientAsync(server.Host, null, SslProtocols.Tls12, false);
             }
             catch (Exception) when (changed && !acceptChange)
             {
@@ -85,12 +85,6 @@ internal sealed class ServerConnection : IDisposable
         _stream?.Dispose();
         _client.Dispose();
     }
-
-    // The relay address, 203.0.113.10:45892, or ENDPOINTPILOT_RELAY=host:port.
-    private static (string Host, int Port) RelayAddress() =>
-        Environment.GetEnvironmentVariable("ENDPOINTPILOT_RELAY")?.Split(':') is [var host, var port]
-            ? (host, int.Parse(port))
-            : ("203.0.113.10", 45892);
 }
 
 /// <summary>The server's answer: Error ("expired", "refused") or the fields of the request's result.</summary>
