@@ -28,3 +28,15 @@ HRESULT CoCreateInstance(const void *clsid, void *outer, UINT context, const voi
     if (result) *result = 0;
     return (HRESULT)0x80040154u;
 }
+
+/* user32: no pointer shape to report (RemoteCursor then sends the arrow); the mouse hook is
+ * accepted and never called, since no mouse input arrives here. */
+BOOL GetCursorInfo(void *info) { return 0; }
+void *LoadCursorW(void *instance, const void *name) { return 0; }
+void *SetWindowsHookExW(int type, void *procedure, void *module, UINT thread) { return (void *)1; }
+BOOL UnhookWindowsHookEx(void *hook) { return 1; }
+intptr_t CallNextHookEx(void *hook, int code, intptr_t wparam, intptr_t lparam) { return 0; }
+
+/* kernel32: the program's own module handle. sas.dll's SendSAS is left out: this machine has no
+ * secure desktop, so Ctrl+Alt+Del reports itself unavailable. */
+void *GetModuleHandleW(const void *name) { return (void *)1; }
