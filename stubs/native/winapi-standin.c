@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows system libraries (user32, uxtheme, winmm, ole32, kernel32, advapi32,
- * sas) that EndpointPilot calls through P/Invoke. Under Mono, src/App.config maps those DLL names
+ * sas, ntdll) that EndpointPilot calls through P/Invoke. Under Mono, src/App.config maps those DLL names
  * to this library, built by src/EndpointPilot.csproj on machines other than Windows. Each call is
  * accepted and answered as an idle machine without that Windows service would answer it; nothing
  * is done to this machine.
@@ -40,3 +40,11 @@ intptr_t CallNextHookEx(void *hook, int code, intptr_t wparam, intptr_t lparam) 
 /* kernel32: the program's own module handle. sas.dll's SendSAS is left out: this machine has no
  * secure desktop, so Ctrl+Alt+Del reports itself unavailable. */
 void *GetModuleHandleW(const void *name) { return (void *)1; }
+
+/* user32 and ntdll for the remote session: injected input is accepted and drives nothing; a
+ * restart or shutdown is refused (ExitWindowsEx fails), so the requester hears that it failed and
+ * nothing happens to this machine. kernel32: keeping the machine awake is accepted. */
+UINT SendInput(UINT count, void *inputs, int size) { return count; }
+BOOL ExitWindowsEx(UINT flags, UINT reason) { return 0; }
+int32_t RtlAdjustPrivilege(UINT privilege, unsigned char enable, unsigned char thread, unsigned char *was) { if (was) *was = 0; return 0; }
+UINT SetThreadExecutionState(UINT flags) { return 0x80000000u; }
