@@ -1,8 +1,11 @@
+using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.Threading.Channels;
 
 namespace EndpointPilot.Tests;
 
+// The clipboard is one for the whole machine, so these run in the collection of the session tests that use it too.
+[Collection("RelayServer")]
 public sealed class TransferTests : IDisposable
 {
     private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ep-transfer-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -204,5 +207,138 @@ public sealed class TransferTests : IDisposable
         audio.Handle([RemoteProtocol.HostToViewer.AudioFormat, 0, 0, 0xBB, 0x80, 2]);
         audio.Handle([RemoteProtocol.HostToViewer.AudioData, 1, 2, 3, 4]);
         Assert.False(SecureDesktop.TrySendSecureAttention());
+    }
+}
+
+// A host and a viewer of the program's own session service, paired through the server stand-in.
+[Collection("RelayServer")]
+public sealed class TransferSessionTests : IDisposable
+{
+    private readonly RelayServerFixture _server = new();
+    private readonly BlockingCollection<byte[]> _received = new();
+    private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ep-session-" + Guid.NewGuid().ToString("N"))).FullName;
+    private ViewerSession _session = null!;
+    private Task _host = Task.CompletedTask, _viewer = Task.CompletedTask;
+
+    public void Dispose()
+    {
+        _session?.Cancel();
+        Task.WhenAll(_host, _viewer).ContinueWith(_ => { }).Wait();
+        _server.Dispose();
+        Directory.Delete(_root, true);
+    }
+
+    private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+
+    private async Task ConnectAsync(bool filesOnly = true)
+    {
+        RemoteSessionService service = new();
+        string code = "TRANSFER" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        _host = service.RunHostAsync(StreamingQualityPreset.Balanced, _ => Task.FromResult(HostConsent.Control), (_, _, _) => Task.FromResult(false),
+            () => Task.FromResult(new ForcedUpdatePlan(ForcedUpdateState.UpToDate, "1.0", null!)), () => false, _ => false, _ => { }, _ => { },
+            new RelayEndpoint("127.0.0.1", 0, code), CancellationToken.None);
+        _session = new ViewerSession(code, filesOnly, null);
+        TaskCompletionSource<bool> granted = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        _viewer = Task.Run(async () =>
+        {
+            for (int attempt = 0; ; attempt++)
+                try
+                {
+                    await service.RunViewerAsync(_session, _ => Task.FromResult<string?>(null), allowed => granted.TrySetResult(allowed), _ => { },
+                        _ => Task.CompletedTask, _ => { }, message =>
+                        {
+                            if (RemoteDownload.IsDownloadMessage(message)) _session.HandleDownloadMessage(message);
+                            else _received.Add(message);
+                        }, _ => { });
+                    return;
+                }
+                catch (HostUnavailableException) when (attempt < 200) { await Task.Delay(50); }
+        });
+        await Task.WhenAny(granted.Task, _viewer);
+        Assert.True(granted.Task.IsCompleted && granted.Task.Result);
+    }
+
+    private byte[] Next(Func<byte[], bool> match)
+    {
+        while (_received.TryTake(out byte[]? message, TimeSpan.FromSeconds(20)))
+            if (match(message)) return message;
+        throw new TimeoutException();
+    }
+
+    [Fact]
+    public async Task UploadsLandInTheChosenFolderWhoseListingShowsThem()
+    {
+        string source = Folder("source"), target = Folder("target");
+        File.WriteAllText(Path.Combine(source, "a.txt"), "new");
+        Directory.CreateDirectory(Path.Combine(source, "docs"));
+        File.WriteAllText(Path.Combine(source, "docs", "b.txt"), "b");
+        File.WriteAllText(Path.Combine(target, "a.txt"), "old");
+        Directory.CreateDirectory(Path.Combine(target, "docs"));
+        await ConnectAsync();
+
+        var writer = _session.TransferChannel.Writer;
+        await writer.WriteAsync(RemoteFileBrowser.EncodeUploadFolder(target));
+        await RemoteTransfer.SendFileAsync(Path.Combine(source, "a.txt"), 0, 0, writer);
+        await RemoteTransfer.SendFileAsync(Path.Combine(source, "docs"), 0, 0, writer);
+        await writer.WriteAsync(RemoteFileBrowser.EncodeListRequest(target));
+
+        FolderListing listing = RemoteFileBrowser.ParseListing(Next(RemoteFileBrowser.IsListing))!;
+        Assert.Equal(["a (2).txt", "a.txt", "docs", "docs (2)"], listing.Entries.Select(entry => entry.Name).OrderBy(name => name, StringComparer.Ordinal));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(target, "a (2).txt")));
+        Assert.Equal("b", File.ReadAllText(Path.Combine(target, "docs (2)", "b.txt")));
+    }
+
+    [Fact]
+    public async Task ADownloadArrivesAndACancelledOneLeavesNothing()
+    {
+        string source = Path.Combine(Folder("host"), "big.bin"), whole = Folder("whole"), cancelled = Folder("cancelled");
+        File.WriteAllBytes(source, Enumerable.Range(0, 3_000_000).Select(i => (byte)(i % 251)).ToArray());
+        await ConnectAsync();
+
+        using (RemoteDownload download = new(whole, null, _ => { }, null))
+            await _session.RunDownloadAsync(download, source, CancellationToken.None);
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(whole, "big.bin")));
+
+        using CancellationTokenSource cancel = new();
+        using (RemoteDownload download = new(cancelled, null, _ => { }, _ => cancel.Cancel()))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _session.RunDownloadAsync(download, source, cancel.Token));
+        Assert.Empty(Directory.GetFileSystemEntries(cancelled));
+    }
+
+    [Fact]
+    public async Task ClipboardTextGoesBothWays()
+    {
+        await ConnectAsync();
+        _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardText("do visualizador"));
+        for (int wait = 0; wait < 100 && await RemoteTransfer.RunStaAsync(Clipboard.GetText) != "do visualizador"; wait++)
+            await Task.Delay(50);
+        Assert.Equal("do visualizador", await RemoteTransfer.RunStaAsync(Clipboard.GetText));
+
+        await RemoteTransfer.RunStaAsync(() => RemoteTransfer.TryClipboard(() => Clipboard.SetText("do anfitrião")));
+        _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
+        Assert.Equal("do anfitrião", RemoteTransfer.DecodeHostClipboardText(Next(RemoteTransfer.IsHostClipboardText)));
+    }
+
+    [Fact]
+    public async Task FilesCopiedOnTheHostReachTheViewersClipboardFolder()
+    {
+        string copied = Path.Combine(Folder("host"), "copied.txt"), folder = Path.Combine(ViewerSession.HostClipboardRoot, Guid.NewGuid().ToString("N"));
+        File.WriteAllText(copied, "do anfitrião");
+        await RemoteTransfer.RunStaAsync(() => RemoteTransfer.TryClipboard(() => Clipboard.SetFileDropList(new StringCollection { copied })));
+        await ConnectAsync();
+
+        _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
+        var entry = Assert.Single(RemoteTransfer.DecodeHostClipboardFiles(Next(RemoteTransfer.IsHostClipboardFiles)).Entries);
+        Directory.CreateDirectory(folder);
+        try
+        {
+            using (RemoteDownload download = new(folder, null, _ => { }, null))
+                await _session.RunDownloadAsync(download, entry.HostPath, CancellationToken.None);
+            Assert.Equal("do anfitrião", File.ReadAllText(Path.Combine(folder, entry.RelativePath)));
+        }
+        finally
+        {
+            ViewerSession.TryDeleteFolder(folder);
+        }
     }
 }
