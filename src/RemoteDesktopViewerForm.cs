@@ -53,6 +53,9 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
 
     public static uint LocalClipboardSequence => GetClipboardSequenceNumber();
 
+    // Control.LogicalToDeviceUnits (.NET Framework 4.7) is missing from Mono's Windows Forms.
+    private new int LogicalToDeviceUnits(int value) => value * this.Dpi() / 96;
+
     private readonly Action<RemoteMouseInput> _onMouseInput;
     private readonly Action<string> _onClipboardText;
     private readonly Action<string[]?, bool> _onClipboardFiles;

@@ -221,3 +221,17 @@ public class SessionTests : IDisposable
         }
     }
 }
+
+public class ViewerFormTests
+{
+    [Fact]
+    public void RegionsWithoutAPictureAskForAFullFrame()
+    {
+        var requested = 0;
+        using var form = new RemoteDesktopViewerForm(true, _ => { }, _ => { }, (_, _) => { }, (_, _, _) => { }, _ => { }, _ => { },
+            false, _ => { }, () => { }, () => { }, () => { }, () => { });
+        form.ApplyFrame(null, [(new Rectangle(0, 0, 10, 10), new Bitmap(10, 10))], () => requested++);
+        form.ApplyFrame(new Bitmap(100, 80), [(new Rectangle(0, 0, 10, 10), new Bitmap(10, 10))], () => requested++);
+        Assert.Equal(1, requested);
+    }
+}
