@@ -198,6 +198,13 @@ public sealed class TransferTests : IDisposable
     }
 
     [Fact]
+    public void AHostCursorIdShowsAsTheSharedCursorAndAnUnknownOneAsTheArrow()
+    {
+        Assert.Same(Cursors.IBeam, RemoteCursor.ToCursor(1));
+        Assert.Same(Cursors.Arrow, RemoteCursor.ToCursor(200));
+    }
+
+    [Fact]
     public void SoundAndSecureAttentionFailQuietlyWhereTheComputerLacksThem()
     {
         List<string> statuses = [];
