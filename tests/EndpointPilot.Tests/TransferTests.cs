@@ -348,4 +348,15 @@ public sealed class TransferSessionTests : IDisposable
             ViewerSession.TryDeleteFolder(folder);
         }
     }
+
+    [Fact]
+    public async Task ScreenSelectionIsAnsweredWithScreenInfo()
+    {
+        await ConnectAsync(filesOnly: false);
+        _session.MouseInputChannel.Writer.TryWrite(RemoteScreens.EncodeSelect(0));
+        Next(message => message[0] == RemoteProtocol.HostToViewer.ScreenInfo);
+        _session.MouseInputChannel.Writer.TryWrite(RemoteScreens.EncodeSelect(0));
+        Assert.True(RemoteScreens.TryParseInfo(Next(message => message[0] == RemoteProtocol.HostToViewer.ScreenInfo), out int count, out int selected));
+        Assert.Equal((Screen.AllScreens.Length, 0), (count, selected));
+    }
 }
