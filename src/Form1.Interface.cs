@@ -308,15 +308,11 @@ public partial class Form1
                 cardHeight = Math.Max(cardHeight, card.Controls[0].PreferredSize.Height + card.Padding.Vertical + card.Margin.Vertical);
         _cardsGrid.RowStyles[0].Height = cardHeight;
         _telemetryLabel.MinimumSize = _telemetryLabel.PreferredSize;
-        var minimum = SizeFromClientSize(new Size(720, _header.Height + cardHeight + 200 + _statusBar.Height + _cardsPanel.Padding.Vertical));
-        MinimumSize = minimum;
-        if (IsHandleCreated) return;
+        MinimumSize = SizeFromClientSize(new Size(720, _header.Height + cardHeight + 200 + _statusBar.Height + _cardsPanel.Padding.Vertical));
+        if (IsHandleCreated || _settings.WindowWidth <= 0 || _settings.WindowHeight <= 0) return;
         var area = Screen.PrimaryScreen.WorkingArea;
         var scale = _settings.WindowDpi > 0 ? this.Dpi() / (float)_settings.WindowDpi : 1f;
-        var size = _settings.WindowWidth > 0 && _settings.WindowHeight > 0
-            ? new Size((int)(_settings.WindowWidth * scale), (int)(_settings.WindowHeight * scale))
-            : new Size(Math.Max(Width, minimum.Width), Math.Max(Height, minimum.Height));
-        Size = new Size(Math.Min(size.Width, area.Width), Math.Min(size.Height, area.Height));
+        Size = new Size(Math.Min((int)(_settings.WindowWidth * scale), area.Width), Math.Min((int)(_settings.WindowHeight * scale), area.Height));
     }
 
     /// <summary>Runs on every close, close-to-tray included; saves only when the size changed.</summary>
