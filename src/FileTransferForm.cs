@@ -233,7 +233,7 @@ internal sealed class FileTransferForm : Form
         list.Columns.Add(Loc.T("Tamanho"), 90, HorizontalAlignment.Right);
         list.SizeChanged += (_, _) =>
         {
-            var dpi = list.DeviceDpi;
+            var dpi = list.Dpi();
             // Fixed columns are scaled by DPI: at 144 DPI, Type becomes 105 and Size 135. The Name
             // column takes the rest after leaving room for a vertical scroll bar, but never less
             // than 140.
