@@ -113,9 +113,6 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
     private static readonly Color InactiveButtonColor = Color.FromArgb(64, 64, 64);
     private string _sessionName = null!;
 
-    // Control.LogicalToDeviceUnits (.NET Framework 4.7) is missing from Mono's Windows Forms.
-    private new int LogicalToDeviceUnits(int value) => value * this.Dpi() / 96;
-
     public RemoteDesktopViewerForm(
         bool mouseControlAllowed,
         Action<RemoteMouseInput> onMouseInput,
