@@ -242,7 +242,9 @@ internal sealed partial class RemoteSessionService
                 writer.Write(command);
             }));
             var info = new BinaryReader(new MemoryStream(await channel.ReceiveRequiredAsync()), Encoding.UTF8);
-            hostNameReceived?.Invoke(info.ReadString());
+            // Read even when nobody takes the name (action requests): the flag comes after it.
+            var hostName = info.ReadString();
+            hostNameReceived?.Invoke(hostName);
             var password = info.ReadBoolean() ? await requestPassword(false) : null;
             setStatus(Loc.T("A aguardar autorização…"));
             while (true)

@@ -2,52 +2,176 @@ using System.Reflection;
 
 namespace EndpointPilot.Tests;
 
-// The main window's jobs, each through Form1 as the program builds it. The other computer is the
-// program's own session service, driven here, since two windows in one process would share one
-// settings file.
-[Collection("RelayServer")]
+// The main window's session and account jobs, each through Form1 as the program builds it. The
+// other computer is the program's own session service driven here, since two windows in one process
+// would share one settings file.
+[Collection("MainWindow")]
 public class MainWindowSessionTests
 {
     private static int _codes;
 
+    static MainWindowSessionTests()
+    {
+        // cmd.exe is the stand-in under stubs/.
+        var folder = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(folder, "stubs", "cmd.exe")))
+            folder = Path.GetDirectoryName(folder)!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     private static string NewCode() => $"WINDOWTEST{Interlocked.Increment(ref _codes)}{Environment.TickCount % 100000}";
 
-    private static Task RunHost(string code, HostConsent consent, CancellationToken token) =>
+    private static Task RunHost(string code, HostConsent consent) =>
         new RemoteSessionService().RunHostAsync(StreamingQualityPreset.Speed, _ => Task.FromResult(consent),
             (_, _, _) => Task.FromResult(consent != HostConsent.Declined),
             () => Task.FromResult(new ForcedUpdatePlan(ForcedUpdateState.UpToDate, "1.0", null!)),
-            () => false, _ => false, _ => { }, _ => { }, new RelayEndpoint("127.0.0.1", 0, code), token);
+            () => false, _ => false, _ => { }, _ => { }, new RelayEndpoint("127.0.0.1", 0, code), CancellationToken.None);
 
-    private static async Task WaitOnline(string code) =>
-        await Until(async () => (await RelayClient.ProbeHostAsync(new RelayEndpoint("127.0.0.1", 0, code), CancellationToken.None))?.Online == true);
-
-    private static async Task Until(Func<Task<bool>> condition)
+    private static void WaitOnline(string code)
     {
-        for (var i = 0; i < 600; i++)
-        {
-            if (await condition()) return;
-            await Task.Delay(50);
-        }
-        Assert.Fail("timed out");
+        for (var i = 0; i < 200 && RelayClient.ProbeHostAsync(new RelayEndpoint("127.0.0.1", 0, code), CancellationToken.None).Result?.Online != true; i++)
+            Thread.Sleep(50);
     }
 
+    // A viewer of the service, retried while the window's own host is not yet registered.
+    private static async Task<HostConsent> RunViewer(Action<bool> granted, string? password = null)
+    {
+        for (var attempt = 0; ; attempt++)
+            try
+            {
+                return await new RemoteSessionService().RunViewerAsync(new ViewerSession(AppSettings.Load().RelayCode, false, null),
+                    _ => Task.FromResult(password), granted, _ => { }, _ => Task.CompletedTask, _ => { }, _ => { }, _ => { });
+            }
+            catch (HostUnavailableException) when (attempt < 200) { await Task.Delay(50); }
+    }
+
+    private static void Click(Control root, string text) => MainWindowDriver.Find<Button>(root, button => button.Text.Replace("&", "") == text)!.PerformClick();
+    private static void Type(Control root, string accessibleName, string text) => MainWindowDriver.Find<TextBox>(root, box => box.AccessibleName == accessibleName)!.Text = text;
+    private static string Status(MainWindow window) => window.Get<Label>("_statusLabel").Text;
+
     [Fact]
-    public async Task ConnectingByCodeOpensTheViewerWithTheHostsPicture()
+    public void ConnectingByCodeOpensTheViewerWithTheHostsPicture()
     {
         using var server = new RelayServerFixture();
         using var window = new MainWindow();
         var code = NewCode();
-        using var hosting = new CancellationTokenSource();
-        var host = RunHost(code, HostConsent.Control, hosting.Token);
-        await WaitOnline(code);
-        window.Ui(() => window.Get<TextBox>("_remoteAddressTextBox").Text = code);
-        window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
+        var host = RunHost(code, HostConsent.Control);
+        WaitOnline(code);
+        window.Ui(() =>
+        {
+            window.Get<TextBox>("_remoteAddressTextBox").Text = code;
+            window.Get<Button>("_viewerButton").PerformClick();
+        });
         var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
-        await Until(() => Task.FromResult(window.Ui(() => sessions.FirstOrDefault()?.Viewer?.CurrentFrame is not null)));
+        window.WaitUntil(() => sessions.FirstOrDefault()?.Viewer?.CurrentFrame is not null, "the host's picture");
         window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
-        await Until(() => Task.FromResult(window.Ui(() => sessions.Count == 0)));
-        Assert.Equal(Loc.T("Ligação terminada."), window.Ui(() => window.Get<Label>("_statusLabel").Text));
-        await host;
+        window.WaitUntil(() => sessions.Count == 0 && Status(window) == "Ligação terminada.");
+        Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public void TheConsentAnswerStartsTheHostedSessionAndTerminarSessãoEndsIt()
+    {
+        using var server = new RelayServerFixture();
+        using var window = new MainWindow();
+        bool? granted = null;
+        var viewer = RunViewer(allowed => granted = allowed);
+        var consent = window.WaitForForm("EndpointPilot | Pedido de ligação");
+        window.Ui(() => Click(consent, "Permitir apenas visualização"));
+        window.WaitUntil(() => window.Get<Panel>("_sessionPanel").Visible, "the session panel");
+        Assert.False(granted);
+        window.Ui(() => window.Get<Button>("_hostButton").PerformClick());
+        Assert.ThrowsAny<Exception>(() => viewer.Wait(TimeSpan.FromSeconds(30)));
+        window.WaitUntil(() => !window.Get<Panel>("_sessionPanel").Visible);
+    }
+
+    [Fact]
+    public void UnattendedAccessOnceEnabledGrantsControlWithoutAsking()
+    {
+        using var server = new RelayServerFixture();
+        using var window = new MainWindow(settings => settings.SetUnattendedAccess(false, null));
+        window.Post(() => window.Form.ShowUnattendedAccessDialog(window.Form));
+        var dialog = window.WaitForForm("Acesso sem supervisão");
+        window.Ui(() =>
+        {
+            foreach (var box in dialog.Controls.OfType<TextBox>()) box.Text = "senha-forte-1";
+            dialog.AcceptButton!.PerformClick();
+        });
+        bool? granted = null;
+        var viewer = RunViewer(allowed => granted = allowed, "senha-forte-1");
+        window.WaitUntil(() => granted == true && window.Get<Panel>("_sessionPanel").Visible, "the unattended session");
+        window.Ui(() => window.Get<Button>("_hostButton").PerformClick());
+        Assert.ThrowsAny<Exception>(() => viewer.Wait(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public void SignedInContactsAreListedWithPresenceAddedRenamedGroupedAndDeleted()
+    {
+        using var server = new RelayServerFixture("--user", "ana:segredo-1");
+        using var window = new MainWindow(settings => settings.RelayCertificatePin = null);
+        window.Post(() => window.Call("HandleLoginButtonClick"));
+        var login = window.WaitForForm("Iniciar sessão | EndpointPilot");
+        window.Ui(() =>
+        {
+            Type(login, "Utilizador", "ana");
+            Type(login, "Senha", "segredo-1");
+            Click(login, "Entrar");
+        });
+        window.WaitUntil(() => window.Get<bool>("_isLoggedIn"), "the sign-in");
+
+        var code = NewCode();
+        RunHost(code, HostConsent.Declined);
+        window.Post(() => window.Call("ShowAddContactDialog"));
+        var add = window.WaitForForm("Adicionar contacto | EndpointPilot");
+        window.Ui(() =>
+        {
+            Type(add, "Nome do contacto", "Rita");
+            Type(add, "Código de acesso", code);
+            Click(add, "Guardar contacto");
+        });
+        var list = window.Get<ListBox>("_contactsList");
+        UserContact Contact() => list.Items.OfType<UserContact>().Single();
+        window.WaitUntil(() => list.Items.OfType<UserContact>().Any(), "the added contact");
+        window.WaitUntil(() => window.Get<Dictionary<string, bool>>("_contactsOnline").TryGetValue(code, out var online) && online, "the contact online");
+
+        window.Post(() => window.Call("RenameContactAsync", Contact()));
+        var rename = window.WaitForForm("Editar nome | EndpointPilot");
+        window.Ui(() =>
+        {
+            Type(rename, "Editar nome", "Rita Silva");
+            Click(rename, "Guardar");
+        });
+        window.WaitUntil(() => Contact().Name == "Rita Silva", "the new name");
+
+        window.Ui(() => window.Call("MoveContactToGroup", Contact(), "Clientes"));
+        Assert.Equal("Clientes", window.Ui(() => list.Items[0].ToString()));
+
+        window.Post(() => window.Call("DeleteContactAsync", Contact()));
+        var confirm = window.WaitForForm("Apagar contacto");
+        window.Ui(() => Click(confirm, "Yes"));
+        window.WaitUntil(() => list.Items.Count == 0, "the deletion");
+        Assert.Empty(AppSettings.Load().ContactGroups);
+    }
+
+    [Fact]
+    public void ACommandOnAContactShowsItsOutput()
+    {
+        using var server = new RelayServerFixture();
+        using var window = new MainWindow();
+        var code = NewCode();
+        var host = RunHost(code, HostConsent.Control);
+        WaitOnline(code);
+        window.Post(() => window.Call("RequestContactCommandAsync", new UserContact { Name = "Rita", Code = code }));
+        var input = window.WaitForForm("Executar comando | EndpointPilot");
+        window.Ui(() =>
+        {
+            Type(input, "Comando", "echo olá");
+            Click(input, "Executar");
+        });
+        var result = window.WaitForForm("Resultado do comando | Rita");
+        Assert.Contains("olá", window.Ui(() => MainWindowDriver.Find<TextBox>(result, box => box.AccessibleName == "Saída do comando")!.Text));
+        window.Ui(result.Close);
+        Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
     }
 }
 
