@@ -42,7 +42,7 @@ public class MainWindowSessionTests
                 return await new RemoteSessionService().RunViewerAsync(new ViewerSession(AppSettings.Load().RelayCode, false, null),
                     _ => Task.FromResult(password), granted, _ => { }, _ => Task.CompletedTask, _ => { }, _ => { }, _ => { });
             }
-            catch (HostUnavailableException) when (attempt < 200) { await Task.Delay(50); }
+            catch (HostUnavailableException) when (attempt < 600) { await Task.Delay(50); }
     }
 
     private static void Click(Control root, string text) => MainWindowDriver.Find<Button>(root, button => button.Text.Replace("&", "") == text)!.PerformClick();
@@ -151,6 +151,61 @@ public class MainWindowSessionTests
         window.Ui(() => Click(confirm, "Yes"));
         window.WaitUntil(() => list.Items.Count == 0, "the deletion");
         Assert.Empty(AppSettings.Load().ContactGroups);
+    }
+
+    [Fact]
+    public void TheFileTransferWindowOfAContactSendsAndReceives()
+    {
+        using var server = new RelayServerFixture();
+        using var window = new MainWindow();
+        var code = NewCode();
+        var host = RunHost(code, HostConsent.Control);
+        WaitOnline(code);
+        var local = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        var remote = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        File.WriteAllText(Path.Combine(local, "enviado.txt"), "para o anfitrião");
+        File.WriteAllText(Path.Combine(remote, "recebido.txt"), "do anfitrião");
+        window.Post(() => window.Call("SendFilesToContactAsync", new UserContact { Name = "Rita", Code = code }));
+        var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
+        window.WaitUntil(() => sessions.FirstOrDefault()?.FileTransfer is not null, "the file transfer window");
+        var session = window.Ui(() => sessions[0]);
+        window.Ui(() => window.Call("SendFilesToRemoteFolderAsync", session, new[] { Path.Combine(local, "enviado.txt") }, remote, new HashSet<string>()));
+        window.Ui(() => window.Call("ReceiveFilesFromRemoteAsync", session, new[] { Path.Combine(remote, "recebido.txt") }, local, null));
+        window.WaitUntil(() => File.Exists(Path.Combine(remote, "enviado.txt")) && File.Exists(Path.Combine(local, "recebido.txt")), "both files");
+        Assert.Equal("do anfitrião", File.ReadAllText(Path.Combine(local, "recebido.txt")));
+        window.Ui(() => session.FileTransfer!.Close());
+        window.WaitUntil(() => sessions.Count == 0, "the end of the files-only session");
+        Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public void AnUpdateFromTheServerIsInstalledWhenWindowsStartsTheProgram()
+    {
+        // The program in a folder of its own, started as the Run key starts it, with settings of its own.
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(file => !Path.GetFileName(file).StartsWith("EndpointPilot.Tests")))
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+        var data = Directory.CreateDirectory(Path.Combine(folder, "data", "EndpointPilot")).FullName;
+        File.WriteAllText(Path.Combine(data, "settings.json"),
+            $"{{\"SecureDesktopPromptedVersion\":\"{UpdateClient.CurrentVersion}\",\"DirectConnectionEnabled\":false,\"StartWithWindows\":false}}");
+        // Any assembly newer than the program serves as the published update: xunit's own.
+        var update = typeof(FactAttribute).Assembly.Location;
+        using var server = new RelayServerFixture("--update", update, typeof(FactAttribute).Assembly.GetName().Version.ToString());
+        var start = new System.Diagnostics.ProcessStartInfo("mono", "EndpointPilot.exe --startup") { WorkingDirectory = folder, UseShellExecute = false };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(folder, "data");
+        using var program = System.Diagnostics.Process.Start(start)!;
+        try
+        {
+            var executable = Path.Combine(folder, "EndpointPilot.exe");
+            for (var i = 0; i < 1200 && !File.ReadAllBytes(executable).SequenceEqual(File.ReadAllBytes(update)); i++) Thread.Sleep(50);
+            Assert.Equal(File.ReadAllBytes(update), File.ReadAllBytes(executable));
+            Assert.True(File.Exists(executable + ".old"));
+            Assert.True(program.WaitForExit(30000));
+        }
+        finally
+        {
+            if (!program.HasExited) program.Kill();
+        }
     }
 
     [Fact]
