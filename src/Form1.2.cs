@@ -384,7 +384,7 @@ public partial class Form1 : Form
     {
         var viewer = CreateVerticalContent();
         viewer.Controls.Add(CreateCaption(Loc.T("CÓDIGO DE ACESSO")));
-        _remoteAddressTextBox.PlaceholderText = Loc.T("");
+        _remoteAddressTextBox.PlaceholderText = Loc.T("Ex.: K7M2Q9XA4B");
         _remoteAddressTextBox.CharacterCasing = CharacterCasing.Upper;
         _remoteAddressTextBox.MaxLength = 32;
         viewer.Controls.Add(CreateInput(_remoteAddressTextBox, new Font("Segoe UI", 13f), Color.White, new Padding(0, 0, 0, 18)));
