@@ -20,23 +20,10 @@ internal sealed class CardPanel : Panel
         // The corners outside the rounded border show the parent's colour.
         e.Graphics.Clear(Parent?.BackColor ?? Color.White);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using var path = CreateRoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 2, Height - 2), 12f * this.Dpi() / 96f);
+        using var path = Form1.RoundedInputPanel.CreateRoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 2, Height - 2), 12f * this.Dpi() / 96f);
         using var fill = new SolidBrush(BackColor);
         using var border = new Pen(Color.FromArgb(226, 232, 240));
         e.Graphics.FillPath(fill, path);
         e.Graphics.DrawPath(border, path);
-    }
-
-    /// <summary>Corners clockwise from top-left; the radius should not exceed half the shorter side.</summary>
-    internal static GraphicsPath CreateRoundedRectangle(RectangleF bounds, float radius)
-    {
-        var diameter = radius * 2;
-        var path = new GraphicsPath();
-        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
-        path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
-        path.CloseFigure();
-        return path;
     }
 }

@@ -383,7 +383,7 @@ public partial class Form1 : Form
     /// </summary>
     private void ReportDownloadProgress(double value) => SetStatus(Loc.F("A descarregar a atualização… {0:P0}", value));
 
-    private sealed class RoundedInputPanel : Panel
+    internal sealed class RoundedInputPanel : Panel
     {
         private static readonly Color BorderColor = Color.FromArgb(203, 213, 225);
         private static readonly Color FocusColor = Color.FromArgb(37, 99, 235);
@@ -546,7 +546,7 @@ public partial class Form1 : Form
         /// Corners are added clockwise from top-left. The radius should not exceed half of the
         /// shorter side, or the corner arcs overlap.
         /// </summary>
-        private static System.Drawing.Drawing2D.GraphicsPath CreateRoundedRectangle(RectangleF bounds, float radius)
+        internal static System.Drawing.Drawing2D.GraphicsPath CreateRoundedRectangle(RectangleF bounds, float radius)
         {
             var diameter = radius * 2;
             var path = new System.Drawing.Drawing2D.GraphicsPath();

@@ -15,7 +15,7 @@ public partial class Form1
             if (!TransparentBackground || Enabled && (_hovered || _pressed))
             {
                 var fill = !Enabled ? Color.FromArgb(241, 245, 249) : _pressed ? PressedColor : _hovered ? HoverColor : NormalColor;
-                using var path = CardPanel.CreateRoundedRectangle(new RectangleF(0, 0, Width - 1, Height - 1), Math.Min(Height / 2f, 8f * this.Dpi() / LayoutBaselineDpi));
+                using var path = RoundedInputPanel.CreateRoundedRectangle(new RectangleF(0, 0, Width - 1, Height - 1), Math.Min(Height / 2f, 8f * this.Dpi() / LayoutBaselineDpi));
                 using var brush = new SolidBrush(fill);
                 graphics.FillPath(brush, path);
             }
