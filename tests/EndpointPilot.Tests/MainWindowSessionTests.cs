@@ -70,6 +70,49 @@ public class MainWindowSessionTests
     }
 
     [Fact]
+    public void AChangedHostIdentityTrustedInTheDialogIsSavedAndTheConnectionGoesOn()
+    {
+        using var server = new RelayServerFixture();
+        var code = NewCode();
+        using var window = new MainWindow(settings => settings.HostIdentityPins[code] = "00:11:22");
+        var first = RunHost(code, HostConsent.Control);
+        WaitOnline(code);
+        window.Ui(() =>
+        {
+            window.Get<TextBox>("_remoteAddressTextBox").Text = code;
+            window.Get<Button>("_viewerButton").PerformClick();
+        });
+        var question = window.WaitForForm("Identidade do anfitrião alterada");
+        Assert.ThrowsAny<Exception>(() => first.Wait(TimeSpan.FromSeconds(30)));
+        var second = RunHost(code, HostConsent.Declined);
+        WaitOnline(code);
+        window.Ui(() => Click(question, "Yes"));
+        window.WaitUntil(() => Status(window) == "Pedido recusado.", "the host's answer");
+        Assert.NotEqual("00:11:22", AppSettings.Load().GetHostPin(code));
+        Assert.True(second.Wait(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public void RestartAndUpdateRequestsToAContactReportTheAnswer()
+    {
+        using var server = new RelayServerFixture();
+        using var window = new MainWindow();
+        var contact = new UserContact { Name = "Rita", Code = NewCode() };
+        void Request(string method, object[] arguments, string title, HostConsent consent, string answer)
+        {
+            var host = RunHost(contact.Code, consent);
+            WaitOnline(contact.Code);
+            window.Post(() => window.Call(method, arguments));
+            var confirm = window.WaitForForm(title);
+            window.Ui(() => Click(confirm, "Yes"));
+            window.WaitUntil(() => Status(window) == answer, answer);
+            Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
+        }
+        Request("RequestContactPowerAsync", [contact, HostAction.Restart], "Reiniciar computador", HostConsent.Declined, "Rita recusou o pedido.");
+        Request("RequestContactUpdateAsync", [contact], "Forçar atualização", HostConsent.Control, "O programa de Rita já está atualizado.");
+    }
+
+    [Fact]
     public void TheConsentAnswerStartsTheHostedSessionAndTerminarSessãoEndsIt()
     {
         using var server = new RelayServerFixture();
