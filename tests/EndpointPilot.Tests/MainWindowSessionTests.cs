@@ -21,11 +21,11 @@ public class MainWindowSessionTests
 
     private static string NewCode() => $"WINDOWTEST{Interlocked.Increment(ref _codes)}{Environment.TickCount % 100000}";
 
-    private static Task RunHost(string code, HostConsent consent) =>
+    private static Task RunHost(string code, HostConsent consent, CancellationToken token = default) =>
         new RemoteSessionService().RunHostAsync(StreamingQualityPreset.Speed, _ => Task.FromResult(consent),
             (_, _, _) => Task.FromResult(consent != HostConsent.Declined),
             () => Task.FromResult(new ForcedUpdatePlan(ForcedUpdateState.UpToDate, "1.0", null!)),
-            () => false, _ => false, _ => { }, _ => { }, new RelayEndpoint("127.0.0.1", 0, code), CancellationToken.None);
+            () => false, _ => false, _ => { }, _ => { }, new RelayEndpoint("127.0.0.1", 0, code), token);
 
     private static void WaitOnline(string code)
     {
@@ -67,6 +67,53 @@ public class MainWindowSessionTests
         window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
         window.WaitUntil(() => sessions.Count == 0 && Status(window) == "Ligação terminada.");
         Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public void AViewerWhoseHostDroppedReconnectsWhenTheHostReturns()
+    {
+        using var server = new RelayServerFixture();
+        using var window = new MainWindow();
+        var code = NewCode();
+        using var first = new CancellationTokenSource();
+        var host = RunHost(code, HostConsent.Control, first.Token);
+        WaitOnline(code);
+        window.Ui(() =>
+        {
+            window.Get<TextBox>("_remoteAddressTextBox").Text = code;
+            window.Get<Button>("_viewerButton").PerformClick();
+        });
+        var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
+        window.WaitUntil(() => Status(window) == "Ligado com controlo.", "the session");
+        first.Cancel();
+        window.WaitUntil(() => Status(window) == "Ligação interrompida. A voltar a ligar…", "the lost link");
+        host = RunHost(code, HostConsent.Control);
+        window.WaitUntil(() => Status(window) == "Ligado com controlo.", "the reconnection");
+        Assert.NotNull(window.Ui(() => sessions.Single().Viewer));
+        window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
+        window.WaitUntil(() => sessions.Count == 0);
+        Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public void ARememberedLoginListsTheAccountsContactsAndAnExpiredOneIsForgotten()
+    {
+        using var server = new RelayServerFixture("--user", "ana:segredo-1");
+        var account = new AccountClient(() => null, _ => { });
+        var token = account.LoginAsync("ana", "segredo-1").Result.Token;
+        account.AddContactsAsync("ana", token, [new UserContact { Name = "Rita", Code = NewCode() }]).Wait();
+        foreach (var (remembered, listed) in new[] { (token, 1), ("expirado", 0) })
+        {
+            using var window = new MainWindow(settings =>
+            {
+                settings.RelayCertificatePin = null;
+                settings.RememberLogin = true;
+                settings.SaveAccountSession("ana", remembered);
+            });
+            window.WaitUntil(() => window.Get<ListBox>("_contactsList").Items.OfType<UserContact>().Count() == listed
+                && window.Get<bool>("_isLoggedIn") == (listed == 1), "the contacts");
+            Assert.Equal(listed == 1, AppSettings.Load().RememberLogin);
+        }
     }
 
     [Fact]
