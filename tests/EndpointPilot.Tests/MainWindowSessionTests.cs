@@ -47,13 +47,24 @@ public class MainWindowSessionTests
 
     private static void Click(Control root, string text) => MainWindowDriver.Find<Button>(root, button => button.Text.Replace("&", "") == text)!.PerformClick();
     private static void Type(Control root, string accessibleName, string text) => MainWindowDriver.Find<TextBox>(root, box => box.AccessibleName == accessibleName)!.Text = text;
-    private static string Status(MainWindow window) => window.Get<Label>("_statusLabel").Text;
+    // Every status line the window shows from now on (the window's own hosting writes there too).
+    private static List<string> Statuses(MainWindow window)
+    {
+        var shown = new List<string>();
+        window.Ui(() =>
+        {
+            var label = window.Get<Label>("_statusLabel");
+            label.TextChanged += (_, _) => shown.Add(label.Text);
+        });
+        return shown;
+    }
 
     [Fact]
     public void ConnectingByCodeOpensTheViewerWithTheHostsPicture()
     {
         using var server = new RelayServerFixture();
         using var window = new MainWindow();
+        var statuses = Statuses(window);
         var code = NewCode();
         var host = RunHost(code, HostConsent.Control);
         WaitOnline(code);
@@ -65,7 +76,7 @@ public class MainWindowSessionTests
         var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
         window.WaitUntil(() => sessions.FirstOrDefault()?.Viewer?.CurrentFrame is not null, "the host's picture");
         window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
-        window.WaitUntil(() => sessions.Count == 0 && Status(window) == "Ligação terminada.");
+        window.WaitUntil(() => sessions.Count == 0 && statuses.Contains("Ligação terminada."));
         Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
     }
 
@@ -74,6 +85,7 @@ public class MainWindowSessionTests
     {
         using var server = new RelayServerFixture();
         using var window = new MainWindow();
+        var statuses = Statuses(window);
         var code = NewCode();
         using var first = new CancellationTokenSource();
         var host = RunHost(code, HostConsent.Control, first.Token);
@@ -84,11 +96,11 @@ public class MainWindowSessionTests
             window.Get<Button>("_viewerButton").PerformClick();
         });
         var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
-        window.WaitUntil(() => Status(window) == "Ligado com controlo.", "the session");
+        window.WaitUntil(() => statuses.Contains("Ligado com controlo."), "the session");
         first.Cancel();
-        window.WaitUntil(() => Status(window) == "Ligação interrompida. A voltar a ligar…", "the lost link");
+        window.WaitUntil(() => statuses.Contains("Ligação interrompida. A voltar a ligar…"), "the lost link");
         host = RunHost(code, HostConsent.Control);
-        window.WaitUntil(() => Status(window) == "Ligado com controlo.", "the reconnection");
+        window.WaitUntil(() => statuses.Count(text => text == "Ligado com controlo.") == 2, "the reconnection");
         Assert.NotNull(window.Ui(() => sessions.Single().Viewer));
         window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
         window.WaitUntil(() => sessions.Count == 0);
@@ -122,6 +134,7 @@ public class MainWindowSessionTests
         using var server = new RelayServerFixture();
         var code = NewCode();
         using var window = new MainWindow(settings => settings.HostIdentityPins[code] = "00:11:22");
+        var statuses = Statuses(window);
         var first = RunHost(code, HostConsent.Control);
         WaitOnline(code);
         window.Ui(() =>
@@ -134,7 +147,7 @@ public class MainWindowSessionTests
         var second = RunHost(code, HostConsent.Declined);
         WaitOnline(code);
         window.Ui(() => Click(question, "Yes"));
-        window.WaitUntil(() => Status(window) == "Pedido recusado.", "the host's answer");
+        window.WaitUntil(() => statuses.Contains("Pedido recusado."), "the host's answer");
         Assert.NotEqual("00:11:22", AppSettings.Load().GetHostPin(code));
         Assert.True(second.Wait(TimeSpan.FromSeconds(30)));
     }
@@ -144,6 +157,7 @@ public class MainWindowSessionTests
     {
         using var server = new RelayServerFixture();
         using var window = new MainWindow();
+        var statuses = Statuses(window);
         var contact = new UserContact { Name = "Rita", Code = NewCode() };
         void Request(string method, object[] arguments, string title, HostConsent consent, string answer)
         {
@@ -152,7 +166,7 @@ public class MainWindowSessionTests
             window.Post(() => window.Call(method, arguments));
             var confirm = window.WaitForForm(title);
             window.Ui(() => Click(confirm, "Yes"));
-            window.WaitUntil(() => Status(window) == answer, answer);
+            window.WaitUntil(() => statuses.Contains(answer), answer);
             Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
         }
         Request("RequestContactPowerAsync", [contact, HostAction.Restart], "Reiniciar computador", HostConsent.Declined, "Rita recusou o pedido.");
