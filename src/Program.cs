@@ -582,6 +582,11 @@ internal static class Program
     {
         ApplicationConfiguration.Initialize();
         Loc.Initialize(AppSettings.Load().Language);
+        if (args.Contains(Form1.InstallSecureDesktopArgument))
+        {
+            Environment.ExitCode = Form1.InstallSecureDesktop() ? 0 : 1;
+            return;
+        }
         // After an update or a language restart the old process must be gone first, or this start
         // would find it running, hand over to it and quit, leaving none.
         var restart = Array.IndexOf(args, Form1.RestartAfterArgument);

@@ -294,7 +294,7 @@ internal sealed partial class RemoteSessionService
     /// the user's when the machine-wide one cannot be written. A key file that cannot be read is
     /// refused rather than replaced, so viewers are never silently shown a new identity.
     /// </summary>
-    private static RSA LoadHostIdentity()
+    internal static RSA LoadHostIdentity()
     {
         Exception? failure = null;
         var path = string.Empty;
