@@ -760,6 +760,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
         var bounds = new Rectangle(Point.Empty, image.Size);
         using var graphics = Graphics.FromImage(image);
         // SourceCopy replaces pixels, alpha included, instead of blending them over the old frame.
+        // Each draw is clipped to its rectangle, since libgdiplus applies SourceCopy to the whole image.
         graphics.CompositingMode = CompositingMode.SourceCopy;
         foreach (var (rectangle, pixels) in regions)
         {
@@ -767,6 +768,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
             // inside the frame; any other region is skipped.
             if (pixels.Size == rectangle.Size && bounds.Contains(rectangle))
             {
+                graphics.SetClip(rectangle);
                 graphics.DrawImage(pixels, rectangle);
             }
         }

@@ -225,13 +225,18 @@ public class SessionTests : IDisposable
 public class ViewerFormTests
 {
     [Fact]
-    public void RegionsWithoutAPictureAskForAFullFrame()
+    public void RegionsWithoutAPictureAskForAFullFrameAndOthersKeepThePictureAroundThem()
     {
         var requested = 0;
         using var form = new RemoteDesktopViewerForm(true, _ => { }, _ => { }, (_, _) => { }, (_, _, _) => { }, _ => { }, _ => { },
             false, _ => { }, () => { }, () => { }, () => { }, () => { });
         form.ApplyFrame(null, [(new Rectangle(0, 0, 10, 10), new Bitmap(10, 10))], () => requested++);
-        form.ApplyFrame(new Bitmap(100, 80), [(new Rectangle(0, 0, 10, 10), new Bitmap(10, 10))], () => requested++);
+        var full = new Bitmap(100, 80);
+        using (var graphics = Graphics.FromImage(full)) graphics.Clear(Color.Red);
+        form.ApplyFrame(full, [], () => requested++);
+        form.ApplyFrame(null, [(new Rectangle(0, 0, 10, 10), new Bitmap(10, 10))], () => requested++);
         Assert.Equal(1, requested);
+        Assert.Equal(Color.Red.ToArgb(), ((Bitmap)form.CurrentFrame!).GetPixel(50, 40).ToArgb());
+        Assert.Equal(0, ((Bitmap)form.CurrentFrame!).GetPixel(5, 5).ToArgb());
     }
 }
