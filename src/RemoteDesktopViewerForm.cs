@@ -692,9 +692,9 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
 
     private void RebuildScreenButtons(int count)
     {
-        // Every control except the four fixed buttons is removed and disposed, which covers the
-        // label and all monitor buttons.
-        foreach (var control in _screenBar.Controls.Cast<Control>().Where(control => control != _mouseButton && control != _audioButton && control != _secureAttentionButton && control != _fullScreenButton).ToArray())
+        // Every control except the four fixed buttons and the transfer controls docked at the right
+        // is removed and disposed, which covers the label and all monitor buttons.
+        foreach (var control in _screenBar.Controls.Cast<Control>().Where(control => control != _mouseButton && control != _audioButton && control != _secureAttentionButton && control != _fullScreenButton && control.Dock != DockStyle.Right).ToArray())
         {
             _screenBar.Controls.Remove(control);
             control.Dispose();

@@ -75,6 +75,19 @@ public class MainWindowSessionTests
         });
         var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
         window.WaitUntil(() => sessions.FirstOrDefault()?.Viewer?.CurrentFrame is not null, "the host's picture");
+        // The bar's files button opens the transfer window; its progress label shows a clipboard
+        // transfer and cancels it on click.
+        var viewer = window.Ui(() => sessions[0].Viewer!);
+        window.Ui(() => Click(viewer, "Transferência de ficheiros"));
+        window.WaitUntil(() => sessions[0].FileTransfer is not null, "the file transfer window");
+        var file = Path.GetTempFileName();
+        using (var stream = File.OpenWrite(file)) stream.SetLength(256L << 20);
+        window.Ui(() => window.Call("SendClipboardFilesAsync", sessions[0], new[] { file }, false));
+        var progress = window.Ui(() => MainWindowDriver.Find<Label>(viewer, label => label.Cursor == Cursors.Hand)!);
+        window.WaitUntil(() => progress.Text.StartsWith("A enviar"), "the transfer's progress");
+        window.Ui(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(progress, [EventArgs.Empty]));
+        window.WaitUntil(() => statuses.Contains("Envio cancelado."), "the cancelled transfer");
+        File.Delete(file);
         window.Ui(() => window.Get<Button>("_viewerButton").PerformClick());
         window.WaitUntil(() => sessions.Count == 0 && statuses.Contains("Ligação terminada."));
         Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
