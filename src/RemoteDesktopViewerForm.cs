@@ -356,7 +356,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
                 return false;
             }
             var dropList = Clipboard.GetFileDropList();
-            if (dropList.Count == 0)
+            if (dropList is null || dropList.Count == 0)
             {
                 return false;
             }

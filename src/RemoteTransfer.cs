@@ -65,7 +65,8 @@ internal static class RemoteTransfer
     {
         try
         {
-            return Clipboard.ContainsFileDropList() ? EncodeManifest(Clipboard.GetFileDropList())
+            // Mono can report a file list that it then reads as null: that counts as no files.
+            return Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList() is { } files ? EncodeManifest(files)
                 : Clipboard.ContainsText() ? Encode(RemoteProtocol.HostToViewer.ClipboardText, Encoding.UTF8.GetBytes(Clipboard.GetText()))
                 : null;
         }
