@@ -18,7 +18,7 @@ internal static class RemoteProtocol
     public const byte PngImageStart = 0x89;
 
     /// <summary>
-    /// Ids run contiguously from 0xC0 to 0xCD, never overlapping the viewer range.
+    /// Ids run contiguously from 0xC0 to 0xCE, never overlapping the viewer range.
     /// </summary>
     public static class HostToViewer
     {
@@ -36,6 +36,7 @@ internal static class RemoteProtocol
         public const byte VideoFrame = 0xCB;
         public const byte ClipboardText = 0xCC;
         public const byte ClipboardFiles = 0xCD;
+        public const byte SessionEnded = 0xCE;
     }
 
     /// <summary>

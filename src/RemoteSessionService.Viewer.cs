@@ -42,6 +42,8 @@ internal sealed partial class RemoteSessionService
                 }
                 else if (message[0] == RemoteProtocol.HostToViewer.CursorChanged && message.Length > 1)
                     cursorChanged(message[1]);
+                else if (message[0] == RemoteProtocol.HostToViewer.SessionEnded)
+                    session.Cancel();           // as when the viewer's own user ends it
                 else if (message[0] != RemoteProtocol.HostToViewer.KeepAlive)
                     messageReceived(message);
             }

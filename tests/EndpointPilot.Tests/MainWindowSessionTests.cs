@@ -21,11 +21,11 @@ public class MainWindowSessionTests
 
     private static string NewCode() => $"WINDOWTEST{Interlocked.Increment(ref _codes)}{Environment.TickCount % 100000}";
 
-    private static Task RunHost(string code, HostConsent consent, CancellationToken token = default) =>
+    private static Task RunHost(string code, HostConsent consent) =>
         new RemoteSessionService().RunHostAsync(StreamingQualityPreset.Speed, _ => Task.FromResult(consent),
             (_, _, _) => Task.FromResult(consent != HostConsent.Declined),
             () => Task.FromResult(new ForcedUpdatePlan(ForcedUpdateState.UpToDate, "1.0", null!)),
-            () => false, _ => false, _ => { }, _ => { }, new RelayEndpoint("127.0.0.1", 0, code), token);
+            () => false, _ => false, _ => { }, _ => { }, new RelayEndpoint("127.0.0.1", 0, code), CancellationToken.None);
 
     private static void WaitOnline(string code)
     {
@@ -100,8 +100,7 @@ public class MainWindowSessionTests
         using var window = new MainWindow();
         var statuses = Statuses(window);
         var code = NewCode();
-        using var first = new CancellationTokenSource();
-        var host = RunHost(code, HostConsent.Control, first.Token);
+        var host = RunHost(code, HostConsent.Control);
         WaitOnline(code);
         window.Ui(() =>
         {
@@ -110,7 +109,8 @@ public class MainWindowSessionTests
         });
         var sessions = window.Get<List<ViewerSession>>("_viewerSessions");
         window.WaitUntil(() => statuses.Contains("Ligado com controlo."), "the session");
-        first.Cancel();
+        // The server goes down and up again: the link is lost, as when the host's computer is gone.
+        server.Restart();
         window.WaitUntil(() => statuses.Contains("Ligação interrompida. A voltar a ligar…"), "the lost link");
         host = RunHost(code, HostConsent.Control);
         window.WaitUntil(() => statuses.Count(text => text == "Ligado com controlo.") == 2, "the reconnection");
@@ -199,6 +199,8 @@ public class MainWindowSessionTests
         Assert.False(granted);
         window.Ui(() => window.Get<Button>("_hostButton").PerformClick());
         Assert.ThrowsAny<Exception>(() => viewer.Wait(TimeSpan.FromSeconds(30)));
+        // Told that the host ended it, the viewer ends as when its own user does, without reconnecting.
+        Assert.True(viewer.IsCanceled);
         window.WaitUntil(() => !window.Get<Panel>("_sessionPanel").Visible);
     }
 

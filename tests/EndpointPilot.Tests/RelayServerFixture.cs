@@ -8,7 +8,8 @@ public class RelayServerCollection;
 
 /// <summary>
 /// Runs the server stand-in (stubs/RelayServer, built with the tests) on a free port with the given
-/// arguments and points ENDPOINTPILOT_RELAY at it. Restart starts it anew: new certificate, no tokens.
+/// arguments and points ENDPOINTPILOT_RELAY at it. Restart starts it anew on the same port: new
+/// certificate, no tokens, every connection dropped.
 /// </summary>
 internal sealed class RelayServerFixture : IDisposable
 {
@@ -34,7 +35,7 @@ internal sealed class RelayServerFixture : IDisposable
         string server = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
             "stubs", "RelayServer", "bin", output.Parent.Name, "net10.0", "RelayServer.dll");
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-        start.Arguments = string.Join(" ", new[] { server, "--port", "0" }.Concat(_arguments).Select(argument => $"\"{argument}\""));
+        start.Arguments = string.Join(" ", new[] { server, "--port", Port.ToString() }.Concat(_arguments).Select(argument => $"\"{argument}\""));
         _process = Process.Start(start)!;
         Port = int.Parse(_process.StandardOutput.ReadLine()!.Split(':').Last());
         Environment.SetEnvironmentVariable("ENDPOINTPILOT_RELAY", $"127.0.0.1:{Port}");
