@@ -9,8 +9,8 @@ internal static class HostMouseBlocker
     private const int LowLevelMouseHook = 14, InjectedFlag = 1;
     private static readonly HookProcedure Procedure = Filter;
     private static readonly object Sync = new();
-    /// <summary>A control on the hook's own thread, whose message loop the hook needs.</summary>
-    private static Control? _pump;
+    private static volatile bool _locked;
+    private static bool _hooked;
 
     public static byte[] EncodeLock(bool locked) => [RemoteProtocol.ViewerToHost.LockHostMouse, locked ? (byte)1 : (byte)0];
 
@@ -18,27 +18,20 @@ internal static class HostMouseBlocker
     {
         lock (Sync)
         {
-            if (locked == (_pump is not null))
+            _locked = locked;
+            if (!locked || _hooked)
             {
                 return;
             }
-            if (!locked)
-            {
-                _pump!.BeginInvoke(Application.ExitThread);
-                _pump = null;
-                return;
-            }
+            _hooked = true;
+            // The hook and the message loop it needs stay on their thread; ending a loop to unhook
+            // would end the main window's loop too under Mono. Unlocked, the hook drops nothing.
             using ManualResetEventSlim ready = new();
             new Thread(() =>
             {
-                Control pump = new();
-                _ = pump.Handle;
-                _pump = pump;
-                nint hook = SetWindowsHookEx(LowLevelMouseHook, Procedure, GetModuleHandle(null), 0);
+                SetWindowsHookEx(LowLevelMouseHook, Procedure, GetModuleHandle(null), 0);
                 ready.Set();
                 Application.Run();
-                UnhookWindowsHookEx(hook);
-                pump.Dispose();
             }) { IsBackground = true }.Start();
             ready.Wait();
         }
@@ -46,15 +39,12 @@ internal static class HostMouseBlocker
 
     // MSLLHOOKSTRUCT.flags sits at offset 12.
     private static nint Filter(int code, nint message, nint data) =>
-        code >= 0 && (Marshal.ReadInt32(data, 12) & InjectedFlag) == 0 ? 1 : CallNextHookEx(0, code, message, data);
+        _locked && code >= 0 && (Marshal.ReadInt32(data, 12) & InjectedFlag) == 0 ? 1 : CallNextHookEx(0, code, message, data);
 
     private delegate nint HookProcedure(int code, nint message, nint data);
 
     [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW")]
     private static extern nint SetWindowsHookEx(int hookType, HookProcedure procedure, nint module, int threadId);
-
-    [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(nint hook);
 
     [DllImport("user32.dll")]
     private static extern nint CallNextHookEx(nint hook, int code, nint message, nint data);

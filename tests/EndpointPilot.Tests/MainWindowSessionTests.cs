@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace EndpointPilot.Tests;
 
@@ -34,12 +35,12 @@ public class MainWindowSessionTests
     }
 
     // A viewer of the service, retried while the window's own host is not yet registered.
-    private static async Task<HostConsent> RunViewer(Action<bool> granted, string? password = null)
+    private static async Task<HostConsent> RunViewer(Action<bool> granted, string? password = null, ViewerSession? session = null)
     {
         for (var attempt = 0; ; attempt++)
             try
             {
-                return await new RemoteSessionService().RunViewerAsync(new ViewerSession(AppSettings.Load().RelayCode, false, null),
+                return await new RemoteSessionService().RunViewerAsync(session ?? new ViewerSession(AppSettings.Load().RelayCode, false, null),
                     _ => Task.FromResult(password), granted, _ => { }, _ => Task.CompletedTask, _ => { }, _ => { }, _ => { });
             }
             catch (HostUnavailableException) when (attempt < 600) { await Task.Delay(50); }
@@ -217,8 +218,20 @@ public class MainWindowSessionTests
             dialog.AcceptButton!.PerformClick();
         });
         bool? granted = null;
-        var viewer = RunViewer(allowed => granted = allowed, "senha-forte-1");
+        var session = new ViewerSession(AppSettings.Load().RelayCode, false, null);
+        var viewer = RunViewer(allowed => granted = allowed, "senha-forte-1", session);
         window.WaitUntil(() => granted == true && window.Get<Panel>("_sessionPanel").Visible, "the unattended session");
+        // The viewer locks the host's mouse, unlocks it and locks it again: physical moves (not
+        // injected) are dropped only while locked, and the window stays up.
+        var move = Marshal.AllocHGlobal(24);
+        for (var i = 0; i < 24; i++) Marshal.WriteByte(move, i, 0);
+        var filter = typeof(HostMouseBlocker).GetMethod("Filter", BindingFlags.NonPublic | BindingFlags.Static)!;
+        foreach (var locked in new[] { true, false, true })
+        {
+            session.MouseInputChannel.Writer.TryWrite(HostMouseBlocker.EncodeLock(locked));
+            window.WaitUntil(() => (nint)filter.Invoke(null, [0, (nint)0x200, move])! == (locked ? 1 : 0), "the mouse lock");
+        }
+        Marshal.FreeHGlobal(move);
         window.Ui(() => window.Get<Button>("_hostButton").PerformClick());
         Assert.ThrowsAny<Exception>(() => viewer.Wait(TimeSpan.FromSeconds(30)));
     }
