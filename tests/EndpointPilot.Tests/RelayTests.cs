@@ -7,12 +7,16 @@ namespace EndpointPilot.Tests;
 public class RelayTests
 {
     [Fact]
-    public async Task ViewerReachesHostByCodeThroughTheRelay()
+    public async Task ViewerReachesHostByCodeThroughTheRelayWhenTheDirectPortIsTaken()
     {
         using var server = new RelayServerFixture();
         RelayEndpoint relay = NewRelay();
-        var host = DirectConnection.AcceptViewerAsync(relay, 0, Timeout());
-        await WaitForPresenceAsync(relay, true);
+        // Another program holds the direct port: the host registers without one.
+        var taken = new TcpListener(IPAddress.Any, 0);
+        taken.Start();
+        var host = DirectConnection.AcceptViewerAsync(relay, ((IPEndPoint)taken.LocalEndpoint).Port, Timeout());
+        Assert.Equal(0, (await WaitForPresenceAsync(relay, true)).DirectPort);
+        taken.Stop();
         var viewer = await DirectConnection.ConnectToHostAsync(relay, Timeout());
         var (hostStream, hostDirect) = await host;
         Assert.False(viewer.Direct || hostDirect);
