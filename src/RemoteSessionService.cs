@@ -65,6 +65,7 @@ internal sealed partial class RemoteSessionService
                     break;
                 }
                 await channel.SendAsync([Rejected]);
+                setStatus(Loc.T("Senha incorreta."));
             }
 
             var verb = Loc.T(kind == RequestKind.Restart ? "reiniciar" : "desligar");
@@ -128,11 +129,16 @@ internal sealed partial class RemoteSessionService
                     await channel.SendAsync(Encode(writer => { writer.Write((byte)outcome); writer.Write(plan.Version ?? string.Empty); }));
                     if (outcome == ForcedUpdateOutcome.Started)
                         plan.Begin?.Invoke();
+                    else
+                        setStatus(outcome == ForcedUpdateOutcome.UpToDate
+                            ? Loc.F("O programa de {0} já está atualizado.", Environment.MachineName)
+                            : Loc.F("Não foi possível atualizar o programa de {0}.", Environment.MachineName));
                     break;
                 default:
                     setStatus(Loc.T(consent == HostConsent.Control ? "Sessão ativa com controlo." : "Sessão ativa apenas com visualização."));
                     await RunHostSessionAsync(channel, quality, name, consent == HostConsent.Control,
                         kind == RequestKind.FilesOnly, direct, setHostSession, setStatus, cancellationToken);
+                    setStatus(Loc.T("Sessão terminada."));
                     break;
             }
         }

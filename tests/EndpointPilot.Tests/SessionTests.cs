@@ -74,6 +74,7 @@ public class SessionTests : IDisposable
             session.Cancel();
             await Assert.ThrowsAsync<OperationCanceledException>(() => viewer);
             await host;
+            Assert.Equal(Loc.T("Sessão terminada."), _statuses.Last());
             Assert.Equal(consent == HostConsent.Control, granted);
             Assert.Equal(consent == HostConsent.Control, injected.Any(input => (input.Mouse.Flags & 0x0002) != 0));
             // The button the viewer left pressed is released when the session ends.
@@ -103,6 +104,7 @@ public class SessionTests : IDisposable
         await host;
         Assert.Equal([false, true], asked);
         Assert.True(granted);
+        Assert.Contains(Loc.T("Senha incorreta."), _statuses);
         Assert.Contains(Loc.F("Ligação autorizada: {0}.", Environment.MachineName) + Loc.T(" (acesso sem supervisão)"), _statuses);
     }
 
