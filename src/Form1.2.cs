@@ -190,7 +190,10 @@ public partial class Form1 : Form
 
         var footer = CreateVerticalContent();
         footer.Dock = DockStyle.Top;
-        footer.Controls.Add(CreateLabel("> " + command, 10, Color.FromArgb(15, 23, 42), true));
+        var commandLabel = CreateLabel("> " + command, 10, Color.FromArgb(15, 23, 42), true);
+        // The command is shown as typed: "&&" stays "&&", not a mnemonic.
+        commandLabel.UseMnemonic = false;
+        footer.Controls.Add(commandLabel);
         footer.Controls.Add(CreateLabel(footerText, 9.5f, Color.FromArgb(100, 116, 139), false));
 
         // Ordem de docking: o que é preenchido chega primeiro; o resto encaixa por fora.

@@ -352,11 +352,12 @@ public class MainWindowSessionTests
         var input = window.WaitForForm("Executar comando | EndpointPilot");
         window.Ui(() =>
         {
-            Type(input, "Comando", "echo olá");
+            Type(input, "Comando", "echo olá && echo fim");
             Click(input, "Executar");
         });
         var result = window.WaitForForm("Resultado do comando | Rita");
         Assert.Contains("olá", window.Ui(() => MainWindowDriver.Find<TextBox>(result, box => box.AccessibleName == "Saída do comando")!.Text));
+        Assert.False(window.Ui(() => MainWindowDriver.Find<Label>(result, label => label.Text == "> echo olá && echo fim")!.UseMnemonic));
         window.Ui(result.Close);
         Assert.True(host.Wait(TimeSpan.FromSeconds(30)));
     }
