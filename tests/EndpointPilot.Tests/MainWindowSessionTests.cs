@@ -218,7 +218,7 @@ public class MainWindowSessionTests
             dialog.AcceptButton!.PerformClick();
         });
         bool? granted = null;
-        var session = new ViewerSession(AppSettings.Load().RelayCode, false, null);
+        var session = new ViewerSession(window.Get<AppSettings>("_settings").RelayCode, false, null);
         var viewer = RunViewer(allowed => granted = allowed, "senha-forte-1", session);
         window.WaitUntil(() => granted == true && window.Get<Panel>("_sessionPanel").Visible, "the unattended session");
         // The viewer locks the host's mouse, unlocks it and locks it again: physical moves (not

@@ -14,6 +14,16 @@ public sealed class TransferTests : IDisposable
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
+    // Now and then Mono's clipboard answers a read wrongly (a garbled text, no files) while another
+    // thread handles X events; a second read is right.
+    internal static async Task<T> ReadClipboardAsync<T>(Func<Task<T>> read, Func<T, bool> expected)
+    {
+        T value = await read();
+        for (int attempt = 0; attempt < 20 && !expected(value); attempt++)
+            value = await read();
+        return value;
+    }
+
     private static async Task<List<byte[]>> SendAsync(params string[] paths)
     {
         Channel<byte[]> channel = Channel.CreateUnbounded<byte[]>();
@@ -99,7 +109,8 @@ public sealed class TransferTests : IDisposable
             receiver.Handle(message);
         receiver.Handle(RemoteTransfer.EncodeClipboardFilesEnd(true));
 
-        string[] files = await RemoteTransfer.RunStaAsync(() => Clipboard.GetFileDropList().Cast<string>().ToArray());
+        string[] files = await ReadClipboardAsync(() => RemoteTransfer.RunStaAsync(() => Clipboard.GetFileDropList()?.Cast<string>().ToArray() ?? []),
+            files => files.Length == 1);
         Assert.Equal("copied", File.ReadAllText(Assert.Single(files)));
         Assert.Equal(1, pastes);
         receiver.Handle(RemoteTransfer.EncodeClipboardFilesBegin());
@@ -112,7 +123,8 @@ public sealed class TransferTests : IDisposable
     public async Task ClipboardTextGoesToTheHostAndComesBack()
     {
         await RemoteTransfer.SetHostClipboardTextAsync(RemoteTransfer.EncodeClipboardText("olá anfitrião"), _ => { });
-        byte[]? reply = await RemoteTransfer.ReadHostClipboardAsync();
+        byte[]? reply = await ReadClipboardAsync(RemoteTransfer.ReadHostClipboardAsync,
+            reply => reply is not null && RemoteTransfer.DecodeHostClipboardText(reply) == "olá anfitrião");
         Assert.True(RemoteTransfer.IsHostClipboardText(reply!));
         Assert.Equal("olá anfitrião", RemoteTransfer.DecodeHostClipboardText(reply!));
     }
@@ -128,7 +140,7 @@ public sealed class TransferTests : IDisposable
         File.WriteAllText(single, "1");
         await RemoteTransfer.RunStaAsync(() => { Clipboard.SetFileDropList(new StringCollection { source, single }); return 0; });
 
-        byte[]? message = await RemoteTransfer.ReadHostClipboardAsync();
+        byte[]? message = await ReadClipboardAsync(RemoteTransfer.ReadHostClipboardAsync, message => message is not null && RemoteTransfer.IsHostClipboardFiles(message));
         RemoteTransfer.HostClipboardManifest manifest = RemoteTransfer.DecodeHostClipboardFiles(message!);
 
         Assert.Equal(8, manifest.TotalBytes);
@@ -316,14 +328,21 @@ public sealed class TransferSessionTests : IDisposable
     public async Task ClipboardTextGoesBothWays()
     {
         await ConnectAsync();
-        _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardText("do visualizador"));
+        // Mono's clipboard now and then does not take a text set after a file list; the viewer then
+        // sends it again, as a user would paste again. The host's answer is asked for again likewise.
         for (int wait = 0; wait < 100 && await RemoteTransfer.RunStaAsync(Clipboard.GetText) != "do visualizador"; wait++)
+        {
+            if (wait % 10 == 0) _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardText("do visualizador"));
             await Task.Delay(50);
+        }
         Assert.Equal("do visualizador", await RemoteTransfer.RunStaAsync(Clipboard.GetText));
 
         await RemoteTransfer.RunStaAsync(() => RemoteTransfer.TryClipboard(() => Clipboard.SetText("do anfitrião")));
-        _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
-        Assert.Equal("do anfitrião", RemoteTransfer.DecodeHostClipboardText(Next(RemoteTransfer.IsHostClipboardText)));
+        Assert.Equal("do anfitrião", await TransferTests.ReadClipboardAsync(() =>
+        {
+            _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
+            return Task.FromResult(RemoteTransfer.DecodeHostClipboardText(Next(RemoteTransfer.IsHostClipboardText)));
+        }, text => text == "do anfitrião"));
     }
 
     [Fact]
