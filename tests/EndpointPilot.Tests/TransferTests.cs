@@ -16,7 +16,7 @@ public sealed class TransferTests : IDisposable
 
     // Now and then Mono's clipboard answers a read wrongly (a garbled text, no files) while another
     // thread handles X events; a second read is right.
-    internal static async Task<T> ReadClipboardAsync<T>(Func<Task<T>> read, Func<T, bool> expected)
+    private static async Task<T> ReadClipboardAsync<T>(Func<Task<T>> read, Func<T, bool> expected)
     {
         T value = await read();
         for (int attempt = 0; attempt < 20 && !expected(value); attempt++)
@@ -277,6 +277,18 @@ public sealed class TransferSessionTests : IDisposable
         Assert.True(granted.Task.IsCompleted && granted.Task.Result);
     }
 
+    // Mono's clipboard now and then answers the host's read wrongly, or as empty; the viewer asks again.
+    private byte[] AskHostClipboard(Func<byte[], bool> expected)
+    {
+        for (int attempt = 0; attempt < 10; attempt++)
+        {
+            _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
+            if (_received.TryTake(out byte[]? message, TimeSpan.FromSeconds(2)) && expected(message))
+                return message;
+        }
+        throw new TimeoutException();
+    }
+
     private byte[] Next(Func<byte[], bool> match)
     {
         while (_received.TryTake(out byte[]? message, TimeSpan.FromSeconds(20)))
@@ -329,7 +341,7 @@ public sealed class TransferSessionTests : IDisposable
     {
         await ConnectAsync();
         // Mono's clipboard now and then does not take a text set after a file list; the viewer then
-        // sends it again, as a user would paste again. The host's answer is asked for again likewise.
+        // sends it again, as a user would paste again.
         for (int wait = 0; wait < 100 && await RemoteTransfer.RunStaAsync(Clipboard.GetText) != "do visualizador"; wait++)
         {
             if (wait % 10 == 0) _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardText("do visualizador"));
@@ -338,11 +350,7 @@ public sealed class TransferSessionTests : IDisposable
         Assert.Equal("do visualizador", await RemoteTransfer.RunStaAsync(Clipboard.GetText));
 
         await RemoteTransfer.RunStaAsync(() => RemoteTransfer.TryClipboard(() => Clipboard.SetText("do anfitrião")));
-        Assert.Equal("do anfitrião", await TransferTests.ReadClipboardAsync(() =>
-        {
-            _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
-            return Task.FromResult(RemoteTransfer.DecodeHostClipboardText(Next(RemoteTransfer.IsHostClipboardText)));
-        }, text => text == "do anfitrião"));
+        AskHostClipboard(message => RemoteTransfer.IsHostClipboardText(message) && RemoteTransfer.DecodeHostClipboardText(message) == "do anfitrião");
     }
 
     [Fact]
@@ -353,8 +361,7 @@ public sealed class TransferSessionTests : IDisposable
         await RemoteTransfer.RunStaAsync(() => RemoteTransfer.TryClipboard(() => Clipboard.SetFileDropList(new StringCollection { copied })));
         await ConnectAsync();
 
-        _session.MouseInputChannel.Writer.TryWrite(RemoteTransfer.EncodeClipboardTextRequest());
-        var entry = Assert.Single(RemoteTransfer.DecodeHostClipboardFiles(Next(RemoteTransfer.IsHostClipboardFiles)).Entries);
+        var entry = Assert.Single(RemoteTransfer.DecodeHostClipboardFiles(AskHostClipboard(RemoteTransfer.IsHostClipboardFiles)).Entries);
         Directory.CreateDirectory(folder);
         try
         {
