@@ -24,14 +24,18 @@ internal static class HostMouseBlocker
                 return;
             }
             _hooked = true;
-            // The hook and the message loop it needs stay on their thread; ending a loop to unhook
-            // would end the main window's loop too under Mono. Unlocked, the hook drops nothing.
+            // The hook and the Win32 message loop it needs stay on their thread; unlocked, the hook
+            // drops nothing. Not Application.Run: under Mono a second Windows Forms loop takes the
+            // main window's X events.
             using ManualResetEventSlim ready = new();
             new Thread(() =>
             {
                 SetWindowsHookEx(LowLevelMouseHook, Procedure, GetModuleHandle(null), 0);
                 ready.Set();
-                Application.Run();
+                var message = new byte[48]; // MSG
+                while (GetMessage(message, 0, 0, 0) > 0)
+                {
+                }
             }) { IsBackground = true }.Start();
             ready.Wait();
         }
@@ -45,6 +49,9 @@ internal static class HostMouseBlocker
 
     [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW")]
     private static extern nint SetWindowsHookEx(int hookType, HookProcedure procedure, nint module, int threadId);
+
+    [DllImport("user32.dll", EntryPoint = "GetMessageW")]
+    private static extern int GetMessage(byte[] message, nint window, int firstMessage, int lastMessage);
 
     [DllImport("user32.dll")]
     private static extern nint CallNextHookEx(nint hook, int code, nint message, nint data);

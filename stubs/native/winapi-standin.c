@@ -6,6 +6,7 @@
  * is done to this machine.
  */
 #include <stdint.h>
+#include <unistd.h>
 
 typedef int32_t BOOL;
 typedef uint32_t UINT;
@@ -36,6 +37,8 @@ void *LoadCursorW(void *instance, const void *name) { return 0; }
 void *SetWindowsHookExW(int type, void *procedure, void *module, UINT thread) { return (void *)1; }
 BOOL UnhookWindowsHookEx(void *hook) { return 1; }
 intptr_t CallNextHookEx(void *hook, int code, intptr_t wparam, intptr_t lparam) { return 0; }
+/* The hook's thread never gets a message here, so its message loop waits for good. */
+BOOL GetMessageW(void *message, void *window, UINT first, UINT last) { for (;;) pause(); }
 
 /* kernel32: the program's own module handle. sas.dll's SendSAS is left out: this machine has no
  * secure desktop, so Ctrl+Alt+Del reports itself unavailable. */
