@@ -402,10 +402,20 @@ internal sealed class MainWindow : IDisposable
     public T Get<T>(string field) => Ui(() => (T)typeof(Form1).GetField(field, Members)!.GetValue(Form)!);
     public object? Call(string method, params object?[] arguments) => Ui(() => typeof(Form1).GetMethod(method, Members)!.Invoke(Form, arguments));
 
+    /// <summary>The dialogs that the test found (MainWindowDriver.WaitForForm).</summary>
+    public List<Form> Dialogs { get; } = [];
+
+    // Under Mono a closed dialog's loop ends only at the window's next message, and an exit
+    // before then ends that loop instead of the window's: the dialogs close and end first.
     public void Dispose()
     {
+        this.WaitUntil(() =>
+        {
+            Dialogs.Where(dialog => dialog.Visible).ToList().ForEach(dialog => dialog.Close());
+            return Dialogs.All(dialog => !dialog.Modal);
+        }, "the dialogs to close");
         Call("ExitApplication");
-        _thread.Join(TimeSpan.FromSeconds(30));
+        Assert.True(_thread.Join(TimeSpan.FromSeconds(30)), "the window's thread did not end");
     }
 }
 

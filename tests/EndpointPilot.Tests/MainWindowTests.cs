@@ -32,6 +32,7 @@ internal static class MainWindowDriver
     {
         Form? found = null;
         window.WaitUntil(() => (found = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Text == title && form.Visible)) is not null, title);
+        window.Dialogs.Add(found!);
         return found!;
     }
 
