@@ -35,7 +35,6 @@ HRESULT CoCreateInstance(const void *clsid, void *outer, UINT context, const voi
 BOOL GetCursorInfo(void *info) { return 0; }
 void *LoadCursorW(void *instance, const void *name) { return 0; }
 void *SetWindowsHookExW(int type, void *procedure, void *module, UINT thread) { return (void *)1; }
-BOOL UnhookWindowsHookEx(void *hook) { return 1; }
 intptr_t CallNextHookEx(void *hook, int code, intptr_t wparam, intptr_t lparam) { return 0; }
 /* The hook's thread never gets a message here, so its message loop waits for good. */
 BOOL GetMessageW(void *message, void *window, UINT first, UINT last) { for (;;) pause(); }
