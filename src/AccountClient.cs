@@ -26,14 +26,32 @@ internal sealed class AccountClient(Func<string?> getPin, Action<string?> setPin
         }
     }
 
-    /// <summary>Pins the server's certificate if it changed; true when the pin was replaced. Never throws.</summary>
-    public async Task<bool> AcceptCertificateChangeAsync()
+    /// <summary>
+    /// Pins the server's certificate if it changed and confirm agrees; true when the pin was
+    /// replaced. Never throws.
+    /// </summary>
+    public async Task<bool> AcceptCertificateChangeAsync(Func<bool> confirm)
     {
         string? previous = getPin();
         try
         {
             using var timeout = new CancellationTokenSource(Timeout);
-            using var connection = await ServerConnection.OpenAsync(getPin, setPin, acceptChange: true, timeout.Token);
+            using var connection = await ServerConnection.OpenAsync(getPin, setPin, acceptChange: false, timeout.Token);
+        }
+        catch (CertificateChangedException)
+        {
+            // Asked only once a change was seen; the new certificate is pinned on a connection of
+            // its own, with its own timeout, since the answer may take longer than one.
+            if (!confirm()) return false;
+            try
+            {
+                using var timeout = new CancellationTokenSource(Timeout);
+                using var connection = await ServerConnection.OpenAsync(getPin, setPin, acceptChange: true, timeout.Token);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
         catch (Exception)
         {

@@ -432,9 +432,11 @@ public partial class Form1 : Form
 
     private async Task TrustRelayCertificateAndLoadAsync()
     {
-        // Accept the relay's changed certificate automatically instead of asking the user.
-        if (await _accountClient.AcceptCertificateChangeAsync() && !_isClosing && !IsDisposed)
-            SetStatus("O certificado do servidor mudou e foi aceite automaticamente.");
+        // Accept the relay's changed certificate only when the user confirms it, as at login.
+        if (await _accountClient.AcceptCertificateChangeAsync(() => !_isClosing && !IsDisposed && MessageBox.Show(this,
+                "O certificado do servidor de relay mudou desde a primeira ligação. Isto acontece quando o relay é reinstalado, mas também pode indicar que alguém se está a fazer passar pelo servidor.\r\n\r\nConfiar no novo certificado e continuar?",
+                "Certificado do servidor", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes) && !_isClosing && !IsDisposed)
+            SetStatus("O certificado do servidor mudou e foi aceite.");
 
         if (_isClosing || IsDisposed) return;
         await LoadContactsAsync();

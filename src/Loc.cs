@@ -140,7 +140,7 @@ internal static class Loc
         ["EndpointPilot v{0} - Suporte Técnico - {1} ms"] = "EndpointPilot v{0} - Remote Support - {1} ms",
         ["Não foi possível ativar o controlo de janelas de administrador. Tente novamente e aceite o pedido do Windows."] = "Could not enable administrator window control. Try again and accept the Windows prompt.",
         ["Janelas de administrador"] = "Administrator windows",
-        ["O certificado do servidor mudou e foi aceite automaticamente."] = "The server certificate changed and was accepted automatically.",
+        ["O certificado do servidor mudou e foi aceite."] = "The server certificate changed and was accepted.",
 
         // View/UI.cs
         ["Partilha de ecrã pela Internet"] = "Screen sharing over the Internet",

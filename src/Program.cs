@@ -514,7 +514,11 @@ public partial class Form1 : Form
 
     private async Task TrustRelayCertificateAndLoadAsync()
     {
-        if (await _accountClient.AcceptCertificateChangeAsync()) SetStatus(Loc.T("O certificado do servidor mudou e foi aceite automaticamente."));
+        // A changed certificate is pinned only when the user accepts it, with the login's question.
+        if (await _accountClient.AcceptCertificateChangeAsync(() => !_isClosing && !IsDisposed
+            && MessageBox.Show(Visible ? this : null, Loc.T("A identidade do servidor mudou. Isto pode acontecer após uma reinstalação, mas também pode indicar que alguém se está a fazer passar pelo servidor.\r\n\r\nContinuar?"), Loc.T("Segurança da ligação"),
+                MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes))
+            SetStatus(Loc.T("O certificado do servidor mudou e foi aceite."));
         // Checked after the await because the form may close while the certificate change is
         // accepted.
         if (_isClosing || IsDisposed)

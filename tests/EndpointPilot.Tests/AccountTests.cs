@@ -49,9 +49,11 @@ public class AccountTests
         server.Restart();
         await Assert.ThrowsAsync<CertificateChangedException>(() => client.LoginAsync("ana", "segredo"));
         Assert.Equal(firstPin, _pin);
-        Assert.True(await client.AcceptCertificateChangeAsync());
+        Assert.False(await client.AcceptCertificateChangeAsync(() => false));
+        Assert.Equal(firstPin, _pin);
+        Assert.True(await client.AcceptCertificateChangeAsync(() => true));
         Assert.NotEqual(firstPin, _pin);
-        Assert.False(await client.AcceptCertificateChangeAsync());
+        Assert.False(await client.AcceptCertificateChangeAsync(() => throw new InvalidOperationException("asked with no change")));
         var expired = await Assert.ThrowsAsync<AccountException>(() => client.GetContactsAsync(session.User, session.Token));
         Assert.True(expired.SessionExpired);
     }
@@ -66,6 +68,6 @@ public class AccountTests
         var failure = await Assert.ThrowsAsync<AccountException>(() => client.LoginAsync("ana", "segredo"));
         Assert.Equal("Não foi possível ligar ao servidor. Verifique a ligação à Internet.", failure.Message);
         await client.LogoutAsync("ana", "token");
-        Assert.False(await client.AcceptCertificateChangeAsync());
+        Assert.False(await client.AcceptCertificateChangeAsync(() => true));
     }
 }

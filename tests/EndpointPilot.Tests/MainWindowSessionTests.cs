@@ -132,7 +132,6 @@ public class MainWindowSessionTests
         {
             using var window = new MainWindow(settings =>
             {
-                settings.RelayCertificatePin = null;
                 settings.RememberLogin = true;
                 settings.SaveAccountSession("ana", remembered);
             });
@@ -240,7 +239,7 @@ public class MainWindowSessionTests
     public void SignedInContactsAreListedWithPresenceAddedRenamedGroupedAndDeleted()
     {
         using var server = new RelayServerFixture("--user", "ana:segredo-1");
-        using var window = new MainWindow(settings => settings.RelayCertificatePin = null);
+        using var window = new MainWindow();
         window.Post(() => window.Call("HandleLoginButtonClick"));
         var login = window.WaitForForm("Iniciar sessão | EndpointPilot");
         window.Ui(() =>
@@ -377,6 +376,8 @@ internal sealed class MainWindow : IDisposable
         settings.DirectConnectionEnabled = false;
         settings.StartWithWindows = false;
         settings.AutoUpdateOnStartup = false;
+        // Each test's server stand-in has a certificate of its own, which the window pins anew.
+        settings.RelayCertificatePin = null;
         setup?.Invoke(settings);
         settings.Save();
         // Mono posts every WindowsFormsSynchronizationContext continuation to the thread that made
