@@ -20,6 +20,9 @@ internal sealed class AppSettings
         "EndpointPilot",
         "settings.json");
     private readonly object _hostPinLock = new();
+    // True when Load found a file that it could not read: Save leaves that file as it is, so a
+    // briefly locked or damaged file is not replaced by defaults.
+    private bool _keepUnreadFile;
 
     public string RelayCode { get; set; } = string.Empty;
     public StreamingQualityPreset StreamingQuality { get; set; } = StreamingQualityPreset.Balanced;
@@ -197,19 +200,21 @@ internal sealed class AppSettings
     public void ClearRecentConnections() { RecentConnections.Clear(); Save(); }
 
     /// <summary>
-    /// A missing file, or an I/O, access or JSON error, falls back to defaults instead of throwing.
+    /// A missing file, or an I/O, access or JSON error, falls back to defaults instead of throwing;
+    /// after such an error the file is kept and never saved over.
     /// </summary>
     public static AppSettings Load()
     {
         AppSettings? settings = null;
+        bool unread = false;
         try
         {
             if (File.Exists(FilePath))
                 settings = System.Text.Json.JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath));
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { }
+        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { unread = true; }
 
-        settings ??= new AppSettings();
+        settings ??= new AppSettings { _keepUnreadFile = unread };
         settings.Contacts ??= [];
         // The deserializer builds these dictionaries with the default case-sensitive comparer, so
         // they are rebuilt to restore case-insensitive code lookups.
@@ -248,10 +253,11 @@ internal sealed class AppSettings
         return settings;
     }
 
-    /// <summary>Persist settings. Returns <c>false</c> when the write fails,
-    /// so callers can roll back the in-memory change.</summary>
+    /// <summary>Persist settings. Returns <c>false</c> when the write fails, or when Load could not
+    /// read the file, so callers can roll back the in-memory change.</summary>
     public bool Save()
     {
+        if (_keepUnreadFile) return false;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);

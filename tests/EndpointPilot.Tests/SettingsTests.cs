@@ -24,6 +24,15 @@ public class SettingsTests
         Assert.Equal(45893, settings.DirectConnectionPort);
         Assert.Equal("en", settings.Language);
         Assert.Equal(settings.RelayCode, JsonDocument.Parse(File.ReadAllText(FilePath)).RootElement.GetProperty("RelayCode").GetString());
+
+        // A file cut short is kept as it is, not replaced by the defaults.
+        const string damaged = """{"RelayCode":"ABCDEFGH23","Contacts":[{"Name":"Ri""";
+        File.WriteAllText(FilePath, damaged);
+        bool saved = AppSettings.Load().Save();
+        string kept = File.ReadAllText(FilePath);
+        File.Delete(FilePath);
+        Assert.False(saved);
+        Assert.Equal(damaged, kept);
     }
 
     [Fact]
