@@ -232,7 +232,7 @@ internal static class MftHelper
                 // If the transform returned the caller's sample, output.Sample and providedSample
                 // wrap the same pointer and both are disposed below, so one extra reference is
                 // added first to keep the count balanced.
-                if (providedSample != null &&
+                if (providedSample != null && output.Sample != providedSample &&
                     output.Sample != null && output.Sample.NativePointer == providedSample.NativePointer)
                 {
                     Marshal.AddRef(providedSample.NativePointer);

@@ -118,9 +118,11 @@ internal static class MftHelper
             }
             finally
             {
-                // Adds one reference when the transform handed back the supplied sample, possibly
-                // through another wrapper, so the disposals below stay balanced.
-                if (temporary is not null && output.Sample is not null && output.Sample.NativePointer == temporary.NativePointer)
+                // Adds one reference when the transform handed back the supplied sample through
+                // another wrapper, so the disposals below stay balanced; the same wrapper is
+                // disposed once.
+                if (temporary is not null && output.Sample is not null && !ReferenceEquals(output.Sample, temporary)
+                    && output.Sample.NativePointer == temporary.NativePointer)
                     Marshal.AddRef(temporary.NativePointer);
                 if (!ReferenceEquals(output.Sample, temporary))
                     output.Sample?.Dispose();
