@@ -154,7 +154,7 @@ internal sealed class FileTransferForm : Form
             BackColor = Color.White,
             Padding = new Padding(20, 0, 20, 0)
         };
-        footer.Paint += (_, e) => e.Graphics.DrawLine(new Pen(Border), 0, 0, footer.Width, 0);
+        footer.Paint += (_, e) => { using var pen = new Pen(Border); e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0); };
         _progress.Style = ProgressBarStyle.Marquee;
         _progress.MarqueeAnimationSpeed = 30;
         _progress.Dock = DockStyle.Right;
@@ -281,7 +281,7 @@ internal sealed class FileTransferForm : Form
     {
         list.SmallImageList = _icons;
         var card = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(14, 12, 14, 12), Margin = new Padding(0) };
-        card.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Border), 0, 0, card.Width - 1, card.Height - 1);
+        card.Paint += (_, e) => { using var pen = new Pen(Border); e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
         var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,

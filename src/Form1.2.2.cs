@@ -210,7 +210,7 @@ public partial class Form1 : Form
             // shown. The 8 pixels are extra slack below the content.
             dialog.Shown += (_, _) =>
             {
-                dialog.ClientSize = new Size(dialog.ClientSize.Width, layout.PreferredSize.Height + dialog.Padding.Vertical + 8);
+                dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
             };
             dialog.ShowDialog(this);
         }
@@ -437,7 +437,7 @@ public partial class Form1 : Form
             dialog.CancelButton = rejectButton;
             dialog.Shown += (_, _) =>
             {
-                dialog.ClientSize = new Size(dialog.ClientSize.Width, layout.PreferredSize.Height + dialog.Padding.Vertical + 8);
+                dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
             };
             // The dialog gets an owner only if the main form is still alive and visible. Otherwise
             // it is shown ownerless, and TopMost keeps it in front.
@@ -523,6 +523,7 @@ public partial class Form1 : Form
         catch (Exception error)
         {
             full?.Dispose();
+            foreach (var region in regions) region.Piece.Dispose();
             completion.TrySetException(error);
             return completion.Task;
         }

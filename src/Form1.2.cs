@@ -458,7 +458,7 @@ public partial class Form1 : Form
         if (session is not null)
         {
             var duration = DateTime.Now - session.StartedAt;
-            _sessionDurationLabel.Text = duration.ToString(@"hh\:mm\:ss");
+            _sessionDurationLabel.Text = $@"{(int)duration.TotalHours:00}:{duration:mm\:ss}";
         }
     }
 

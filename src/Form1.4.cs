@@ -208,11 +208,11 @@ public partial class Form1 : Form
         dialog.CancelButton = closeButton;
 
         // The starting height of 100 is only a placeholder. Once the dialog is shown, its height
-        // becomes the layout's preferred height plus the vertical padding plus 8. For example, 400
-        // + 48 + 8 gives 456.
+        // becomes the layout's preferred height plus the vertical padding plus 8, at most 40 px
+        // under the screen's working area. For example, 400 + 48 + 8 gives 456.
         dialog.Shown += (_, _) => dialog.ClientSize = new Size(
             dialog.ClientSize.Width,
-            layout.PreferredSize.Height + (dialog.Padding.Vertical) + 8);
+            Math.Min(layout.PreferredSize.Height + (dialog.Padding.Vertical) + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
         dialog.ShowDialog(this);
     }
 }

@@ -87,9 +87,10 @@ public partial class Form1 : Form
         dialog.Shown += (_, _) =>
         {
             // This handler is registered after the one in FitDialogToContent, so it runs later. It
-            // sets the height straight from the layout's preferred height.
-            dialog.ClientSize = new Size(dialog.ClientSize.Width,
-                layout.PreferredSize.Height + dialog.Padding.Vertical + 8);
+            // sets the height straight from the layout's preferred height, within the same screen
+            // limit, where the layout scrolls.
+            dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(
+                layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
         };
         // With no visible owner the dialog is shown unowned, so it still appears while the main
         // window is hidden or disposed.
@@ -173,6 +174,8 @@ public partial class Form1 : Form
         catch (Exception exception)
         {
             full?.Dispose();
+            foreach (var region in regions)
+                region.Image.Dispose();
             // Errors fault the returned task instead of being thrown to the caller.
             completion.TrySetException(exception);
             return completion.Task;

@@ -266,7 +266,7 @@ public partial class Form1 : Form
         {
             // Ajusta a altura da janela ao conteúdo, para os botões não ficarem cortados nem
             // colados ao rebordo.
-            dialog.ClientSize = new Size(dialog.ClientSize.Width, layout.PreferredSize.Height + dialog.Padding.Vertical + 8);
+            dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
         };
         dialog.ShowDialog(IsDisposed || !Visible ? null : this);
         return allowed;

@@ -46,6 +46,9 @@ internal sealed class GpuNv12Converter : IDisposable
         if (!_enumerator.CheckVideoProcessorFormat(Format.NV12).HasFlag(VideoProcessorFormatSupport.Output) ||
             !_enumerator.CheckVideoProcessorFormat(Format.B8G8R8A8_UNorm).HasFlag(VideoProcessorFormatSupport.Input))
         {
+            _enumerator.Dispose();
+            _videoContext.Dispose();
+            _videoDevice.Dispose();
             throw new NotSupportedException("O dispositivo não converte BGRA para NV12.");
         }
 

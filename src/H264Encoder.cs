@@ -19,7 +19,7 @@ internal sealed class H264Encoder : IDisposable
     private const int EventTimeoutMilliseconds = 300;
     private const int NeedInputEvent = 601;
     private const int HaveOutputEvent = 602;
-    private const int ErrorEvent = 5;
+    private const int ErrorEvent = 1;
     private const int NoEventsAvailableCode = unchecked((int)0xC00D3E80);
     private const uint EnumHardware = 0x00000004;
     private const uint EnumSortAndFilter = 0x00000040;

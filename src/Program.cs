@@ -307,7 +307,7 @@ public partial class Form1 : Form
 
         // Mesma correção do diálogo de consentimento normal: FitDialogToContent conta o texto à largura
         // original (envolvendo-o em linhas) e o endereço monoespaçado acaba por cortar o fim.
-        dialog.Shown += (_, _) => dialog.ClientSize = new Size(dialog.ClientSize.Width, layout.PreferredSize.Height + dialog.Padding.Vertical + 8);
+        dialog.Shown += (_, _) => dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
         // Owned by the main window only while it is visible and alive; otherwise shown without an
         // owner.
         dialog.ShowDialog(base.IsDisposed || !Visible ? null : this);
