@@ -528,8 +528,8 @@ public partial class Form1 : Form
             return completion.Task;
         }
 
-        // The first callback applies the frames. The second always runs afterwards and owns
-        // disposal and completion, so bitmaps are released whether or not the viewer still exists.
+        // The first callback applies the frames and completes the task. The second runs only when
+        // the form can no longer take invokes; it then owns disposal and completion.
         RunOnUiThread(() =>
                 {
                     // The session may have been cancelled or the viewer closed while decoding ran.
@@ -539,9 +539,11 @@ public partial class Form1 : Form
                     {
                         full?.Dispose();
                         foreach (var region in regions) region.Piece.Dispose();
+                        completion.TrySetResult();
                         return;
                     }
                     viewer.ApplyFrame(full, regions);
+                    completion.TrySetResult();
                 },
                 () =>
                 {
