@@ -435,6 +435,7 @@ public partial class Form1 : Form
             layout.Controls.Add(rejectButton);
             dialog.Controls.Add(layout);
             dialog.CancelButton = rejectButton;
+            dialog.ActiveControl = rejectButton;
             dialog.Shown += (_, _) =>
             {
                 dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));

@@ -84,6 +84,8 @@ public partial class Form1 : Form
         layout.Controls.Add(declineButton);
         dialog.Controls.Add(layout);
         dialog.CancelButton = declineButton;
+        // Recusar takes the first focus, so Enter or Space on the opened dialog grants nothing.
+        dialog.ActiveControl = declineButton;
         dialog.Shown += (_, _) =>
         {
             // This handler is registered after the one in FitDialogToContent, so it runs later. It

@@ -262,6 +262,7 @@ public partial class Form1 : Form
         layout.Controls.Add(declineButton);
         dialog.Controls.Add(layout);
         dialog.CancelButton = declineButton;
+        dialog.ActiveControl = declineButton;
         dialog.Shown += (_, _) =>
         {
             // Ajusta a altura da janela ao conteúdo, para os botões não ficarem cortados nem

@@ -301,9 +301,10 @@ public partial class Form1 : Form
         layout.Controls.Add(allowButton);
         layout.Controls.Add(rejectButton);
         dialog.Controls.Add(layout);
-        // No AcceptButton is set, so Enter never grants the request; Escape, the close box and
-        // Recusar all leave allowed false.
+        // No AcceptButton is set and Recusar takes the first focus, so Enter never grants the
+        // request; Escape, the close box and Recusar all leave allowed false.
         dialog.CancelButton = rejectButton;
+        dialog.ActiveControl = rejectButton;
 
         // Mesma correção do diálogo de consentimento normal: FitDialogToContent conta o texto à largura
         // original (envolvendo-o em linhas) e o endereço monoespaçado acaba por cortar o fim.

@@ -194,6 +194,8 @@ public class MainWindowSessionTests
         bool? granted = null;
         var viewer = RunViewer(allowed => granted = allowed);
         var consent = window.WaitForForm("EndpointPilot | Pedido de ligação");
+        // Recusar has the first focus, so Enter on the opened dialog grants nothing.
+        Assert.Equal("Recusar", window.Ui(() => consent.ActiveControl?.Text));
         window.Ui(() => Click(consent, "Permitir apenas visualização"));
         window.WaitUntil(() => window.Get<Panel>("_sessionPanel").Visible, "the session panel");
         Assert.False(granted);
