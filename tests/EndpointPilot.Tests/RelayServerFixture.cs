@@ -37,7 +37,15 @@ internal sealed class RelayServerFixture : IDisposable
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         start.Arguments = string.Join(" ", new[] { server, "--port", Port.ToString() }.Concat(_arguments).Select(argument => $"\"{argument}\""));
         _process = Process.Start(start)!;
-        Port = int.Parse(_process.StandardOutput.ReadLine()!.Split(':').Last());
+        // Under Mono a started child now and then waits for ever in the runtime's hand-over, before
+        // it runs the server: when no port is announced within 30 s, it is ended and started again.
+        var announced = _process.StandardOutput.ReadLineAsync();
+        if (!announced.Wait(TimeSpan.FromSeconds(30)))
+        {
+            Restart();
+            return;
+        }
+        Port = int.Parse(announced.Result!.Split(':').Last());
         Environment.SetEnvironmentVariable("ENDPOINTPILOT_RELAY", $"127.0.0.1:{Port}");
     }
 
