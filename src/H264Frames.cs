@@ -229,9 +229,9 @@ internal static class MftHelper
             }
             finally
             {
-                // If the transform returned the caller's sample, output.Sample and providedSample
-                // wrap the same pointer and both are disposed below, so one extra reference is
-                // added first to keep the count balanced.
+                // If the transform returned the caller's sample through another wrapper,
+                // output.Sample and providedSample wrap the same pointer and both are disposed
+                // below, so one extra reference is added first to keep the count balanced.
                 if (providedSample != null && output.Sample != providedSample &&
                     output.Sample != null && output.Sample.NativePointer == providedSample.NativePointer)
                 {
