@@ -1,5 +1,0 @@
-namespace EndpointPilot;
-
-public partial class Form1 : Form
-{
-}
