@@ -263,8 +263,8 @@ internal sealed class FileTransferForm : Form
         using (var g = Graphics.FromImage(fileBitmap))
         {
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using var page = new SolidBrush(Color.FromArgb(241, 245, 249));
-            using var outline = new Pen(Color.FromArgb(100, 116, 139));
+            using var page = new SolidBrush(Surface);
+            using var outline = new Pen(Muted);
             using var line = new Pen(Color.FromArgb(148, 163, 184));
             g.FillRectangle(page, 3, 1, 12, 16);
             g.DrawRectangle(outline, 3, 1, 12, 16);

@@ -24,10 +24,10 @@ public partial class Form1 : Form
         FitDialogToContent(dialog);
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(Loc.T("Adicionar contacto"), 20f, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(Loc.T("Adicionar contacto"), 20f, Ink, true));
         var introLabel = CreateLabel(
             Loc.T("Guarde o nome e o código de acesso do contacto."),
-            10f, Color.FromArgb(100, 116, 139), false);
+            10f, Muted, false);
         introLabel.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(introLabel);
 
@@ -170,7 +170,7 @@ public partial class Form1 : Form
             12f, Color.FromArgb(29, 78, 216), bold: true));
         var descriptionLabel = CreateLabel(
             Loc.T("Aplicação de suporte técnico para partilhar o ecrã, controlar outro computador e enviar ficheiros pela Internet. Cada ligação só começa depois de ser autorizada."),
-            9.5f, Color.FromArgb(100, 116, 139), false);
+            9.5f, Muted, false);
         descriptionLabel.Margin = new Padding(0, 8, 0, 16);
         layout.Controls.Add(descriptionLabel);
         layout.Controls.Add(CreateCaption(Loc.T("AMBIENTE")));
@@ -178,7 +178,7 @@ public partial class Form1 : Form
         environmentLabel.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(environmentLabel);
         layout.Controls.Add(CreateCaption(Loc.T("Desenvolvido por:")));
-        var authorLabel = CreateLabel(Loc.T("Marta Lopes © 2026"), 10f, Color.FromArgb(15, 23, 42), true);
+        var authorLabel = CreateLabel(Loc.T("Marta Lopes © 2026"), 10f, Ink, true);
         authorLabel.Margin = new Padding(0, 0, 0, 2);
         layout.Controls.Add(authorLabel);
         var websiteLink = new LinkLabel

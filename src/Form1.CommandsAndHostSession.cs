@@ -94,11 +94,11 @@ public partial class Form1 : Form
 
         var contentPanel = CreateVerticalContent();
         contentPanel.Dock = DockStyle.Fill;
-        contentPanel.Controls.Add(CreateLabel(Loc.T("Executar comando"), 18, Color.FromArgb(15, 23, 42), true));
+        contentPanel.Controls.Add(CreateLabel(Loc.T("Executar comando"), 18, Ink, true));
 
         var subtitle = CreateLabel(
             Loc.F("O comando é executado no computador de {0}, só depois de ser autorizado. Termina ao fim de 60 segundos.", contactName),
-            9.5f, Color.FromArgb(100, 116, 139), false);
+            9.5f, Muted, false);
         subtitle.Margin = new Padding(0, 0, 0, 16);
         contentPanel.Controls.Add(subtitle);
 
@@ -190,11 +190,11 @@ public partial class Form1 : Form
 
         var footer = CreateVerticalContent();
         footer.Dock = DockStyle.Top;
-        var commandLabel = CreateLabel("> " + command, 10, Color.FromArgb(15, 23, 42), true);
+        var commandLabel = CreateLabel("> " + command, 10, Ink, true);
         // The command is shown as typed: "&&" stays "&&", not a mnemonic.
         commandLabel.UseMnemonic = false;
         footer.Controls.Add(commandLabel);
-        footer.Controls.Add(CreateLabel(footerText, 9.5f, Color.FromArgb(100, 116, 139), false));
+        footer.Controls.Add(CreateLabel(footerText, 9.5f, Muted, false));
 
         // Ordem de docking: o que é preenchido chega primeiro; o resto encaixa por fora.
         dialog.Controls.Add(outputTextBox);
@@ -331,7 +331,7 @@ public partial class Form1 : Form
         _toolTip.SetToolTip(_accessCodeLabel, Loc.T("Clique para copiar"));
         host.Controls.Add(_accessCodeLabel);
 
-        host.Controls.Add(CreateLabel(Loc.T("Confirme quem pede acesso antes de aceitar."), 9.5f, Color.FromArgb(100, 116, 139), false));
+        host.Controls.Add(CreateLabel(Loc.T("Confirme quem pede acesso antes de aceitar."), 9.5f, Muted, false));
 
         _hostButton.Click += (_, _) => StopHost();
         return host;
@@ -354,8 +354,8 @@ public partial class Form1 : Form
         activeBadge.Tag = "fixed";
 
         content.Controls.Add(activeBadge);
-        content.Controls.Add(CreateLabel(Loc.T("Sessão de suporte em curso"), 22, Color.FromArgb(15, 23, 42), true));
-        content.Controls.Add(CreateLabel(Loc.T("O seu ecrã está a ser partilhado."), 10.5f, Color.FromArgb(100, 116, 139), false));
+        content.Controls.Add(CreateLabel(Loc.T("Sessão de suporte em curso"), 22, Ink, true));
+        content.Controls.Add(CreateLabel(Loc.T("O seu ecrã está a ser partilhado."), 10.5f, Muted, false));
         content.Controls.Add(CreateCaption(Loc.T("DISPOSITIVO LIGADO")));
         StyleSessionValue(_sessionDeviceLabel, "Consolas", 14);
         content.Controls.Add(_sessionDeviceLabel);
@@ -379,7 +379,7 @@ public partial class Form1 : Form
         label.AutoSize = true;
         label.MaximumSize = new Size(700, 0);
         label.Font = new Font(fontFamily, fontSize, FontStyle.Bold);
-        label.ForeColor = Color.FromArgb(15, 23, 42);
+        label.ForeColor = Ink;
         label.Margin = new Padding(0, 0, 0, 20);
     }
 

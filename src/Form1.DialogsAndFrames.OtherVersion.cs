@@ -44,9 +44,9 @@ public partial class Form1 : Form
             FitDialogToContent(dialog);
             var layout = CreateVerticalContent();
             layout.Dock = DockStyle.Fill;
-            layout.Controls.Add(CreateLabel("Acesso sem supervisão", 20, Color.FromArgb(15, 23, 42), bold: true));
+            layout.Controls.Add(CreateLabel("Acesso sem supervisão", 20, Ink, bold: true));
             var description = CreateLabel("Quem tiver o seu código de acesso e esta senha poderá ver e controlar este computador sem pedir o seu aceite. Use uma senha forte e exclusiva (mínimo 8 caracteres). Após 5 tentativas falhadas, o acesso sem aceite fica bloqueado durante 5 minutos.",
-                10, Color.FromArgb(100, 116, 139), bold: false);
+                10, Muted, bold: false);
             description.Margin = new Padding(0, 0, 0, 18);
             layout.Controls.Add(description);
 
@@ -168,7 +168,7 @@ public partial class Form1 : Form
             // The logo is sized for the form's DPI, so a 270 by 55 box grows with display scaling.
             layout.Controls.Add(new PictureBox { Image = logo, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Size = new Size(ScaleForDpi(this, 270), ScaleForDpi(this, 55)), Margin = new Padding(0, 0, 0, 12), AccessibleName = "EndpointPilot" });
             layout.Controls.Add(CreateLabel($"Versão {UpdateClient.CurrentVersion}", 12, Color.FromArgb(29, 78, 216), bold: true));
-            var description = CreateLabel("Aplicação de suporte técnico para compartilhar a tela, controlar outro computador e transferir ficheiros pela Internet. Cada ligação é cifrada e só começa depois de o anfitrião a autorizar.", 9.5F, Color.FromArgb(100, 116, 139), bold: false);
+            var description = CreateLabel("Aplicação de suporte técnico para compartilhar a tela, controlar outro computador e transferir ficheiros pela Internet. Cada ligação é cifrada e só começa depois de o anfitrião a autorizar.", 9.5F, Muted, bold: false);
             description.Margin = new Padding(0, 8, 0, 16);
             layout.Controls.Add(description);
             layout.Controls.Add(CreateCaption("AMBIENTE"));
@@ -176,7 +176,7 @@ public partial class Form1 : Form
             environment.Margin = new Padding(0, 0, 0, 18);
             layout.Controls.Add(environment);
             layout.Controls.Add(CreateCaption("Desenvolvido por:"));
-            var author = CreateLabel("DalsaRen © 2026", 10, Color.FromArgb(15, 23, 42), bold: true);
+            var author = CreateLabel("DalsaRen © 2026", 10, Ink, bold: true);
             author.Margin = new Padding(0, 0, 0, 2);
             layout.Controls.Add(author);
             var link = new LinkLabel
@@ -245,8 +245,8 @@ public partial class Form1 : Form
             FitDialogToContent(dialog);
             var layout = CreateVerticalContent();
             layout.Dock = DockStyle.Fill;
-            layout.Controls.Add(CreateLabel("Definições", 20, Color.FromArgb(15, 23, 42), bold: true));
-            var description = CreateLabel("Personalize o comportamento das sessões de suporte.", 10, Color.FromArgb(100, 116, 139), bold: false);
+            layout.Controls.Add(CreateLabel("Definições", 20, Ink, bold: true));
+            var description = CreateLabel("Personalize o comportamento das sessões de suporte.", 10, Muted, bold: false);
             description.Margin = new Padding(0, 0, 0, 18);
             layout.Controls.Add(description);
             layout.Controls.Add(CreateCaption("QUALIDADE DA TRANSMISSÃO"));
@@ -261,7 +261,7 @@ public partial class Form1 : Form
             var selectedPresetIndex = Array.FindIndex(presets, preset => preset.Item1 == _settings.NormalizedQualityPreset);
             qualitySelector.SelectedIndex = selectedPresetIndex >= 0 ? selectedPresetIndex : 1;
             layout.Controls.Add(qualitySelector);
-            var qualityDescription = CreateLabel(string.Empty, 9.5F, Color.FromArgb(100, 116, 139), bold: false);
+            var qualityDescription = CreateLabel(string.Empty, 9.5F, Muted, bold: false);
             qualityDescription.Margin = new Padding(0, 0, 0, 18);
             void UpdateQualityDescription()
             {
@@ -301,7 +301,7 @@ public partial class Form1 : Form
             };
             layout.Controls.Add(autoUpdateCheckBox);
             layout.Controls.Add(CreateCaption("SEGURANÇA"));
-            var passwordStatusLabel = CreateLabel(string.Empty, 9.5F, Color.FromArgb(100, 116, 139), bold: false);
+            var passwordStatusLabel = CreateLabel(string.Empty, 9.5F, Muted, bold: false);
             passwordStatusLabel.Margin = new Padding(0, 0, 0, 8);
             var passwordSettingsButton = CreateButton(string.Empty, primary: false);
             void UpdatePasswordSettings()
@@ -327,7 +327,7 @@ public partial class Form1 : Form
             var unattendedCaption = CreateCaption("ACESSO SEM SUPERVISÃO");
             unattendedCaption.Margin = new Padding(0, 18, 0, 6);
             layout.Controls.Add(unattendedCaption);
-            var unattendedStatusLabel = CreateLabel(string.Empty, 9.5F, Color.FromArgb(100, 116, 139), bold: false);
+            var unattendedStatusLabel = CreateLabel(string.Empty, 9.5F, Muted, bold: false);
             unattendedStatusLabel.Margin = new Padding(0, 0, 0, 8);
             var unattendedButton = CreateButton(string.Empty, primary: false);
             void UpdateUnattendedSettings()
@@ -413,7 +413,7 @@ public partial class Form1 : Form
             FitDialogToContent(dialog);
             var layout = CreateVerticalContent();
             layout.Dock = DockStyle.Fill;
-            layout.Controls.Add(CreateLabel("Autorizar ligação?", 18F, Color.FromArgb(15, 23, 42), bold: true));
+            layout.Controls.Add(CreateLabel("Autorizar ligação?", 18F, Ink, bold: true));
             layout.Controls.Add(CreateCaption("DISPOSITIVO QUE SOLICITA A LIGAÇÃO"));
             var addressLabel = CreateLabel(remoteAddress, 13F, Color.FromArgb(29, 78, 216), bold: true);
             addressLabel.Font = new Font("Consolas", 13F, FontStyle.Bold);
@@ -423,7 +423,7 @@ public partial class Form1 : Form
             // This tag marks the address label so its own font and padding are kept.
             addressLabel.Tag = "fixed";
             layout.Controls.Add(addressLabel);
-            layout.Controls.Add(CreateLabel("Este dispositivo pede para ver a sua tela. O nome exibido não é verificado; confirme a identidade por outro canal antes de aceitar. Com o controlo, quem estiver ligado poderá usar o rato e o teclado, abrir programas e alterar ficheiros. Pode terminar a sessão a qualquer momento.", 9.5F, Color.FromArgb(100, 116, 139), bold: false));
+            layout.Controls.Add(CreateLabel("Este dispositivo pede para ver a sua tela. O nome exibido não é verificado; confirme a identidade por outro canal antes de aceitar. Com o controlo, quem estiver ligado poderá usar o rato e o teclado, abrir programas e alterar ficheiros. Pode terminar a sessão a qualquer momento.", 9.5F, Muted, bold: false));
             var viewControlButton = CreateButton("Permitir visualização e controlo", primary: true);
             var viewOnlyButton = CreateButton("Permitir apenas visualização", primary: false);
             var rejectButton = CreateButton("Recusar", primary: false);

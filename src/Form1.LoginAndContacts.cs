@@ -24,8 +24,8 @@ public partial class Form1 : Form
 
         FlowLayoutPanel content = CreateVerticalContent();
         content.Dock = DockStyle.Fill;
-        content.Controls.Add(CreateLabel(Loc.T("Iniciar sessão"), 20f, Color.FromArgb(15, 23, 42), true));
-        Label subtitle = CreateLabel(Loc.T("Introduza as credenciais."), 10f, Color.FromArgb(100, 116, 139), false);
+        content.Controls.Add(CreateLabel(Loc.T("Iniciar sessão"), 20f, Ink, true));
+        Label subtitle = CreateLabel(Loc.T("Introduza as credenciais."), 10f, Muted, false);
         subtitle.Margin = new Padding(0, 0, 0, 18);
         content.Controls.Add(subtitle);
         content.Controls.Add(CreateCaption(Loc.T("UTILIZADOR")));
@@ -192,10 +192,10 @@ public partial class Form1 : Form
         FlowLayoutPanel content = CreateVerticalContent();
         content.Dock = DockStyle.Fill;
         content.Controls.Add(CreateLabel(forExit ? Loc.T("Sair do EndpointPilot") : Loc.T("Acesso protegido"), 20f,
-            Color.FromArgb(15, 23, 42), true));
+            Ink, true));
         Label subtitle = CreateLabel(
             forExit ? Loc.T("Introduza a senha para fechar. Depois de sair, este computador deixa de aceitar ligações.") : Loc.T("Introduza a senha."),
-            10f, Color.FromArgb(100, 116, 139), false);
+            10f, Muted, false);
         subtitle.Margin = new Padding(0, 0, 0, 18);
         content.Controls.Add(subtitle);
         content.Controls.Add(CreateCaption(Loc.T("SENHA")));
@@ -271,9 +271,9 @@ public partial class Form1 : Form
         FlowLayoutPanel content = CreateVerticalContent();
         content.Dock = DockStyle.Fill;
         content.Controls.Add(CreateLabel(hasPassword ? Loc.T("Alterar senha de acesso") : Loc.T("Definir senha de acesso"), 20f,
-            Color.FromArgb(15, 23, 42), true));
+            Ink, true));
         Label subtitle = CreateLabel(Loc.T("A senha será pedida sempre que abrir o EndpointPilot. Mínimo de 8 caracteres."),
-            10f, Color.FromArgb(100, 116, 139), false);
+            10f, Muted, false);
         subtitle.Margin = new Padding(0, 0, 0, 18);
         content.Controls.Add(subtitle);
 
@@ -563,9 +563,9 @@ public partial class Form1 : Form
 
         FlowLayoutPanel content = CreateVerticalContent();
         content.Dock = DockStyle.Fill;
-        content.Controls.Add(CreateLabel(title, 20f, Color.FromArgb(15, 23, 42), true));
+        content.Controls.Add(CreateLabel(title, 20f, Ink, true));
         Label codeLabel = CreateLabel(Loc.F("Código de acesso: {0}", contact.Code), 10f,
-            Color.FromArgb(100, 116, 139), false);
+            Muted, false);
         codeLabel.Margin = new Padding(0, 0, 0, 18);
         // The code line is shown only when the contact has a code.
         if (contact.Code.Length > 0) content.Controls.Add(codeLabel);

@@ -29,12 +29,12 @@ public partial class Form1 : Form
 
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(Loc.T("Acesso sem supervisão"), 20f, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(Loc.T("Acesso sem supervisão"), 20f, Ink, true));
         var warningLabel = CreateLabel(
             Loc.T("Quem tiver o seu código de acesso e esta senha poderá ver e controlar este computador " +
             "sem pedir autorização. Use uma senha forte (mínimo 8 caracteres). Após 5 tentativas " +
             "falhadas, o acesso fica bloqueado durante 5 minutos."),
-            10f, Color.FromArgb(100, 116, 139), false);
+            10f, Muted, false);
         warningLabel.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(warningLabel);
 
@@ -172,7 +172,7 @@ public partial class Form1 : Form
         FitDialogToContent(dialog);
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(Loc.T("Definições"), 20f, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(Loc.T("Definições"), 20f, Ink, true));
         layout.Controls.Add(CreateCaption(Loc.T("QUALIDADE DA TRANSMISSÃO")));
         var qualitySelector = new ComboBox
         {
@@ -191,7 +191,7 @@ public partial class Form1 : Form
         qualitySelector.SelectedIndex = selectedPresetIndex >= 0 ? selectedPresetIndex : 1;
         layout.Controls.Add(qualitySelector);
         var qualityDescription = CreateLabel(
-            string.Empty, 9.5f, Color.FromArgb(100, 116, 139), false);
+            string.Empty, 9.5f, Muted, false);
         qualityDescription.Margin = new Padding(0, 0, 0, 18);
         qualitySelector.SelectedIndexChanged += (_, _) =>
         {
@@ -247,7 +247,7 @@ public partial class Form1 : Form
         layout.Controls.Add(directPortBox);
         var directPortNote = CreateLabel(
             Loc.T("Porta TCP de entrada (1024-65535). Se a ligação direta falhar, usa-se o servidor. " +
-            "Aplica-se na próxima sessão."), 9.5f, Color.FromArgb(100, 116, 139), false);
+            "Aplica-se na próxima sessão."), 9.5f, Muted, false);
         directPortNote.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(directPortNote);
         layout.Controls.Add(CreateCaption(Loc.T("IDIOMA")));
@@ -263,9 +263,9 @@ public partial class Form1 : Form
         layout.Controls.Add(languageSelector);
         layout.Controls.Add(CreateCaption(Loc.T("SEGURANÇA")));
         var passwordStatusLabel = CreateLabel(
-            string.Empty, 9.5f, Color.FromArgb(100, 116, 139), false);
+            string.Empty, 9.5f, Muted, false);
         passwordStatusLabel.Margin = new Padding(0, 0, 0, 8);
-        var unattendedStatusLabel = CreateLabel(string.Empty, 9.5f, Color.FromArgb(100, 116, 139), false);
+        var unattendedStatusLabel = CreateLabel(string.Empty, 9.5f, Muted, false);
         unattendedStatusLabel.Margin = new Padding(0, 0, 0, 8);
         // Both buttons start with empty text; RefreshSecurityControls fills them in before the
         // dialog is shown.

@@ -418,7 +418,7 @@ public partial class Form1 : Form
             textBox.Font = font;
             textBox.BorderStyle = BorderStyle.None;
             textBox.Margin = Padding.Empty;
-            textBox.ForeColor = Color.FromArgb(15, 23, 42);
+            textBox.ForeColor = Ink;
             textBox.BackColor = fill;
             Controls.Add(textBox);
 
@@ -496,7 +496,7 @@ public partial class Form1 : Form
                 using var hoverFill = new SolidBrush(Color.FromArgb(226, 232, 240));
                 graphics.FillPath(hoverFill, hover);
             }
-            var color = _iconHovered ? FocusColor : Color.FromArgb(100, 116, 139);
+            var color = _iconHovered ? FocusColor : Muted;
             var center = new PointF(bounds.Left + bounds.Width / 2f, bounds.Top + bounds.Height / 2f);
             var radius = 7f * this.Dpi() / LayoutBaselineDpi;
             using var pen = new Pen(color, 2) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
@@ -569,7 +569,7 @@ public partial class Form1 : Form
         private int _secondaryFontDpi;
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public Color NormalColor { get; set; } = Color.FromArgb(37, 99, 235);
+        public Color NormalColor { get; set; } = Accent;
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Color HoverColor { get; set; } = Color.FromArgb(29, 78, 216);

@@ -84,12 +84,12 @@ public partial class Form1 : Form
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
 
-        layout.Controls.Add(CreateLabel(previousWasRejected ? "Senha incorreta" : "Senha necessária", 20, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(previousWasRejected ? "Senha incorreta" : "Senha necessária", 20, Ink, true));
         var message = CreateLabel(
             previousWasRejected
                 ? "A senha não foi aceite pelo anfitrião. Tente novamente ou peça o aceite ao anfitrião."
                 : "Este computador tem o acesso sem supervisão ativo. Introduza a senha para entrar sem pedir aceite, ou peça o aceite ao anfitrião.",
-            10, Color.FromArgb(100, 116, 139), false);
+            10, Muted, false);
         message.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(message);
 
@@ -217,7 +217,7 @@ public partial class Form1 : Form
 
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(heading, 18, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(heading, 18, Ink, true));
 
         layout.Controls.Add(CreateCaption("DISPOSITIVO QUE FEZ O PEDIDO"));
         var addressLabel = CreateLabel(remoteAddress, 13, Color.FromArgb(29, 78, 216), true);
@@ -228,7 +228,7 @@ public partial class Form1 : Form
         addressLabel.Tag = "fixed";
         layout.Controls.Add(addressLabel);
 
-        layout.Controls.Add(CreateLabel(body, 9.5F, Color.FromArgb(100, 116, 139), false));
+        layout.Controls.Add(CreateLabel(body, 9.5F, Muted, false));
 
         if (!string.IsNullOrEmpty(detail))
         {
@@ -408,7 +408,7 @@ public partial class Form1 : Form
 
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel("Sessão iniciada", 20, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel("Sessão iniciada", 20, Ink, true));
         layout.Controls.Add(CreateCaption("UTILIZADOR"));
         var userLabel = CreateLabel(_accountUser ?? string.Empty, 14, Color.FromArgb(29, 78, 216), true);
         userLabel.BackColor = Color.FromArgb(239, 246, 255);
@@ -506,8 +506,8 @@ public partial class Form1 : Form
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
 
-        layout.Controls.Add(CreateLabel("Iniciar sessão", 20, Color.FromArgb(15, 23, 42), true));
-        var instruction = CreateLabel("Introduza as credenciais.", 10, Color.FromArgb(100, 116, 139), false);
+        layout.Controls.Add(CreateLabel("Iniciar sessão", 20, Ink, true));
+        var instruction = CreateLabel("Introduza as credenciais.", 10, Muted, false);
         instruction.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(instruction);
 

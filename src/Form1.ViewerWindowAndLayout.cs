@@ -61,7 +61,7 @@ public partial class Form1 : Form
 
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(Loc.T("Autorizar ligação?"), 18F, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(Loc.T("Autorizar ligação?"), 18F, Ink, true));
         layout.Controls.Add(CreateCaption(Loc.T("DISPOSITIVO QUE SOLICITA A LIGAÇÃO")));
         var addressLabel = CreateLabel(remoteAddress, 13F, Color.FromArgb(29, 78, 216), true);
         addressLabel.Font = new Font("Consolas", 13F, FontStyle.Bold);
@@ -71,7 +71,7 @@ public partial class Form1 : Form
         // Tagged so that width fitting leaves this label at its own size.
         addressLabel.Tag = "fixed";
         layout.Controls.Add(addressLabel);
-        layout.Controls.Add(CreateLabel(Loc.T("Este dispositivo pede para ver o seu ecrã. Confirme quem é antes de aceitar. Com o controlo, quem estiver ligado poderá usar o rato e o teclado, abrir programas e alterar ficheiros. Pode terminar a sessão a qualquer momento."), 9.5F, Color.FromArgb(100, 116, 139)));
+        layout.Controls.Add(CreateLabel(Loc.T("Este dispositivo pede para ver o seu ecrã. Confirme quem é antes de aceitar. Com o controlo, quem estiver ligado poderá usar o rato e o teclado, abrir programas e alterar ficheiros. Pode terminar a sessão a qualquer momento."), 9.5F, Muted));
 
         var allowControlButton = CreateButton(Loc.T("Permitir visualização e controlo"), true);
         var viewOnlyButton = CreateButton(Loc.T("Permitir apenas visualização"), false);
@@ -452,8 +452,8 @@ public partial class Form1 : Form
         };
         var layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(title, 16F, Color.FromArgb(15, 23, 42), true));
-        var descriptionLabel = CreateLabel(description, 9.5F, Color.FromArgb(100, 116, 139));
+        layout.Controls.Add(CreateLabel(title, 16F, Ink, true));
+        var descriptionLabel = CreateLabel(description, 9.5F, Muted);
         descriptionLabel.Margin = new Padding(0, 0, 0, 20);
         layout.Controls.Add(descriptionLabel);
         layout.Controls.Add(content);
@@ -573,7 +573,7 @@ public partial class Form1 : Form
             AutoSize = true,
             MaximumSize = new Size(420, 0),
             Font = new Font("Segoe UI Semibold", 8.5F),
-            ForeColor = Color.FromArgb(100, 116, 139),
+            ForeColor = Muted,
             Margin = new Padding(0, 0, 0, 6)
         };
 
@@ -590,7 +590,7 @@ public partial class Form1 : Form
             Margin = new Padding(0, 4, 0, 12),
             Cursor = Cursors.Hand,
             ForeColor = primary ? Color.White : Color.FromArgb(30, 41, 59),
-            NormalColor = primary ? Color.FromArgb(37, 99, 235) : Color.FromArgb(226, 232, 240),
+            NormalColor = primary ? Accent : Color.FromArgb(226, 232, 240),
             HoverColor = primary ? Color.FromArgb(29, 78, 216) : Color.FromArgb(203, 213, 225),
             PressedColor = primary ? Color.FromArgb(30, 64, 175) : Color.FromArgb(186, 198, 214)
         };

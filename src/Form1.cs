@@ -372,7 +372,7 @@ public partial class Form1 : Form
         e.Graphics.FillRectangle(background, e.Bounds);
 
         var text = header.Name is null ? Loc.F("{0}  ({1})", Loc.T("Sem grupo"), header.Count) : $"{header.Name}  ({header.Count})";
-        var color = Color.FromArgb(100, 116, 139);
+        var color = Muted;
         using var font = new Font("Segoe UI Semibold", _contactsList.Font.Size - .5f);
         var indent = ContactGroupIndent();
         var glyph = ScaleForDpi(_contactsList, 10);

@@ -141,8 +141,8 @@ public partial class Form1 : Form
 
         FlowLayoutPanel layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(previousWasRejected ? Loc.T("Senha incorreta") : Loc.T("Senha necessária"), 20.0f, Color.FromArgb(15, 23, 42), true));
-        Label message = CreateLabel(previousWasRejected ? Loc.T("A senha está incorreta. Tente novamente ou peça autorização.") : Loc.T("Introduza a senha para entrar diretamente ou peça autorização."), 10.0f, Color.FromArgb(100, 116, 139));
+        layout.Controls.Add(CreateLabel(previousWasRejected ? Loc.T("Senha incorreta") : Loc.T("Senha necessária"), 20.0f, Ink, true));
+        Label message = CreateLabel(previousWasRejected ? Loc.T("A senha está incorreta. Tente novamente ou peça autorização.") : Loc.T("Introduza a senha para entrar diretamente ou peça autorização."), 10.0f, Muted);
         message.Margin = new Padding(0, 0, 0, 18);
         layout.Controls.Add(message);
         layout.Controls.Add(CreateCaption(Loc.T("SENHA")));
@@ -266,7 +266,7 @@ public partial class Form1 : Form
 
         FlowLayoutPanel layout = CreateVerticalContent();
         layout.Dock = DockStyle.Fill;
-        layout.Controls.Add(CreateLabel(copy.Question, 18.0f, Color.FromArgb(15, 23, 42), true));
+        layout.Controls.Add(CreateLabel(copy.Question, 18.0f, Ink, true));
         layout.Controls.Add(CreateCaption(Loc.T("DISPOSITIVO QUE FEZ O PEDIDO")));
         Label addressLabel = CreateLabel(remoteAddress, 13.0f, Color.FromArgb(29, 78, 216), true);
         addressLabel.Font = new Font("Consolas", 13.0f, FontStyle.Bold);
@@ -275,7 +275,7 @@ public partial class Form1 : Form
         addressLabel.Margin = new Padding(0, 0, 0, 16);
         addressLabel.Tag = "fixed";
         layout.Controls.Add(addressLabel);
-        layout.Controls.Add(CreateLabel(copy.Message, 9.5f, Color.FromArgb(100, 116, 139)));
+        layout.Controls.Add(CreateLabel(copy.Message, 9.5f, Muted));
         // The detail box appears only for non-empty detail, under the command caption whatever the
         // action.
         if (!string.IsNullOrEmpty(detail))
@@ -492,7 +492,7 @@ public partial class Form1 : Form
         FitDialogToContent(dialog);
         FlowLayoutPanel panel = CreateVerticalContent();
         panel.Dock = DockStyle.Fill;
-        panel.Controls.Add(CreateLabel(Loc.T("Sessão iniciada"), 20f, Color.FromArgb(15, 23, 42), true));
+        panel.Controls.Add(CreateLabel(Loc.T("Sessão iniciada"), 20f, Ink, true));
         panel.Controls.Add(CreateCaption(Loc.T("UTILIZADOR")));
         Label userLabel = CreateLabel(_accountUser ?? string.Empty, 14f, Color.FromArgb(29, 78, 216), true);
         userLabel.BackColor = Color.FromArgb(239, 246, 255);

@@ -731,11 +731,11 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
                 TabStop = false,
                 TextAlign = ContentAlignment.MiddleCenter,
                 ForeColor = Color.White,
-                BackColor = Color.FromArgb(64, 64, 64),
+                BackColor = InactiveButtonColor,
                 Bounds = new Rectangle(x, y, size, height)
             };
             button.FlatAppearance.BorderSize = 0;
-            button.FlatAppearance.CheckedBackColor = Color.FromArgb(0, 120, 215);
+            button.FlatAppearance.CheckedBackColor = ActiveButtonColor;
             button.CheckedChanged += (_, _) =>
             {
                 if (!_updatingScreens && button.Checked)
