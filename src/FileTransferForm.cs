@@ -184,7 +184,7 @@ internal sealed class FileTransferForm : Form
             LoadLocal(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             // Both initial loads wait for Shown so the window has a handle before listings arrive.
             // "~" is passed through to the remote side as its starting folder.
-            _requestRemoteFolder("~");
+            _requestRemoteFolder(RemoteFileBrowser.DesktopRequest);
         };
     }
 

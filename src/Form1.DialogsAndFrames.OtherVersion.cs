@@ -506,7 +506,7 @@ public partial class Form1 : Form
                     // Offset 9 is where the image data starts after the region header.
                     if (RemoteScreenFrames.TryParseRegion(frame, out var area))
                     {
-                        regions.Add((area, DecodeImage(frame, 9)));
+                        regions.Add((area, DecodeImage(frame, RemoteScreenFrames.RegionHeaderSize)));
                         // A region with nothing underneath it, meaning no full picture in this
                         // batch and no viewer yet, cannot be drawn meaningfully. A full frame is
                         // requested so the viewer gets a base image.
@@ -566,7 +566,7 @@ public partial class Form1 : Form
         {
             // The first five bytes are the video packet header read by TryParseVideo. The encoded
             // H.264 data starts right after them.
-            var encoded = frame.AsSpan(5);
+            var encoded = frame.AsSpan(RemoteScreenFrames.VideoHeaderSize);
             // While out of sync, every packet is dropped until one starts with a key frame. The
             // old decoder is then discarded so no stale reference state carries over into the new
             // chain.

@@ -332,7 +332,7 @@ public partial class Form1 : Form
             string confirmation = confirmPasswordTextBox.Text;
             // At least 8 UTF-16 chars, counted without trimming. For example, "abc defg" (8 chars
             // including the space) passes.
-            if (newPassword.Length < 8)
+            if (newPassword.Length < MinimumPasswordLength)
             {
                 MessageBox.Show(dialog, Loc.T("A nova senha deve ter pelo menos 8 caracteres."),
                     Loc.T("Senha fraca"), MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -82,7 +82,7 @@ public partial class Form1 : Form
             var writer = session.TransferChannel.Writer;
             // A cancel still ends with a status message. Cancellation or a closed channel while
             // writing reports the transfer as interrupted instead.
-            await writer.WriteAsync([68], session.Token);
+            await writer.WriteAsync([RemoteProtocol.ViewerToHost.FileAbort], session.Token);
             if (clipboard)
             {
                 // For clipboard transfers, an empty begin/end pair with false follows the abort

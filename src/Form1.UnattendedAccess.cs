@@ -123,7 +123,7 @@ public partial class Form1 : Form
 
             // Length is counted in UTF-16 characters; fewer than 8 is rejected and focus returns
             // to the first field.
-            if (newPasswordTextBox.Text.Length < 8)
+            if (newPasswordTextBox.Text.Length < MinimumPasswordLength)
             {
                 MessageBox.Show(dialog, Loc.T("A senha deve ter pelo menos 8 caracteres."), Loc.T("Senha demasiado curta"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 newPasswordTextBox.Focus();

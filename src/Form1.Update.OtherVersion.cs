@@ -116,7 +116,7 @@ namespace EndpointPilot
                     // "--startup" is passed for automatic updates unless a remote request came
                     // while the window is visible.
                     if (automatic && (!remoteRequest || !Visible))
-                        startInfo.ArgumentList.Add("--startup");
+                        startInfo.ArgumentList.Add(WindowsStartupRegistration.StartupArgument);
                     // Only the launch matters; the handle is released immediately.
                     Process.Start(startInfo)?.Dispose();
                 }

@@ -141,7 +141,7 @@ partial class Form1
                 // window is visible.
                 if (automatic && (!remoteRequest || !Visible))
                 {
-                    restart.ArgumentList.Add("--startup");
+                    restart.ArgumentList.Add(WindowsStartupRegistration.StartupArgument);
                 }
 
                 Process.Start(restart)?.Dispose();

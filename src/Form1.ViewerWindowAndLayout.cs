@@ -157,7 +157,7 @@ public partial class Form1 : Form
                     {
                         // In a region frame the image data starts at byte 9. Bytes before that are
                         // not passed to the image decoder.
-                        regions.Add((rect, DecodeImage(frame, 9)));
+                        regions.Add((rect, DecodeImage(frame, RemoteScreenFrames.RegionHeaderSize)));
                         // Without a full frame or a viewer, regions alone cannot form a picture,
                         // so a full frame is requested.
                         if (full is null && session.Viewer is null)
@@ -235,7 +235,7 @@ public partial class Form1 : Form
         try
         {
             // The payload given to the decoder skips the first 5 bytes of the frame.
-            var data = frame.AsSpan(5);
+            var data = frame.AsSpan(RemoteScreenFrames.VideoHeaderSize);
             if (!session.VideoSynced)
             {
                 // Sync point: sem ele o decoder produz artefactos da imagem anterior. Enquanto

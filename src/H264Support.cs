@@ -13,8 +13,8 @@ internal sealed class ViewerNegotiation
     private volatile bool _fullFrameRequested;
     public volatile bool ViewerSupportsH264;
 
-    public static byte[] EncodeSupport(bool supported) => [78, supported ? (byte)1 : (byte)0];
-    public static byte[] EncodeFullFrameRequest() => [79];
+    public static byte[] EncodeSupport(bool supported) => [RemoteProtocol.ViewerToHost.VideoCodec, supported ? (byte)1 : (byte)0];
+    public static byte[] EncodeFullFrameRequest() => [RemoteProtocol.ViewerToHost.RequestFullFrame];
 
     public void RequestFullFrame() => _fullFrameRequested = true;
 

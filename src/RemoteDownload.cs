@@ -10,7 +10,9 @@ internal sealed class RemoteDownload : IDisposable
     /// Values 195 to 198 form one contiguous range, so IsDownloadMessage depends on Start and Abort
     /// staying at its two ends.
     /// </summary>
-    public const byte RequestMessage = 71, StartMessage = 195, ChunkMessage = 196, EndMessage = 197, AbortMessage = 198;
+    public const byte RequestMessage = RemoteProtocol.ViewerToHost.DownloadRequest, StartMessage = RemoteProtocol.HostToViewer.DownloadStart,
+        ChunkMessage = RemoteProtocol.HostToViewer.DownloadChunk, EndMessage = RemoteProtocol.HostToViewer.DownloadEnd,
+        AbortMessage = RemoteProtocol.HostToViewer.DownloadAbort;
     private const int ChunkSize = 128 * 1024;
     /// <summary>
     /// Both sides check this 2 GiB cap, the host before sending and the requester again on the

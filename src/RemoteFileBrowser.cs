@@ -5,14 +5,14 @@ namespace EndpointPilot;
 // Remote file browser messages. The host answers a folder request with its immediate entries (names and sizes, folders flagged); an empty request lists the host's drive roots.
 internal static class RemoteFileBrowser
 {
-    public const byte ListFolderMessage = 69;
-    public const byte SetUploadFolderMessage = 70;
+    public const byte ListFolderMessage = RemoteProtocol.ViewerToHost.ListFolder;
+    public const byte SetUploadFolderMessage = RemoteProtocol.ViewerToHost.SetUploadFolder;
     /// <summary>
     /// Names are joined with newlines, so a name that contains a newline would split into two
     /// entries.
     /// </summary>
-    public const byte SetReplaceNamesMessage = 72; // Names that should overwrite an existing file instead of being renamed on collision.
-    public const byte FolderListingMessage = 194;
+    public const byte SetReplaceNamesMessage = RemoteProtocol.ViewerToHost.SetReplaceNames; // Names that should overwrite an existing file instead of being renamed on collision.
+    public const byte FolderListingMessage = RemoteProtocol.HostToViewer.FolderListing;
     public const string DesktopRequest = "~";
     private const int MaximumEntries = 5000;
     private const int MaximumPathCharacters = 1024;

@@ -7,9 +7,9 @@ namespace EndpointPilot;
 // Wire markers for screen-transport frames: a region frame carries its target rectangle in a 9-byte header, a video frame its size in a 5-byte header.
 internal static class RemoteScreenFrames
 {
-    public const byte RegionMarker = 0xCA;
+    public const byte RegionMarker = RemoteProtocol.HostToViewer.ScreenRegion;
     public const int RegionHeaderSize = 9;
-    public const byte VideoMarker = 0xCB;
+    public const byte VideoMarker = RemoteProtocol.HostToViewer.VideoFrame;
     public const int VideoHeaderSize = 5;
 
     /// <summary>
@@ -23,7 +23,7 @@ internal static class RemoteScreenFrames
     public static bool IsVideo(byte[] frame) => frame.Length > VideoHeaderSize && frame[0] == VideoMarker;
 
     // A frame marked 0xFF, any video frame, or a region whose payload begins with 0xFF.
-    public static bool IsTimed(byte[] frame) => frame.Length > 0 && (frame[0] == 0xFF || IsVideo(frame) || IsRegion(frame) && frame[RegionHeaderSize] == 0xFF);
+    public static bool IsTimed(byte[] frame) => frame.Length > 0 && (frame[0] == RemoteProtocol.JpegImageStart || IsVideo(frame) || IsRegion(frame) && frame[RegionHeaderSize] == RemoteProtocol.JpegImageStart);
 
     public static byte[] EncodeVideo(Size size, byte[] data)
     {

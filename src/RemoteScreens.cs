@@ -5,7 +5,7 @@ namespace EndpointPilot;
 
 internal static class RemoteScreens
 {
-    public const byte SelectMessage = 0x49, InfoMessage = 0xC7;
+    public const byte SelectMessage = RemoteProtocol.ViewerToHost.SelectScreen, InfoMessage = RemoteProtocol.HostToViewer.ScreenInfo;
     private const int LayoutLifetimeMilliseconds = 1000, MaximumScreens = 16;
     private sealed record Layout(Rectangle[] Bounds, int PrimaryIndex, long Tick);
     private static Layout? _layout;

@@ -17,10 +17,10 @@ namespace EndpointPilot
         /// Two bytes: message tag 78, then 1 or 0 for support.
         /// </summary>
         public static byte[] EncodeSupport(bool supported)
-            => new byte[] { 78, supported ? (byte)1 : (byte)0 };
+            => new byte[] { RemoteProtocol.ViewerToHost.VideoCodec, supported ? (byte)1 : (byte)0 };
 
         public static byte[] EncodeFullFrameRequest()
-            => new byte[] { 79 };
+            => new byte[] { RemoteProtocol.ViewerToHost.RequestFullFrame };
 
         public void RequestFullFrame()
             => _fullFrameRequested = true;
