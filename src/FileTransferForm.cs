@@ -237,11 +237,11 @@ internal sealed class FileTransferForm : Form
             // Fixed columns are scaled by DPI: at 144 DPI, Type becomes 105 and Size 135. The Name
             // column takes the rest after leaving room for a vertical scroll bar, but never less
             // than 140.
-            var type = (int)Math.Round(70.0 * dpi / 96.0);
-            var size = (int)Math.Round(90.0 * dpi / 96.0);
-            list.Columns[1].Width = type;
-            list.Columns[2].Width = size;
-            list.Columns[0].Width = Math.Max(140, list.ClientSize.Width - type - size - SystemInformation.VerticalScrollBarWidth - 4);
+            var typeWidth = (int)Math.Round(70.0 * dpi / 96.0);
+            var sizeWidth = (int)Math.Round(90.0 * dpi / 96.0);
+            list.Columns[1].Width = typeWidth;
+            list.Columns[2].Width = sizeWidth;
+            list.Columns[0].Width = Math.Max(140, list.ClientSize.Width - typeWidth - sizeWidth - SystemInformation.VerticalScrollBarWidth - 4);
         };
     }
 
@@ -252,10 +252,10 @@ internal sealed class FileTransferForm : Form
         using (var g = Graphics.FromImage(folderBitmap))
         {
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using var folder = new SolidBrush(Color.FromArgb(245, 158, 11));
-            using var tab = new SolidBrush(Color.FromArgb(251, 191, 36));
-            g.FillRectangle(folder, 1, 3, 7, 4);
-            g.FillRectangle(tab, 1, 5, 16, 11);
+            using var tab = new SolidBrush(Color.FromArgb(245, 158, 11));
+            using var folder = new SolidBrush(Color.FromArgb(251, 191, 36));
+            g.FillRectangle(tab, 1, 3, 7, 4);
+            g.FillRectangle(folder, 1, 5, 16, 11);
             icons.Images.Add(folderBitmap);
             _iconBitmaps.Add(folderBitmap);
         }

@@ -25,10 +25,10 @@ internal static class FirewallAccess
             return FirewallResult.Failed;
         }
 
-        var alreadyExists = RuleMatches(executable, port, out var ruleExists);
+        var alreadyConfigured = RuleMatches(executable, port, out var ruleExists);
         if (enabled)
         {
-            if (alreadyExists)
+            if (alreadyConfigured)
             {
                 return FirewallResult.Unchanged;
             }

@@ -9,7 +9,7 @@ public partial class Form1 : Form
             return;
         }
 
-        if (FindViewerSession(relay.Code) is not null || _powerRequestActive)
+        if (FindViewerSession(relay.Code) is not null || _contactRequestActive)
         {
             SetStatus(Loc.T("Termine a ligação a este contacto antes de executar um comando."));
             return;
@@ -21,7 +21,7 @@ public partial class Form1 : Form
             return;                 // cancelado: não há nada a enviar
         }
 
-        _powerRequestActive = true;
+        _contactRequestActive = true;
         _remoteAddressTextBox.Text = relay.Code;
         using var cancellation = new CancellationTokenSource(TimeSpan.FromMinutes(5));
         try
@@ -67,7 +67,7 @@ public partial class Form1 : Form
         }
         finally
         {
-            _powerRequestActive = false;
+            _contactRequestActive = false;
             BackgroundTask.Forget(RefreshPresenceAfterSessionAsync(relay.Code), nameof(RefreshPresenceAfterSessionAsync));
         }
     }

@@ -289,7 +289,7 @@ public partial class Form1
                 _settings.StartWithWindows = originalStartWithWindows;
                 _settings.AutoUpdateOnStartup = originalAutoUpdateOnStartup;
                 // Repõe também o início com o Windows, para que não fique ativado sem estar guardado.
-                var startupMessage = Loc.T("Não foi possível guardar as definições. Tente novamente.");
+                var saveFailedMessage = Loc.T("Não foi possível guardar as definições. Tente novamente.");
                 // The startup registration is reverted only if it was changed; its result is
                 // ignored because the error is shown either way.
                 if (startWindowsRequested != originalStartWithWindows)
@@ -297,7 +297,7 @@ public partial class Form1
                     WindowsStartupRegistration.TrySetEnabled(originalStartWithWindows, out var ignoredRevertWarning);
                 }
 
-                MessageBox.Show(dialog, startupMessage, Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(dialog, saveFailedMessage, Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 

@@ -273,7 +273,7 @@ public partial class Form1 : Form
         var passwordSettingsButton = CreateButton(string.Empty, accent: false);
         passwordSettingsButton.Click += (_, _) =>
         {
-            var appPasswordBeforeAccess = _settings.AppPasswordHash;
+            var appPasswordHashBefore = _settings.AppPasswordHash;
             var accessSettingsChanged = ShowAppPasswordDialog(dialog);
             passwordStatusLabel.Text = _settings.HasAppPassword
                 ? Loc.T("Acesso à aplicação protegido por senha.")
@@ -291,7 +291,7 @@ public partial class Form1 : Form
                 // the app is not locked. The hash is captured before the dialog opens, so an
                 // unchanged or cancelled password does not cause a restart. The ordinal comparison
                 // also treats null and set as different.
-                if (!string.Equals(appPasswordBeforeAccess, _settings.AppPasswordHash, StringComparison.Ordinal)
+                if (!string.Equals(appPasswordHashBefore, _settings.AppPasswordHash, StringComparison.Ordinal)
                     && !_passwordProtected)
                 {
                     StartListening();
@@ -357,7 +357,7 @@ public partial class Form1 : Form
             languageChanged = !string.Equals(_settings.Language, selectedLanguage, StringComparison.Ordinal);
             // Every change flag must be computed before _settings is overwritten below. Otherwise
             // each flag would compare the new value with itself and always be false.
-            var displayAccessChanged = _settings.MinimizeHostWindowWhenConnected != minimizeHostCheckBox.Checked;
+            var minimizeHostChanged = _settings.MinimizeHostWindowWhenConnected != minimizeHostCheckBox.Checked;
             var streamingProfileChanged = _settings.StreamingPreset != selectedPreset;
             var directAccessChanged = _settings.DirectConnectionEnabled != directCheckBox.Checked
                 || _settings.DirectConnectionPort != directPort;
@@ -399,7 +399,7 @@ public partial class Form1 : Form
                     _ = UpdateCheckTask();
                 }
             }
-            if (displayAccessChanged)
+            if (minimizeHostChanged)
             {
                 // This takes effect from the next session, not the current one.
                 HostMinimizationPreference.MinimizeOnNextSession = _settings.MinimizeHostWindowWhenConnected;

@@ -508,15 +508,15 @@ public partial class Form1 : Form
                 center.Y + radius * (float)Math.Sin(angle));
             // The unit tangent in the direction the angle grows, which is the direction the arc
             // was swept; outward is perpendicular to it.
-            var increasing = new PointF(-(float)Math.Sin(angle), (float)Math.Cos(angle));
-            var outward = new PointF(-increasing.Y, increasing.X);
+            var tangent = new PointF(-(float)Math.Sin(angle), (float)Math.Cos(angle));
+            var outward = new PointF(-tangent.Y, tangent.X);
             // The tip extends 5 px ahead along the tangent, and the base spreads 4.5 px to either
             // side of the arc.
             var arrowhead = new[]
             {
-                new PointF(tip.X + increasing.X * 5, tip.Y + increasing.Y * 5),
-                new PointF(tip.X - increasing.X + outward.X * 4.5f, tip.Y - increasing.Y + outward.Y * 4.5f),
-                new PointF(tip.X - increasing.X - outward.X * 4.5f, tip.Y - increasing.Y - outward.Y * 4.5f),
+                new PointF(tip.X + tangent.X * 5, tip.Y + tangent.Y * 5),
+                new PointF(tip.X - tangent.X + outward.X * 4.5f, tip.Y - tangent.Y + outward.Y * 4.5f),
+                new PointF(tip.X - tangent.X - outward.X * 4.5f, tip.Y - tangent.Y - outward.Y * 4.5f),
             };
             using var arrowBrush = new SolidBrush(color);
             graphics.FillPolygon(arrowBrush, arrowhead);

@@ -138,14 +138,14 @@ partial class Form1
                 {
                     // Checked before creating any folder; the early return keeps the message
                     // visible.
-                    var requestedSpace = FindMissingSpace(totalBytes);
+                    var freeSpace = FindInsufficientFreeSpace(totalBytes);
 
-                    if (requestedSpace is not null)
+                    if (freeSpace is not null)
                     {
                         var message = Loc.F(
                             "Sem espaço livre para receber os ficheiros copiados ({0} necessários, {1} livres).",
                             FileTransferForm.FormatSize(totalBytes),
-                            FileTransferForm.FormatSize(requestedSpace.Value));
+                            FileTransferForm.FormatSize(freeSpace.Value));
                         SetStatus(message);
                         SetViewerProgress(session, message, 100);
                         progressKept = true;

@@ -120,13 +120,13 @@ public partial class Form1 : Form
         try
         {
             // Só o último fotograma de vídeo do lote é convertido em imagem; os anteriores apenas alimentam o descodificador.
-            var firstRendered = -1;
+            var lastVideoIndex = -1;
             // Scans backwards for the last video frame in the batch. If the batch holds none,
-            // firstRendered stays -1 and no video frame is rendered.
+            // lastVideoIndex stays -1 and no video frame is rendered.
             for (var index = frames.Count - 1; index >= 0; index--)
                 if (RemoteScreenFrames.IsVideo(frames[index]))
                 {
-                    firstRendered = index;
+                    lastVideoIndex = index;
                     break;
                 }
 
@@ -143,7 +143,7 @@ public partial class Form1 : Form
                 }
                 if (RemoteScreenFrames.TryParseVideo(frame, out var videoSize))
                 {
-                    if (DecodeVideo(session, frame, videoSize, index == firstRendered, out var decoded))
+                    if (DecodeVideo(session, frame, videoSize, index == lastVideoIndex, out var decoded))
                     {
                         full?.Dispose();
                         full = decoded;
@@ -417,11 +417,11 @@ public partial class Form1 : Form
             var content = dialog.Controls.Cast<Control>().FirstOrDefault(control => control.Dock == DockStyle.Fill);
             if (content is null)
                 return;
-            var footer = dialog.Controls.Cast<Control>().Where(control => control != content
+            var dockedHeight = dialog.Controls.Cast<Control>().Where(control => control != content
                 && control.Dock is DockStyle.Top or DockStyle.Bottom).Sum(control => control.Height);
             // The 8 px are slack below the content. For example, content 300 + docked bars 50 +
             // padding 48 + 8 = 406.
-            var needed = content.PreferredSize.Height + footer + dialog.Padding.Vertical + 8;
+            var needed = content.PreferredSize.Height + dockedHeight + dialog.Padding.Vertical + 8;
             // Keeps the dialog 40 px shorter than the screen's working area.
             var available = Screen.FromControl(dialog).WorkingArea.Height - 40;
             if (needed > available)
@@ -699,7 +699,7 @@ public partial class Form1 : Form
 
     // Espaço livre no disco da pasta de receção, quando não chega para a cópia mais a
     // reserva; null se couber ou se o disco não puder ser consultado.
-    private static long? FindMissingSpace(long requiredBytes)
+    private static long? FindInsufficientFreeSpace(long requiredBytes)
     {
         // Zero or negative sizes never need a check.
         if (requiredBytes <= 0)

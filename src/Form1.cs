@@ -32,7 +32,7 @@ public partial class Form1 : Form
     private CancellationTokenSource? _hostCancellation;
     FormWindowState _hostWindowStateBeforeSession;
     bool _hostWindowMinimizedForSession;
-    bool _powerRequestActive;
+    bool _contactRequestActive;
     bool _isClosing;
     bool _isExiting;
     bool _isRestoring;
@@ -453,8 +453,8 @@ public partial class Form1 : Form
         // existing spelling.
         name = GetContactGroupNames().FirstOrDefault(known => string.Equals(known, name, StringComparison.OrdinalIgnoreCase)) ?? name;
         // The keys are copied with ToList because the dictionary is written inside the loop.
-        foreach (var pair in _settings.ContactGroups.Where(pair => string.Equals(pair.Value, group, StringComparison.OrdinalIgnoreCase)).Select(pair => pair.Key).ToList())
-            _settings.ContactGroups[pair] = name;
+        foreach (var code in _settings.ContactGroups.Where(pair => string.Equals(pair.Value, group, StringComparison.OrdinalIgnoreCase)).Select(pair => pair.Key).ToList())
+            _settings.ContactGroups[code] = name;
         // The collapsed state carries over to the new name.
         if (_settings.CollapsedContactGroups.RemoveAll(collapsed => string.Equals(collapsed, group, StringComparison.OrdinalIgnoreCase)) > 0)
             _settings.CollapsedContactGroups.Add(name);
@@ -463,8 +463,8 @@ public partial class Form1 : Form
 
     void DissolveContactGroup(string group)
     {
-        foreach (var pair in _settings.ContactGroups.Where(pair => string.Equals(pair.Value, group, StringComparison.OrdinalIgnoreCase)).Select(pair => pair.Key).ToList())
-            _settings.ContactGroups.Remove(pair);
+        foreach (var code in _settings.ContactGroups.Where(pair => string.Equals(pair.Value, group, StringComparison.OrdinalIgnoreCase)).Select(pair => pair.Key).ToList())
+            _settings.ContactGroups.Remove(code);
         // Dropping the collapsed flag means a later group with the same name starts expanded.
         _settings.CollapsedContactGroups.RemoveAll(collapsed => string.Equals(collapsed, group, StringComparison.OrdinalIgnoreCase));
         SaveContactGroups();
@@ -473,21 +473,21 @@ public partial class Form1 : Form
     ToolStripMenuItem CreateContactGroupMenuItem(UserContact contact)
     {
         var current = GetContactGroup(contact);
-        var items = new ToolStripMenuItem(Loc.T("Grupo"));
+        var groupMenu = new ToolStripMenuItem(Loc.T("Grupo"));
         foreach (var group in GetContactGroupNames())
-            items.DropDownItems.Add(new ToolStripMenuItem(group, null, (_, _) => MoveContactToGroup(contact, group))
+            groupMenu.DropDownItems.Add(new ToolStripMenuItem(group, null, (_, _) => MoveContactToGroup(contact, group))
             {
                 Checked = string.Equals(group, current, StringComparison.OrdinalIgnoreCase)
             });
-        if (items.DropDownItems.Count > 0) items.DropDownItems.Add(new ToolStripSeparator());
-        items.DropDownItems.Add(Loc.T("Novo grupo..."), null, (_, _) =>
+        if (groupMenu.DropDownItems.Count > 0) groupMenu.DropDownItems.Add(new ToolStripSeparator());
+        groupMenu.DropDownItems.Add(Loc.T("Novo grupo..."), null, (_, _) =>
         {
             var name = ShowRenameContactDialog(new UserContact(), Loc.T("Novo grupo"));
             if (name is not null) MoveContactToGroup(contact, name);
         });
         // This entry is offered only when the contact is currently in a group.
-        if (current is not null) items.DropDownItems.Add(Loc.T("Sem grupo"), null, (_, _) => MoveContactToGroup(contact, null));
-        return items;
+        if (current is not null) groupMenu.DropDownItems.Add(Loc.T("Sem grupo"), null, (_, _) => MoveContactToGroup(contact, null));
+        return groupMenu;
     }
 
     void HandleContactGroupHeaderClick(ContactGroupHeader header, MouseEventArgs e)

@@ -16,10 +16,9 @@ internal static class FrameStats
         "EndpointPilot",
         "frame-stats.csv");
     /// <summary>
-    /// Milliseconds, because TickCount64 counts milliseconds. A window only closes on a grab or a
-    /// send, so it can run past one second.
+    /// A window only closes on a grab or a send, so it can run past one second.
     /// </summary>
-    private const long WindowTicks = 1_000L;
+    private const long WindowMilliseconds = 1_000L;
     private static long _windowStart = Environment.TickCount64;
     private static string _context = string.Empty;
     private static int _refreshRate;
@@ -138,7 +137,7 @@ internal static class FrameStats
     private static void FlushIfDue()
     {
         long now = Environment.TickCount64;
-        if (now - _windowStart < WindowTicks)
+        if (now - _windowStart < WindowMilliseconds)
             return;
         double seconds = (now - _windowStart) / 1000.0;
         // A window with no grabs and no sends writes no line, but its diff and encode totals are

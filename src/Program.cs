@@ -594,8 +594,8 @@ internal static class Program
         }
         // After an update or a language restart the old process must be gone first, or this start
         // would find it running, hand over to it and quit, leaving none.
-        var restart = Array.IndexOf(args, Form1.RestartAfterArgument);
-        if (restart >= 0 && restart + 1 < args.Length && int.TryParse(args[restart + 1], out var processId))
+        var restartIndex = Array.IndexOf(args, Form1.RestartAfterArgument);
+        if (restartIndex >= 0 && restartIndex + 1 < args.Length && int.TryParse(args[restartIndex + 1], out var processId))
         {
             try
             {

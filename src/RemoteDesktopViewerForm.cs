@@ -703,7 +703,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
         {
             return;
         }
-        var size = LogicalToDeviceUnits(40);
+        var width = LogicalToDeviceUnits(40);
         var height = LogicalToDeviceUnits(26);
         var gap = LogicalToDeviceUnits(10);
         var y = (_screenBar.Height - height) / 2;
@@ -732,7 +732,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
                 TextAlign = ContentAlignment.MiddleCenter,
                 ForeColor = Color.White,
                 BackColor = InactiveButtonColor,
-                Bounds = new Rectangle(x, y, size, height)
+                Bounds = new Rectangle(x, y, width, height)
             };
             button.FlatAppearance.BorderSize = 0;
             button.FlatAppearance.CheckedBackColor = ActiveButtonColor;
@@ -745,7 +745,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
                 }
             };
             _screenBar.Controls.Add(button);
-            x += size + LogicalToDeviceUnits(4);
+            x += width + LogicalToDeviceUnits(4);
         }
     }
 

@@ -295,19 +295,19 @@ internal sealed class ScreenFrameCapturer : IDisposable {
   }
 
   private int GetVideoBitrate(Size size) {
-    var pixelRate = _qualityPreset switch {
+    var bitsPerPixel = _qualityPreset switch {
       StreamingQualityPreset.Quality => 0.16,
       StreamingQualityPreset.Speed => 0.06,
       _ => 0.10,
     };
-    var quality = _sendMilliseconds switch {
+    var pressure = _sendMilliseconds switch {
       > 80 => 0.4,
       > 45 => 0.7,
       _ => 1,
     };
     // For example, 2560x1440 at 30 fps with the default preset and fast sends gives
     // 2560*1440*30*0.10 = 11,059,200 bit/s. The result is clamped to 0.5 to 20 Mbit/s.
-    return (int)Math.Clamp((double)size.Width * size.Height * VideoFrameRate * pixelRate * quality, 500_000, 20_000_000);
+    return (int)Math.Clamp((double)size.Width * size.Height * VideoFrameRate * bitsPerPixel * pressure, 500_000, 20_000_000);
   }
 
   private void DisposeVideoEncoder() {
@@ -343,22 +343,22 @@ internal sealed class ScreenFrameCapturer : IDisposable {
     // A maximum of zero or less is treated as one. The pair whose union adds the least extra area
     // is merged until the count fits.
     while (areas.Count > Math.Max(1, maximum)) {
-      var best = 0;
-      var nextBest = 1;
+      var bestFirst = 0;
+      var bestSecond = 1;
       var wastedArea = long.MaxValue;
       for (var index = 0; index < areas.Count; index++) {
         for (var other = index + 1; other < areas.Count; other++) {
           var extraArea = Area(Rectangle.Union(areas[index], areas[other])) - Area(areas[index]) - Area(areas[other]);
           if (extraArea < wastedArea) {
             wastedArea = extraArea;
-            best = index;
-            nextBest = other;
+            bestFirst = index;
+            bestSecond = other;
           }
         }
       }
 
-      areas[best] = Rectangle.Union(areas[best], areas[nextBest]);
-      areas.RemoveAt(nextBest);
+      areas[bestFirst] = Rectangle.Union(areas[bestFirst], areas[bestSecond]);
+      areas.RemoveAt(bestSecond);
     }
   }
 

@@ -404,7 +404,7 @@ internal sealed class ScreenFrameCapturer : IDisposable
 
     private int GetVideoBitrate(Size size)
     {
-        var bits = _qualityPreset switch
+        var bitsPerPixel = _qualityPreset switch
         {
             StreamingQualityPreset.Quality => 0.20,
             StreamingQualityPreset.Speed => 0.06,
@@ -416,7 +416,7 @@ internal sealed class ScreenFrameCapturer : IDisposable
         var pressure = _sendMilliseconds > 80 ? 0.4 :
             _sendMilliseconds > 45 ? 0.7 :
             _sendMilliseconds > 8.4 ? 1 : 2;
-        return (int)Math.Clamp((double)size.Width * size.Height * BitrateReferenceFrameRate * bits * pressure,
+        return (int)Math.Clamp((double)size.Width * size.Height * BitrateReferenceFrameRate * bitsPerPixel * pressure,
             500000, MaximumVideoBitrate);
     }
 

@@ -12,7 +12,7 @@ sealed class Relay
 {
     private readonly object _gate = new();
     private readonly Dictionary<string, WaitingHost> _waiting = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, int> _sessions = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _sessionCounts = new(StringComparer.OrdinalIgnoreCase);
     // "version address directPort" of each code's latest registration, for probes.
     private readonly Dictionary<string, string> _presence = new(StringComparer.OrdinalIgnoreCase);
 
@@ -28,7 +28,7 @@ sealed class Relay
                 string? presence;
                 lock (_gate)
                 {
-                    presence = _waiting.ContainsKey(command[1]) || _sessions.GetValueOrDefault(command[1]) > 0
+                    presence = _waiting.ContainsKey(command[1]) || _sessionCounts.GetValueOrDefault(command[1]) > 0
                         ? _presence[command[1]] : null;
                 }
                 await WriteLineAsync(stream, presence is null ? "OFFLINE" : "ONLINE " + presence);
@@ -43,7 +43,7 @@ sealed class Relay
                     if (_waiting.Remove(command[1], out host))
                     {
                         host.Paired = true;
-                        _sessions[command[1]] = _sessions.GetValueOrDefault(command[1]) + 1;
+                        _sessionCounts[command[1]] = _sessionCounts.GetValueOrDefault(command[1]) + 1;
                     }
                 }
                 if (host is null)
@@ -57,7 +57,7 @@ sealed class Relay
                 }
                 finally
                 {
-                    lock (_gate) _sessions[command[1]]--;
+                    lock (_gate) _sessionCounts[command[1]]--;
                     host.Done.TrySetResult();
                 }
                 break;

@@ -9,7 +9,7 @@ namespace EndpointPilot.Tests;
 [Collection("MainWindow")]
 public class MainWindowSessionTests
 {
-    private static int _codes;
+    private static int _codeCounter;
 
     static MainWindowSessionTests()
     {
@@ -20,7 +20,7 @@ public class MainWindowSessionTests
         Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    private static string NewCode() => $"WINDOWTEST{Interlocked.Increment(ref _codes)}{Environment.TickCount % 100000}";
+    private static string NewCode() => $"WINDOWTEST{Interlocked.Increment(ref _codeCounter)}{Environment.TickCount % 100000}";
 
     private static Task RunHost(string code, HostConsent consent) =>
         new RemoteSessionService().RunHostAsync(StreamingQualityPreset.Speed, _ => Task.FromResult(consent),

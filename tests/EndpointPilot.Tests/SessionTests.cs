@@ -4,7 +4,7 @@ namespace EndpointPilot.Tests;
 [Collection("RelayServer")]
 public class SessionTests : IDisposable
 {
-    private static int _codes;
+    private static int _codeCounter;
     private readonly RelayServerFixture _server = new();
     private readonly List<string> _statuses = [];
 
@@ -19,7 +19,7 @@ public class SessionTests : IDisposable
         Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    private static string NewCode() => $"SESSIONTEST{Interlocked.Increment(ref _codes)}{Environment.TickCount % 100000}";
+    private static string NewCode() => $"SESSIONTEST{Interlocked.Increment(ref _codeCounter)}{Environment.TickCount % 100000}";
 
     private Task RunHost(RemoteSessionService service, string code, HostConsent consent, Func<string?, bool>? verify = null,
         Action<HostSessionInfo?>? setHostSession = null)
