@@ -33,7 +33,7 @@ internal sealed class AppSettings
     public int WindowHeight { get; set; }
     public int WindowDpi { get; set; }
     public string SecureDesktopPromptedVersion { get; set; } = string.Empty;
-    public string Language { get; set; } = "pt";
+    public string Language { get; set; } = Loc.Portuguese;
     public Dictionary<string, string> ContactGroups { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> CollapsedContactGroups { get; set; } = [];
     public bool AutoUpdateOnStartup { get; set; } = true;

@@ -91,9 +91,8 @@ public partial class Form1 : Form
             dialog.UseWaitCursor = true;
             try
             {
-                var updated = await _accountClient.AddContactsAsync(user, token,
-                    [new UserContact { Name = name, Code = endpoint.Code }]);
-                SetContacts(updated);
+                SetContacts(await _accountClient.AddContactsAsync(user, token,
+                    [new UserContact { Name = name, Code = endpoint.Code }]));
                 // The await can finish after the user has cancelled and the using block has
                 // disposed the dialog. The contacts are still applied because the server has
                 // already stored them; only the dialog calls are guarded.
@@ -212,7 +211,7 @@ public partial class Form1 : Form
         // under the screen's working area. For example, 400 + 48 + 8 gives 456.
         dialog.Shown += (_, _) => dialog.ClientSize = new Size(
             dialog.ClientSize.Width,
-            Math.Min(layout.PreferredSize.Height + (dialog.Padding.Vertical) + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
+            Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
         dialog.ShowDialog(this);
     }
 }

@@ -261,7 +261,7 @@ public partial class Form1
             var startWindowsRequested = startWithWindowsCheckBox.Checked;
             // Nothing has been assigned yet, so a failure here returns with the settings
             // unchanged.
-            if (!WindowsStartupRegistration.TrySetEnabled(startWindowsRequested, out var startupWarning))
+            if (!WindowsStartupRegistration.TrySetEnabled(startWindowsRequested, out _))
             {
                 MessageBox.Show(dialog, Loc.T("Não foi possível alterar o início com o Windows."), Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -294,7 +294,7 @@ public partial class Form1
                 // ignored because the error is shown either way.
                 if (startWindowsRequested != originalStartWithWindows)
                 {
-                    WindowsStartupRegistration.TrySetEnabled(originalStartWithWindows, out var ignoredRevertWarning);
+                    WindowsStartupRegistration.TrySetEnabled(originalStartWithWindows, out _);
                 }
 
                 MessageBox.Show(dialog, saveFailedMessage, Loc.T("Erro ao guardar"), MessageBoxButtons.OK, MessageBoxIcon.Error);

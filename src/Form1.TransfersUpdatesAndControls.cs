@@ -16,7 +16,7 @@ public partial class Form1 : Form
     /// ConditionalWeakTable entries do not keep their panels alive; an entry goes away with its
     /// panel.
     /// </summary>
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<FlowLayoutPanel, StrongBox<int>> FitChildrenState = new();
+    private static readonly ConditionalWeakTable<FlowLayoutPanel, StrongBox<int>> FitChildrenState = new();
     private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromMinutes(2);
 
     private sealed class ContactGroupHeader
@@ -63,7 +63,7 @@ public partial class Form1 : Form
             // O browser de ficheiros pode ja estar aberto na pasta destino: pedir a listagem de novo.
             await writer.WriteAsync(RemoteFileBrowser.EncodeListRequest(remoteFolder), token);
         }
-        catch (Exception ex) when (ex is OperationCanceledException or System.Threading.Channels.ChannelClosedException)
+        catch (Exception ex) when (ex is OperationCanceledException or ChannelClosedException)
         {
             SetStatus(Loc.T("Envio interrompido."));
         }
@@ -92,7 +92,7 @@ public partial class Form1 : Form
             }
             SetStatus(Loc.T("Envio cancelado."));
         }
-        catch (Exception ex) when (ex is OperationCanceledException or System.Threading.Channels.ChannelClosedException)
+        catch (Exception ex) when (ex is OperationCanceledException or ChannelClosedException)
         {
             SetStatus(Loc.T("Envio interrompido."));
         }
@@ -531,8 +531,7 @@ public partial class Form1 : Form
         private void LayoutTextBox()
         {
             // Keeps at least 10 px so a very narrow panel never gives a zero or negative width.
-            var width = Math.Max(10, Width - 2 * SideInset);
-            _textBox.Width = width;
+            _textBox.Width = Math.Max(10, Width - 2 * SideInset);
             _textBox.Location = new Point(SideInset, Math.Max(0, (Height - _textBox.Height) / 2));
         }
 

@@ -283,8 +283,8 @@ public partial class Form1 : Form
             },
             text => session.MouseInputChannel.Writer.TryWrite(
                 RemoteTransfer.EncodeClipboardText(text)),
-            (files, paste) => BackgroundTask.Forget(SendClipboardFilesAsync(session, files, paste), "SendClipboardFilesAsync"),
-            (files, x, y) => BackgroundTask.Forget(SendDroppedFilesAsync(session, files, x, y), "SendDroppedFilesAsync"),
+            (files, paste) => BackgroundTask.Forget(SendClipboardFilesAsync(session, files, paste), nameof(SendClipboardFilesAsync)),
+            (files, x, y) => BackgroundTask.Forget(SendDroppedFilesAsync(session, files, x, y), nameof(SendDroppedFilesAsync)),
             index => session.MouseInputChannel.Writer.TryWrite(RemoteScreens.EncodeSelect(index)),
             locked => session.MouseInputChannel.Writer.TryWrite(HostMouseBlocker.EncodeLock(locked)),
             session.AudioEnabled,

@@ -117,7 +117,7 @@ internal sealed class H264Encoder : IDisposable
             H264Encoder? encoder = null;
             // Every enumerated activate is visited even after one succeeds, so that each unused
             // one is released.
-            for (int index = 0; index < (long)count; index++)
+            for (int index = 0; index < count; index++)
             {
                 var activate = new IMFActivate(Marshal.ReadIntPtr(
                     pointer, index * IntPtr.Size));
@@ -265,7 +265,6 @@ internal sealed class H264Encoder : IDisposable
         _sequenceHeader.CopyTo(result.AsSpan(offset));
         offset += _sequenceHeader.Length;
         data.CopyTo(result.AsSpan(offset));
-        offset += data.Length;
         return result;
     }
 

@@ -22,7 +22,7 @@ internal static class H264Support
             {
                 // Media Foundation must be started once per process before any transform is
                 // created; the lock keeps concurrent first callers from starting it twice.
-                MediaFactory.MFStartup(fullStartup: true).CheckError();
+                MediaFactory.MFStartup(true).CheckError();
                 _started = true;
             }
         }

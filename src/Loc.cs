@@ -10,8 +10,7 @@ internal static class Loc
 {
     /// <summary>
     /// Every key in the English table is Portuguese text, so this code marks the language in which
-    /// strings are written and needs no table. The "pt" literal in Languages must stay equal to
-    /// this value, or a picked entry would not match the constant.
+    /// strings are written and needs no table.
     /// </summary>
     public const string Portuguese = "pt";
     /// <summary>
@@ -29,7 +28,7 @@ internal static class Loc
 
     /// <summary>The languages the user can pick, as code and display name.</summary>
     public static (string Code, string Label)[] Languages { get; } =
-        [("pt", "Português (Portugal)"), ("en", "English")];
+        [(Portuguese, "Português (Portugal)"), (English, "English")];
 
     /// <summary>Returns `Loc.Portuguese` or `Loc.English`. Anything unrecognised falls back to
     /// Portuguese, so an installation always starts.</summary>

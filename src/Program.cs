@@ -311,7 +311,7 @@ public partial class Form1 : Form
         dialog.Shown += (_, _) => dialog.ClientSize = new Size(dialog.ClientSize.Width, Math.Min(layout.PreferredSize.Height + dialog.Padding.Vertical + 8, Screen.FromControl(dialog).WorkingArea.Height - 40));
         // Owned by the main window only while it is visible and alive; otherwise shown without an
         // owner.
-        dialog.ShowDialog(base.IsDisposed || !Visible ? null : this);
+        dialog.ShowDialog(IsDisposed || !Visible ? null : this);
         return allowed;
     }
 
@@ -430,10 +430,9 @@ public partial class Form1 : Form
         // Só esquece as preferências depois de o ficheiro estar limpo de facto: um JSON com o início de sessão
         // ainda gravado faria a sessão reiniciar sozinha no fecho seguinte.
         _settings.RememberLogin = false;
-        bool cleared = _settings.ClearAccountSession();
         // On failure the server session is still ended and local tokens are nulled; only the saved
         // login survives.
-        if (!cleared)
+        if (!_settings.ClearAccountSession())
         {
             // Restore the flag so the in-memory settings still match the file, which keeps the
             // saved login.

@@ -300,10 +300,9 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
             // the key itself is forwarded.
             if (ModifierKeys.HasFlag(Keys.Control) && key == 86 || ModifierKeys.HasFlag(Keys.Shift) && key == 45)
             {
-                var hasFiles = TryGetClipboardFiles(out var files, out var sequence);
                 // Files copied on the host and echoed back here carry the host copy sequence, so
                 // they are pasted as ordinary keys and are not sent back.
-                if (hasFiles && sequence != _hostCopySequence)
+                if (TryGetClipboardFiles(out var files, out var sequence) && sequence != _hostCopySequence)
                 {
                     // Bit 30 of lParam is set on auto-repeat, so the file list is sent only on the
                     // first press of a held paste key. The keystroke is still swallowed on every
@@ -425,8 +424,7 @@ internal sealed class RemoteDesktopViewerForm : Form, IMessageFilter
     {
         foreach (var pressed in _pressedKeys)
         {
-            var (key, extended) = (pressed.Key, pressed.Value);
-            _onMouseInput(new RemoteMouseInput(RemoteMouseAction.KeyUp, key, extended, 0));
+            _onMouseInput(new RemoteMouseInput(RemoteMouseAction.KeyUp, pressed.Key, pressed.Value, 0));
         }
         _pressedKeys.Clear();
     }

@@ -236,11 +236,11 @@ internal sealed partial class RemoteSessionService
     {
         if (!RelayEndpoint.TryCreate(code, out var relay))
             throw new ArgumentException(code, nameof(code));
-        var (stream, direct) = await DirectConnection.ConnectToHostAsync(relay!, cancellationToken);
+        var (stream, direct) = await DirectConnection.ConnectToHostAsync(relay, cancellationToken);
         SecureChannel? channel = null;
         try
         {
-            channel = await SecureChannel.ConnectAsync(stream, relay!.Code, HostPinLookup, HostPinSaved, cancellationToken);
+            channel = await SecureChannel.ConnectAsync(stream, relay.Code, HostPinLookup, HostPinSaved, cancellationToken);
             await channel.SendAsync(Encode(writer =>
             {
                 writer.Write((byte)kind);

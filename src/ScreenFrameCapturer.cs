@@ -523,7 +523,7 @@ internal sealed class ScreenFrameCapturer : IDisposable
             foreach (var piece in pieces) piece?.Dispose();
         }
         FrameStats.AddEncode(start, FrameStats.FrameKind.Jpeg, areas.Count);
-        return frames.ToList()!;
+        return frames.ToList();
     }
 
     private void Save(Bitmap bitmap, Stream output, bool png)

@@ -19,7 +19,7 @@ internal static class VideoColor
         int uvOffset = width * height;
         // Each task handles one pair of rows. Width and height must be even, since every 2x2 block
         // is read whole.
-        System.Threading.Tasks.Parallel.For(0, height / 2, pair =>
+        Parallel.For(0, height / 2, pair =>
         {
             int y0 = pair * 2;
             for (int x = 0; x < width; x += 2)
@@ -66,7 +66,7 @@ internal static class VideoColor
         {
             IntPtr scan0 = data.Scan0;
             int destStride = data.Stride;
-            System.Threading.Tasks.Parallel.For(
+            Parallel.For(
                 0, height,
                 () => new byte[width * 4],
                 (y, _, row) =>
