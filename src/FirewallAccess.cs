@@ -75,7 +75,7 @@ internal static class FirewallAccess
         }
     }
 
-    // Only the exact pilot name and executable path count as the managed rule.
+    // Only the exact rule name and executable path count as the managed rule.
     private static bool RuleMatches(string path, int port, out bool exists)
     {
         exists = false;

@@ -70,7 +70,7 @@ internal static class Loc
     // shows in Portuguese -- visibly, and without losing a word.
     private static Dictionary<string, string> CreateEnglishTable() => new(StringComparer.Ordinal)
     {
-        // RemoteDesktopForm.cs
+        // AccountClient.cs
         ["A sessão expirou. Inicie sessão novamente."] = "Your session expired. Sign in again.",
         ["O pedido não foi aceite. Tente novamente."] = "The request was not accepted. Try again.",
         ["Não foi possível ligar ao servidor. Tente novamente."] = "Could not reach the server. Try again.",
@@ -107,7 +107,7 @@ internal static class Loc
         ["neste computador"] = "on this computer",
         ["Receção cancelada."] = "Receive cancelled.",
 
-        // UpdateForm.cs
+        // Form1.Update.cs / Form1.TransfersUpdatesAndControls.cs
         ["Nova atualização disponível"] = "New update available",
         ["Descarregar atualização"] = "Download update",
         ["Nova versão {0} disponível. Clique para atualizar."] = "New version {0} available. Click to update.",
@@ -125,23 +125,23 @@ internal static class Loc
         ["Inicie sessão novamente para confirmar."] = "Sign in again to confirm.",
         ["\r\nNão foi possível repor a versão anterior; o ficheiro original está em {0}."] = "\r\nCould not restore the previous version; the original file is at {0}.",
 
-        // Tray.cs
+        // Form1.cs / Program.cs
         ["Abrir EndpointPilot"] = "Open EndpointPilot",
         ["Sair"] = "Exit",
         ["Terminar sessão"] = "End session",
         ["Ligar"] = "Connect",
 
-        // SettingsForm.cs / UserSettings.cs
+        // Form1.cs
         ["Não foi possível iniciar o EndpointPilot com o Windows."] = "Could not start EndpointPilot with Windows.",
         ["Arranque do Windows"] = "Windows startup",
 
-        // MainForm.cs
+        // Form1.Sessions.cs / Form1.cs / Program.cs
         ["EndpointPilot v{0} - Suporte Técnico - {1} ms"] = "EndpointPilot v{0} - Remote Support - {1} ms",
         ["Não foi possível ativar o controlo de janelas de administrador. Tente novamente e aceite o pedido do Windows."] = "Could not enable administrator window control. Try again and accept the Windows prompt.",
         ["Janelas de administrador"] = "Administrator windows",
         ["O certificado do servidor mudou e foi aceite."] = "The server certificate changed and was accepted.",
 
-        // View/UI.cs
+        // Form1 (the main window and its dialogs)
         ["Partilha de ecrã pela Internet"] = "Screen sharing over the Internet",
         ["Definições"] = "Settings",
         ["Sobre a aplicação"] = "About",
@@ -482,17 +482,17 @@ internal static class Loc
         ["A tentar ligar de novo…"] = "Trying to connect again…",
         ["Não foi possível transmitir o som."] = "Could not transmit the sound.",
 
-        // RemoteView.cs / HostForm.cs
+        // RemoteSessionService.Host.cs / FileReceiver.cs / RemoteTransfer.cs
         ["Ctrl+Alt+Del indisponível neste computador."] = "Ctrl+Alt+Del is not available on this computer.",
         ["Não foi possível copiar os ficheiros."] = "Could not copy the files.",
         ["Não foi possível copiar o texto."] = "Could not copy the text.",
 
-        // FileTransferForm.cs / FileTransfer.cs
+        // RemoteTransfer.cs
         ["Envio concluído"] = "Send complete",
         ["A enviar \"{0}\" ({1}/{2})"] = "Sending \"{0}\" ({1}/{2})",
         ["A enviar \"{0}\""] = "Sending \"{0}\"",
 
-        // FileTransfer.cs
+        // RemoteTransfer.cs / FileReceiver.cs
         ["Não é possível enviar uma unidade inteira."] = "An entire drive cannot be sent.",
         ["Não foi possível ler a pasta \"{0}\"."] = "Could not read the folder \"{0}\".",
         ["A pasta \"{0}\" tem itens a mais para enviar."] = "The folder \"{0}\" has too many items to send.",
@@ -511,13 +511,13 @@ internal static class Loc
         ["A receber a pasta \"{0}\"…"] = "Receiving folder \"{0}\"…",
         ["Ficheiro guardado em \"{0}\"."] = "File saved in \"{0}\".",
 
-        // Elevation.cs
+        // Form1.Sessions.cs
         ["O pedido de administrador foi cancelado."] = "The administrator request was cancelled.",
         ["A operação não terminou a tempo."] = "The operation did not finish in time.",
         ["O serviço foi instalado mas não arrancou."] = "The service was installed but did not start.",
         ["A operação falhou (código {0})."] = "The operation failed (code {0}).",
 
-        // Updates.cs
+        // UpdateClient.cs
         ["O certificado do servidor mudou desde a primeira ligação."] = "The server certificate changed since the first connection.",
         ["Não foi possível obter a atualização."] = "Could not get the update.",
         ["Não foi possível procurar atualizações."] = "Could not check for updates.",
@@ -526,11 +526,11 @@ internal static class Loc
         ["A atualização descarregada está danificada. Tente novamente."] = "The downloaded update is damaged. Try again.",
         ["Não foi possível descarregar a atualização. Verifique a ligação à Internet."] = "Could not download the update. Check your Internet connection.",
 
-        // Autostart.cs
+        // WindowsStartupRegistration.cs
         ["Não foi possível aceder à configuração de arranque do Windows."] = "Could not access the Windows startup configuration.",
         ["Não foi possível determinar o caminho do EndpointPilot."] = "Could not determine the EndpointPilot path.",
 
-        // MainForm.cs / RemoteDesktopForm.cs
+        // Form1.Sessions.cs / RemoteSessionService.cs
         ["\r\n\r\nContinuar?"] = "\r\n\r\nContinue?",
         ["reiniciar"] = "restart",
         ["desligar"] = "shut down",

@@ -24,7 +24,7 @@ internal sealed partial class RemoteSessionService
     public Func<string, string?>? HostPinLookup { get; set; }
     public Action<string, string>? HostPinSaved { get; set; }
 
-    /// <summary>FIXED by the callers: non-empty, one line, at most 2000 characters.</summary>
+    /// <summary>The rule both callers check: non-empty, one line, at most 2000 characters.</summary>
     public static bool IsValidRemoteCommand(string command)
         => command.Length is > 0 and <= 2000 && command.IndexOfAny(['\r', '\n']) < 0;
 

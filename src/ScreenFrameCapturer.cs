@@ -133,8 +133,8 @@ internal sealed class ScreenFrameCapturer : IDisposable
             _fullFrameRequested = false;
             ResetBuffers(bounds);
         }
-        // Ожидание кадра DXGI включается только вскоре после последнего
-        // изменения экрана. В простое опрос остаётся неблокирующим.
+        // Waiting for a DXGI frame is turned on only shortly after the last screen change. While
+        // the screen is idle, polling stays non-blocking.
         _dxgiGrabber.WaitMilliseconds = !recreated &&
             Environment.TickCount64 - _lastChangeTick < ActivityWindowMilliseconds
                 ? ActiveWaitMilliseconds : 0;
@@ -245,9 +245,8 @@ internal sealed class ScreenFrameCapturer : IDisposable
     }
 
     /// <summary>
-    /// Кадры H.264 формируют постоянный поток с фиксированным темпом, поэтому
-    /// видеорежим выбирается по объёму разностей: сначала
-    /// нужна устойчивая серия больших изменений, затем долгое затухание.
+    /// H.264 frames form a steady stream at a fixed rate, so video mode is chosen by the amount of
+    /// change: it first needs a sustained run of large changes, then takes a long time to fade.
     /// </summary>
     private bool UseVideo(long changedPixels, long totalPixels)
     {
@@ -665,8 +664,7 @@ internal sealed class ScreenFrameCapturer : IDisposable
     {
         var tilesX = (width + TileSize - 1) / TileSize;
         var tilesY = (height + TileSize - 1) / TileSize;
-        // Зоны, отмеченные DXGI, сужают сравнение; без зон кадр
-        // сравнивается целиком.
+        // Areas marked by DXGI narrow the comparison; without them the whole frame is compared.
         var mask = hint is null ? null : BuildTileMask(hint, tilesX, tilesY, width, height);
         bool Differs(int tileX, int tileY) =>
             (mask is null || mask[tileY * tilesX + tileX]) && TileDiffers(current, previous, width, height, stride, tileX, tileY);
