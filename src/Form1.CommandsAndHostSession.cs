@@ -160,7 +160,7 @@ public partial class Form1 : Form
         dialog.AutoScaleDimensions = new SizeF(LayoutBaselineDpi, LayoutBaselineDpi);
         dialog.AutoScaleMode = AutoScaleMode.Dpi;
 
-        var footerText = result.Outcome switch
+        var outcomeText = result.Outcome switch
         {
             RemoteCommandOutcome.TimedOut => Loc.T("Demorou demasiado e foi terminado."),
             RemoteCommandOutcome.Failed => Loc.T("Não foi possível executar o comando."),
@@ -188,17 +188,17 @@ public partial class Form1 : Form
         };
         outputTextBox.Select(0, 0);
 
-        var footer = CreateVerticalContent();
-        footer.Dock = DockStyle.Top;
+        var summaryPanel = CreateVerticalContent();
+        summaryPanel.Dock = DockStyle.Top;
         var commandLabel = CreateLabel("> " + command, 10, Ink, true);
         // The command is shown as typed: "&&" stays "&&", not a mnemonic.
         commandLabel.UseMnemonic = false;
-        footer.Controls.Add(commandLabel);
-        footer.Controls.Add(CreateLabel(footerText, 9.5f, Muted, false));
+        summaryPanel.Controls.Add(commandLabel);
+        summaryPanel.Controls.Add(CreateLabel(outcomeText, 9.5f, Muted, false));
 
         // Ordem de docking: o que é preenchido chega primeiro; o resto encaixa por fora.
         dialog.Controls.Add(outputTextBox);
-        dialog.Controls.Add(footer);
+        dialog.Controls.Add(summaryPanel);
         dialog.Controls.Add(closeButton);
         dialog.AcceptButton = closeButton;
         dialog.CancelButton = closeButton;
